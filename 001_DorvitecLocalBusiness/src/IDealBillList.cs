@@ -1,0 +1,10 @@
+namespace Dorvitec.LocalBusiness
+{
+    public interface IDealBillList
+    {
+        /// <summary>
+        /// Returns how many bills remain to be dealt with for a store.
+        /// </summary>
+        int GetToDealCheckListCount(string customerId);
+    }
+}
