@@ -22,6 +22,13 @@ namespace Dorvitec.LocalBusiness
         /// the real tables.
         /// </summary>
         public const string TmpTablePre = "jordan_";
+
+        /// <summary>
+        /// CREATE modifier ({0}) and name prefix ({1}) of the connection-local staging tables.
+        /// </summary>
+        public const string DataBaseTempTablePrefix = "TEMP";
+        public const string TablePrefix = "tmp_";
+        public const string PrefixCharacter = "tmp_";
         #endregion
 
         /// <summary>

@@ -8,7 +8,6 @@ namespace Dorvitec.LocalBusiness
     using System.Text;
     using Torvoza.Common.GenericCommon;
     using Torvoza.Core;
-    using PluginManager;
     using Torvoza.GenericInterface.Utility;
 
     public class CustomerVip

@@ -630,7 +630,7 @@ namespace Dorvitec.LocalBusiness
                         string[] splits = data.ToString().Split(new char[] { ',' });
                         for (int i = 1; i <= splits.Length; i++)
                         {
-                            row["S" + i.ToString()] = Regentsoft.Core.ConvertService.ConvertToInt(splits[i - 1]);
+                            row["S" + i.ToString()] = Torvoza.Core.ConvertService.ConvertToInt(splits[i - 1]);
                         }
                     }
                     dt.AcceptChanges();

@@ -11,7 +11,7 @@ namespace Dorvitec.LocalBusiness
     /// <summary>
     ///     SPromoEx
     /// </summary>
-    public class SPromoEx
+    public partial class SPromoEx
     {
         /// <summary>
         /// 转义SQL字符串中的单引号

@@ -228,5 +228,62 @@ namespace Dorvitec.LocalBusiness
         public const string SPromoExVipTable = @"CREATE {0} TABLE {2} '{1}SPromoExVip' (
             'SPromoID' VARCHAR COLLATE NOCASE,'GroupID' INTEGER,'FieldName' VARCHAR COLLATE NOCASE,'Value' VARCHAR COLLATE NOCASE
         )";
+        // Plain names of the tables above; the prefixed staging copies and the DataSet sent by the server use them.
+        public const string tableName = "SPromoEx";
+        public const string customerTableName = "SPromoExCustomer";
+        public const string propTableName = "SPromoExProp";
+        public const string goodsConditionTableName = "SPromoExGoodsCondition";
+        public const string goodsContentTableName = "SPromoExGoodsContent";
+        public const string yearTableName = "SPromoExYear";
+        public const string monthTableName = "SPromoExMonth";
+        public const string dayTableName = "SPromoExDay";
+        public const string weekTableName = "SPromoExWeek";
+        public const string timeTableName = "SPromoExTime";
+        public const string spType1TableName = "SPromoExSpType1";
+        public const string spType2TableName = "SPromoExSpType2";
+        public const string spType3TableName = "SPromoExSpType3";
+        public const string spType4TableName = "SPromoExSpType4";
+        public const string spType5TableName = "SPromoExSpType5";
+        public const string spType6TableName = "SPromoExSpType6";
+        public const string spType7TableName = "SPromoExSpType7";
+        public const string spType8TableName = "SPromoExSpType8";
+        public const string spType9TableName = "SPromoExSpType9";
+        public const string spType11TableName = "SPromoExSpType11";
+        public const string spType12TableName = "SPromoExSpType12";
+        public const string spType13TableName = "SPromoExSpType13";
+        public const string spType14TableName = "SPromoExSpType14";
+        public const string spType15TableName = "SPromoExSpType15";
+        public const string spType16TableName = "SPromoExSpType16";
+        public const string spType17TableName = "SPromoExSpType17";
+        public const string spType18TableName = "SPromoExSpType18";
+        public const string spType19TableName = "SPromoExSpType19";
+        public const string spType20TableName = "SPromoExSpType20";
+        public const string spType21TableName = "SPromoExSpType21";
+        public const string spType22TableName = "SPromoExSpType22";
+        public const string spType23TableName = "SPromoExSpType23";
+        public const string spType24TableName = "SPromoExSpType24";
+        public const string spType25TableName = "SPromoExSpType25";
+        public const string spType26TableName = "SPromoExSpType26";
+        public const string spType27TableName = "SPromoExSpType27";
+        public const string e24GoodsConditionTableName = "SPromoEx24GoodsCondition";
+        public const string overlapTableName = "SPromoExOverlap";
+        public const string vipTableName = "SPromoExVip";
+
+        /// <summary>
+        /// SuitType prop of type 8: 0 = the cheapest N-th goods, 1 = the whole scheme, 2 = all goods,
+        /// 3 = one price spread over the listed goods.
+        /// </summary>
+        public enum SPromoExSuitType { subOncePerGoods = 0, subOncePerRules = 1, subOncePerRulesEx = 2, indGoods = 3 }
+
+        /// <summary>
+        /// SPromoTypeID of the promotion types that Exec dispatches; each value is the N of its class SPromoExN.
+        /// </summary>
+        public enum enumSPromoTabType
+        {
+            每满X送Y = 1, 每件优惠Y = 2, 买X送Y = 3, 买X赠送Y第二件X折 = 4, 每满X送Y红点积分 = 5, 每满X现金支付奖励红点积分 = 6,
+            每件优惠Y限定额X = 8, 买X次送Y件 = 9, 买X送Y积分 = 10, 买满X加Y元换购Z = 11, 买X送红点积分 = 12, 满X元送小票兑换券 = 13,
+            使用大票兑换小票 = 14, 设置比例折扣 = 15, 买X系列Y项指定特价 = 16, 买指定商品送券 = 17, 两件以上指定价 = 19,
+            每件加Y元换购Z = 20, 满X元每Y元送红点积分 = 22, 指定X商品加Y元换购Z = 23, 小票兑换大票 = 24, 买满X元每Y元送Z = 25
+        }
     }
 }

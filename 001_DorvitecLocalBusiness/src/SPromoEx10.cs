@@ -88,7 +88,7 @@ namespace Dorvitec.LocalBusiness
                 
 
                 //获取插件
-                object plugin = (new Dorvitec.PluginManager.PluginManager()).GetPluginFunction(typeof(ICheckSPromoEx).Name);
+                object plugin = (new PluginManager.PluginManager()).GetPluginFunction(typeof(ICheckSPromoEx).Name);
                 if (plugin != null)
                 {
                     Dictionary<string, object> settings = new Dictionary<string, object>();

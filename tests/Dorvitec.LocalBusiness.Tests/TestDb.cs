@@ -1,0 +1,48 @@
+using System;
+using System.Data;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Dorvitec.LocalBusiness.Tests
+{
+    /// <summary>
+    /// Each test class instance (one per test) points the library at a fresh database file.
+    /// </summary>
+    public abstract class TestDb : IDisposable
+    {
+        protected readonly string DbFile;
+
+        protected TestDb()
+        {
+            DbFile = Path.Combine(Path.GetTempPath(), "lb_" + Guid.NewGuid().ToString("N") + ".rg");
+            Common.DataBaseName = DbFile;
+        }
+
+        public void Dispose()
+        {
+            try { File.Delete(DbFile); } catch (IOException) { }
+        }
+
+        /// <summary>A table with the given columns ("Name" or "Name:Type") and rows.</summary>
+        protected static DataTable Table(string name, string columns, params object[][] rows)
+        {
+            DataTable dt = new DataTable(name);
+            foreach (string col in columns.Split(','))
+            {
+                string[] parts = col.Split(':');
+                Type type = parts.Length == 1 ? typeof(string) : Type.GetType("System." + parts[1]);
+                dt.Columns.Add(parts[0].Trim(), type);
+            }
+            foreach (object[] row in rows) dt.Rows.Add(row);
+            return dt;
+        }
+
+        protected static object Scalar(string sql)
+        {
+            DataTable dt = GenericBusiness.GetTableData("sqlite_master", "(" + sql + ") AS v", "LIMIT 1");
+            return dt.Rows.Count == 0 ? null : dt.Rows[0][0];
+        }
+    }
+}
