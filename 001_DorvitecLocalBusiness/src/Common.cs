@@ -377,7 +377,51 @@ namespace Dorvitec.LocalBusiness
         public static string CheckBankCardTranTable = String.Format(CheckBankCardTranTable2,
             "{0}", "{1}", "");
 
+        public const string PosDayBalanceTable = @"CREATE {0} TABLE '{1}PosDayBalance' ('Customer_ID' VARCHAR COLLATE NOCASE, 'BalanceDate' VARCHAR, 'Dealed' INTEGER, 'ReserveMoney' NUMERIC, 'Input_Date' VARCHAR);";
+
+        /// <summary>
+        /// The base tables, by name and template, that the loaders and the upgrade steps expect.
+        /// </summary>
+        private static readonly string[,] BaseTables = {
+            { "Goods", GoodsTable }, { "GoodsColor", GoodsColorTable }, { "DictGoodsColor", DictGoodsColorTable },
+            { "GoodsLong", GoodsLongTable }, { "Right", RightTable }, { "RightAdd", RightAddTable },
+            { "RightCust", RightCustTable }, { "RightCustEdit", RightCustEditTable }, { "RightWare", RightWareTable },
+            { "RightBrand", RightBrandTable }, { "Customer", CustomerTable }, { "CustomerMachine", CustomerMachineTable },
+            { "CustomerBrandMarketPlaceDiscount", CustomerBrandMarketPlaceDiscountTable }, { "Barcode", BarcodeTable },
+            { "Options", OptionsTable }, { "Generic", GenericTable }, { "DictColor", DictColorTable },
+            { "DictSize", DictSizeTable }, { "DictWeather", DictWeatherTable }, { "RetailPayment", RetailPaymentTable },
+            { "BuisnessMan", BuisnessManTable }, { "PdStock", PdStockTable }, { "PdStockGoods", PdStockGoodsTable },
+            { "PdStockDetail", PdStockDetailTable }, { "ColumnRules", ColumnRulesTable }, { "LocalCheck", LocalCheckTable },
+            { "LocalCheckDetail", LocalCheckDetailTable }, { "LocalPayment", LocalPaymentTable },
+            { "CheckTokenCoil", CheckTokenCoilTable }, { "CheckVipAmount", CheckVipAmountTable },
+            { "CheckScale", CheckScaleTable }, { "CheckSPromoEx", CheckSPromoExTable }, { "DepositCardUse", DepositCardUseTable },
+            { "LocalCheckID", LocalCheckID }, { "CheckLog", CheckLogTable }, { "PosDayBalance", PosDayBalanceTable }
+        };
+
         #endregion
+
+        /// <summary>
+        /// Creates each base table from its template when the database does not have it yet.
+        /// </summary>
+        public static void CreateBaseTables()
+        {
+            GenericBusiness bll = new GenericBusiness();
+            var factory = NewDbProviderFactory();
+            using (DbConnection conn = factory.CreateConnection())
+            {
+                conn.ConnectionString = "Data Source=" + DataBaseName;
+                conn.Open();
+                using (DbCommand dbCommand = conn.CreateCommand())
+                {
+                    for (int i = 0; i < BaseTables.GetLength(0); i++)
+                    {
+                        if (bll.ExistsTable(BaseTables[i, 0])) continue;
+                        dbCommand.CommandText = string.Format(BaseTables[i, 1], "", "", "");
+                        dbCommand.ExecuteNonQuery();
+                    }
+                }
+            }
+        }
         
         ///<summary>
         /// Create DbProviderFactory

@@ -26,6 +26,8 @@ namespace Dorvitec.LocalBusiness
         /// </summary>
         public void UpdateDatabase()
         {
+            Common.CreateBaseTables();
+
             //新增销售票价签管理表
             CheckBusiness.CreateGoodsLabelBillTable();
 
@@ -1579,7 +1581,6 @@ namespace Dorvitec.LocalBusiness
                                                              delete from SPromoExSpType7;
                                                              delete from SPromoExSpType8;
                                                              delete from SPromoExSpType9;
-                                                             delete from SPromoExSpType10;
                                                              delete from SPromoExSpType11;
                                                              delete from SPromoExSpType12;
                                                              delete from SPromoExSpType13;

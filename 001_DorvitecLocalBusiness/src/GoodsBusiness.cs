@@ -1632,8 +1632,7 @@ namespace Dorvitec.LocalBusiness
 
                 using (DbCommand cmd = conn.CreateCommand())
                 {
-                    // DROP VIEW has no IF EXISTS, so the view must already exist when this runs.
-                    string cmdText = "DROP VIEW vGoodsColor;";
+                    string cmdText = "DROP VIEW IF EXISTS vGoodsColor;";
                     cmd.CommandText = cmdText;
                     cmd.ExecuteNonQuery();
                 }

@@ -41,8 +41,17 @@ namespace Dorvitec.LocalBusiness.Tests
 
         protected static object Scalar(string sql)
         {
-            DataTable dt = GenericBusiness.GetTableData("sqlite_master", "(" + sql + ") AS v", "LIMIT 1");
-            return dt.Rows.Count == 0 ? null : dt.Rows[0][0];
+            var fact = Common.NewDbProviderFactory();
+            using (var cnn = fact.CreateConnection())
+            {
+                cnn.ConnectionString = "Data Source=" + Common.DataBaseName;
+                cnn.Open();
+                using (var cmd = cnn.CreateCommand())
+                {
+                    cmd.CommandText = sql;
+                    return cmd.ExecuteScalar();
+                }
+            }
         }
     }
 }
