@@ -219,7 +219,7 @@ namespace Dorvitec.LocalBusiness
                             sb.AppendLine(string.Format("INSERT INTO [PdStockGoods] SELECT * FROM [{0}PdStockGoods];", SPLIT));
 
                         if (dsPdStock.Tables.Contains("PdStockDetail"))
-                            sb.AppendLine(string.Format("INSERT INTO [PdStockDetail] SELECT * FROM [{0}PdStockDetail];", SPLIT));
+                            sb.AppendLine(string.Format("INSERT INTO [PdStockDetail](PdStockID,PdStockGoodsID,ColorID,Long,Data) SELECT PdStockID,PdStockGoodsID,ColorID,Long,Data FROM [{0}PdStockDetail];", SPLIT));
 
                         comm.CommandText = sb.ToString();
                         comm.ExecuteNonQuery();
@@ -379,13 +379,9 @@ namespace Dorvitec.LocalBusiness
                 }
             }
         }
-        /// <summary>
-        /// customerId is upper-cased here, while the comparison does not upper-case the stored
-        /// value.
-        /// </summary>
         public int GetToDealPdStockListCount(string customerId)
         {
-            customerId =customerId.Trim().ToUpper();
+            customerId =customerId.Trim();
             DbProviderFactory factory = Common.NewDbProviderFactory();
             using (DbConnection conn = factory.CreateConnection())
             {
