@@ -71,10 +71,8 @@ namespace Dorvitec.LocalBusiness
                     if (maxTimeStamp != null && maxTimeStamp != DBNull.Value)
                     {
                         byte[] tsByte = (byte[])maxTimeStamp;
-                        // Bytes 0-3 and 4-7 are each read as a big-endian 32-bit value and the two
-                        // are added, not shifted into one 64-bit number; e.g. bytes 00 00 00 01 00
-                        // 00 00 02 give 3.
-                        result = ((long)(tsByte[0] << 24)) + ((long)(tsByte[1] << 16)) + (tsByte[2] << 8) + ((int)tsByte[3]) + (tsByte[4] << 24) + (tsByte[5] << 16) + (tsByte[6] << 8) + ((int)tsByte[7]);
+                        // The 8 bytes are one big-endian 64-bit number.
+                        for (int i = 0; i < 8; i++) result = (result << 8) | tsByte[i];
                     }
                 }
             }

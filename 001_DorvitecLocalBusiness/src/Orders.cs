@@ -374,10 +374,7 @@ namespace Dorvitec.LocalBusiness
        /// </summary>
         public int GetToDealOrderListCount(string customerId)
         {
-            // The customer ID is upper-cased here, while the SQL compares it against
-            // RTRIM(Customer_ID) without upper-casing, so a match requires a stored ID that is
-            // already upper case.
-            customerId = customerId.Trim().ToUpper();
+            customerId = customerId.Trim();
 
             DbProviderFactory factory = Common.NewDbProviderFactory();
             using (DbConnection conn = factory.CreateConnection())

@@ -26,11 +26,9 @@ namespace Dorvitec.LocalBusiness
                 using (DbCommand dbCommand = dbConnection.CreateCommand())
                 {
                     DbParameter parameter = dbFactory.CreateParameter();
-                    parameter.Value = customer_id.Trim();
+                    parameter.Value = customer_id.Trim().ToUpper();
                     dbCommand.Parameters.Add(parameter);
 
-                    // Customer_ID is compared after RTRIM and UPPER, but the parameter is only
-                    // trimmed, not upper-cased, so an id passed in lower case matches no row.
                     dbCommand.CommandText = "SELECT MAX(BalanceDate) FROM [PosDayBalance] WHERE UPPER(RTRIM(Customer_ID))=?";
 
                     object result = dbCommand.ExecuteScalar();
@@ -60,7 +58,7 @@ namespace Dorvitec.LocalBusiness
                 using (DbCommand dbCommand = dbConnection.CreateCommand())
                 {
                     DbParameter parameter = dbFactory.CreateParameter();
-                    parameter.Value = customer_id.Trim();
+                    parameter.Value = customer_id.Trim().ToUpper();
                     dbCommand.Parameters.Add(parameter);
 
                     dbCommand.CommandText = "SELECT * FROM [PosDayBalance] WHERE UPPER(RTRIM(Customer_ID))=? ORDER BY BalanceDate";
@@ -275,7 +273,7 @@ namespace Dorvitec.LocalBusiness
                 using (DbCommand dbCommand = dbConnection.CreateCommand())
                 {
                     DbParameter parameter = dbFactory.CreateParameter();
-                    parameter.Value = customer_id.Trim();
+                    parameter.Value = customer_id.Trim().ToUpper();
                     dbCommand.Parameters.Add(parameter);
                     StringBuilder sbCommand = new StringBuilder();
                     sbCommand.AppendLine("SELECT * FROM [PosDayBalance]");
