@@ -26,11 +26,16 @@ namespace Dorvitec.LocalBusiness.Tests
             return Table("CustomerVipChildren", "Vip,Name,Sex,BirthDay:DateTime", rows);
         }
 
+        static void Grades(params object[][] rows)
+        {
+            new VipGrade().WriteVipGrade(Set(Table("VipGrade", "VipGradeSN:Int32,VipGrade,Discount:Decimal,VipGradeName,IsDefault:Int32", rows)));
+        }
+
         /// <summary>Accounts S01 and S02 in use group G1, S03 in G2, as the server sends them.</summary>
         static void Accounts()
         {
             new GenericBusiness().UpdateDatabase();
-            new CustomerBusiness().WriteCustomer(Set(Table("Customer", "Customer_ID,Customer_Na,VipUseGroup",
+            new CustomerBusiness().WriteCustomer(Set(Table("Customer", "Customer_ID,Abbrev,VipUseGroup",
                 new object[] { "S01", "Shop 1", "G1" }, new object[] { "S02", "Shop 2", "g1 " }, new object[] { "S03", "Shop 3", "G2" }), Table("CustomerMachine", "Customer_ID,MachineID")));
         }
 
@@ -73,6 +78,109 @@ namespace Dorvitec.LocalBusiness.Tests
             Assert.Equal("Anna", bll.GetCustomerVip("v1").Rows[0]["Name"]);
             Assert.Equal(4L, Scalar("SELECT COUNT(*) FROM CustomerVip"));
             Assert.Equal("V4:Kid", Scalar("SELECT Vip || ':' || Name FROM CustomerVipChildren"));
+        }
+
+        [Fact]
+        public void TillLooksUpAndValidatesACard()
+        {
+            Accounts();
+            var members = Table("CustomerVip", MemberCols, Member("V1", "Ann", "S01", "", 1, 1), Member("V2", "Bob", "S02", "", 1, 2),
+                Member("V3", "Cy", "S03", "", 1, 3), Member("V4", "Dan", "", "", 1, 4), Member("V5", "Eve", "S09", "", 1, 5));
+            members.Columns.Add("EncryptVIP");
+            members.Rows[0]["Passwords"] = "abc";
+            members.Rows[0]["EncryptVIP"] = "X1";
+            members.Rows[1]["Posted"] = false;
+            var bll = new CustomerVip();
+            bll.WriteCustomerVip(Set(members));
+            Assert.Equal("Ann", bll.GetCustomerVip(" v1 ").Rows[0]["Name"]);
+
+            string status;
+            DateTime day = new DateTime(2025, 6, 1);
+            Assert.True(bll.VerifyVip(false, "v1", End, "s01", out status));
+            Assert.Equal("正常", status);
+            Assert.True(bll.VerifyVip(true, "x1", day, "S01", out status));
+            Assert.False(bll.VerifyVip(false, "V9", day, "S01", out status));
+            Assert.Equal("没有此VIP卡号!", status);
+            Assert.False(bll.VerifyVip(false, "V1", Begin.AddDays(-1), "S01", out status));
+            Assert.Equal("此VIP尚未生效!", status);
+            Assert.False(bll.VerifyVip(false, "V1", End.AddDays(1), "S01", out status));
+            Assert.Equal("此VIP已过期!", status);
+            // unposted cards pass until the option refuses them
+            Assert.True(bll.VerifyVip(false, "V2", day, "S01", out status));
+            new OptionsBusiness().WriteOptions(Set(Table("Options", "Name,Data", new object[] { "VIPCannotUseWhenUnPosted", "1" })));
+            Assert.False(bll.VerifyVip(false, "V2", day, "S01", out status));
+            Assert.Equal("此VIP未审核!", status);
+            Assert.True(bll.VerifyVip(false, "V1", day, "S01", out status));
+
+            Assert.True(CustomerVip.IsExistsVipByPassword("v1", " ABC "));
+            Assert.False(CustomerVip.IsExistsVipByPassword("V1", ""));
+            Assert.True(CustomerVip.IsExistsVipByPassword("V3", ""));
+
+            // card account S02 shares group G1 with the till's S01; S03 is in G2; S09 is unknown
+            Assert.True(CustomerVip.IsAccordVipUseGroup("v2", "s01"));
+            Assert.False(CustomerVip.IsAccordVipUseGroup("V3", "S01"));
+            Assert.True(CustomerVip.IsAccordVipUseGroup("V4", "S01"));
+            Assert.False(CustomerVip.IsAccordVipUseGroup("V5", "S01"));
+            Assert.False(CustomerVip.IsAccordVipUseGroup("V9", "S01"));
+            Assert.True(CustomerVip.IsAccordVipUseGroup("V3", "S08"));
+        }
+
+        [Fact]
+        public void BlockedCardsAreRefusedWithTheirReason()
+        {
+            new GenericBusiness().UpdateDatabase();
+            var members = Table("CustomerVip", MemberCols, Member("V1", "A", "", "", 1, 1), Member("V2", "B", "", "", 1, 1),
+                Member("V3", "C", "", "", 1, 1), Member("V4", "D", "", "", 1, 1), Member("V5", "E", "", "", 1, 1));
+            string[] states = { "黑名单", "挂失", "退回", "", "金卡" };
+            for (int i = 0; i < 5; i++) members.Rows[i]["Status"] = states[i];
+            members.Rows[3]["Flag"] = true;
+            var bll = new CustomerVip();
+            bll.WriteCustomerVip(Set(members));
+            string status;
+            var got = new System.Collections.Generic.List<string>();
+            foreach (string vip in new[] { "V1", "V2", "V3", "V4", "V5" })
+                got.Add(bll.VerifyVip(false, vip, new DateTime(2025, 6, 1), "S01", out status) + ":" + status);
+            Assert.Equal(new[] { "False:此VIP已经列入黑名单!", "False:此VIP已经挂失!", "False:此VIP已经退回!", "False:此VIP已挂失或作废!", "True:金卡" }, got);
+        }
+
+        [Fact]
+        public void MemberSearchGivesGradeDiscountAndShop()
+        {
+            Accounts();
+            Grades(new object[] { 1, "GOLD", 0.8m, "Gold", 0 }, new object[] { 2, "SILVER", 0.9m, "Silver", 1 });
+            var members = Table("CustomerVip", MemberCols, Member("V1", "Ann", "S01", "GOLD", 0.8m, 1),
+                Member("V2", "Bob", "S03", "SILVER", 0.9m, 2), Member("V3", "Joann", "S01", "", 1, 3));
+            members.Columns.Add("BirthDate", typeof(DateTime));
+            members.Rows[0]["BirthDate"] = new DateTime(1985, 3, 15);
+            members.Rows[1]["BirthDate"] = new DateTime(1990, 12, 1);
+            members.Rows[1]["Tel"] = "0571-8800";
+            var bll = new CustomerVip();
+            bll.WriteCustomerVip(Set(members));
+
+            DataTable dt = bll.GetVipInfo(Table("Filter", "ID,DATA", new object[] { "Name", "ann" }, new object[] { "FKCustomer_ID", "s01" },
+                new object[] { "customer_id", "S03" }, new object[] { "tel", DBNull.Value }));
+            Assert.Equal("CustomerVip", dt.TableName);
+            Assert.Equal(new object[] { "V1", 0.8m, "Shop 1", "V3", DBNull.Value, "Shop 1" }, new[] { dt.Rows[0]["Vip"], dt.Rows[0]["VipGradeDiscount"],
+                dt.Rows[0]["Abbrev"], dt.Rows[1]["Vip"], dt.Rows[1]["VipGradeDiscount"], dt.Rows[1]["Abbrev"] });
+            dt = bll.GetVipInfo(Table("Filter", "ID,DATA", new object[] { "beginbirth", "2000-03-01" }, new object[] { "endbirth", "2000-03-31" }));
+            Assert.Equal("V1", dt.Rows[0]["Vip"]);
+            Assert.Equal(1, dt.Rows.Count);
+            Assert.Equal("V2", bll.GetVipInfo(Table("Filter", "ID,DATA", new object[] { "tel", "8800" })).Rows[0]["Vip"]);
+            Assert.Equal(3, bll.GetVipInfo(null).Rows.Count);
+        }
+
+        [Fact]
+        public void GradesAreReplacedInFullAndReadByCode()
+        {
+            new GenericBusiness().UpdateDatabase();
+            Grades(new object[] { 1, "GOLD", 0.8m, "Gold", 0 }, new object[] { 2, "OLD", 0.95m, "Old", 0 });
+            Grades(new object[] { 1, "GOLD", 0.75m, "Gold", 0 }, new object[] { 2, "SILVER", 0.9m, "Silver", 1 });
+            var bll = new VipGrade();
+            DataTable dt = bll.GetVipGrade(" gold ");
+            Assert.Equal(1, dt.Rows.Count);
+            Assert.Equal(0.75m, dt.Rows[0]["Discount"]);
+            Assert.Equal("Silver", bll.GetVipGrade("SILVER").Rows[0]["VipGradeName"]);
+            Assert.Equal(0, bll.GetVipGrade("OLD").Rows.Count);
         }
     }
 }
