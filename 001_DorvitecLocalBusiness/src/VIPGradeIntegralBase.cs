@@ -103,7 +103,7 @@ namespace Dorvitec.LocalBusiness
             if (dt1.Rows.Count > 0)
             {
                 string brand = ConvertService.ConvertToString(dt1.Rows[0]["Brand"]).Trim();
-                string category = ConvertService.ConvertToString(dt1.Rows[0]["Category"]).Trim();
+                string category = ConvertService.ConvertToString(dt1.Rows[0]["Category"]).Trim().ToUpper();
                 //检查该VIP等级的该品牌的品牌类别是否是全部
                 DataTable dtCategory = GenericBusiness.GetTableData("VIPGradeDiscountBase", "Brand,Category", string.Format("AND Brand = '{0}'  AND VipGrade = '{1}' AND IFNULL(Category,'') = ''", brand.Replace("'", "''"), vipGrade.Replace("'", "''")));
                 //VIP等级下没有当前品牌下当前类别

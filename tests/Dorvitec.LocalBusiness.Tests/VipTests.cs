@@ -26,6 +26,13 @@ namespace Dorvitec.LocalBusiness.Tests
             return Table("CustomerVipChildren", "Vip,Name,Sex,BirthDay:DateTime", rows);
         }
 
+        /// <summary>Goods rows (number, brand, category in its own case). GoodsBusiness.WriteGoods fails on a new file
+        /// (it runs an empty command when no goods existed), so they go in directly.</summary>
+        static void Goods(params string[] rows)
+        {
+            foreach (string row in rows) Scalar("INSERT INTO Goods (Goods_No, Brand, Category) VALUES ('" + row.Replace(",", "','") + "')");
+        }
+
         static void Grades(params object[][] rows)
         {
             new VipGrade().WriteVipGrade(Set(Table("VipGrade", "VipGradeSN:Int32,VipGrade,Discount:Decimal,VipGradeName,IsDefault:Int32", rows)));
@@ -181,6 +188,39 @@ namespace Dorvitec.LocalBusiness.Tests
             Assert.Equal(0.75m, dt.Rows[0]["Discount"]);
             Assert.Equal("Silver", bll.GetVipGrade("SILVER").Rows[0]["VipGradeName"]);
             Assert.Equal(0, bll.GetVipGrade("OLD").Rows.Count);
+        }
+
+        [Fact]
+        public void PointsPolicyTakesBrandCategoryRuleThenGradeThenMemberDiscount()
+        {
+            new GenericBusiness().UpdateDatabase();
+            Goods("G1,NK,tee", "G2,AD,Tee", "G3,PU,tee", "G4,LN,tee");
+            new CustomerVip().WriteCustomerVip(Set(Table("CustomerVip", MemberCols, Member("V1", "Ann", "", "GOLD", 0.8m, 1), Member("V2", "Bob", "", "", 0, 2))));
+            new VIPGradeDiscountBase().WriteVIPGradeDiscountBase(Set(Table("VIPGradeDiscountBase",
+                "VIPGradeDiscountBaseID,VipGrade,Brand,Category,DiscountUpLimit:Decimal,DiscountDownLimit:Decimal,Discount:Decimal,DiscountAmount:Decimal,Integral:Decimal",
+                new object[] { "R1", "gold", "NK", "tee", 1, 1, 0.8m, 1, 2 },
+                new object[] { "R2", "GOLD", "nk", "tee", 0.9m, 0.7m, 0.7m, 1, 1 },
+                new object[] { "R3", "GOLD", "AD", "", 0, 0, 0.9m, 0.5m, 3 },
+                new object[] { "R4", "GOLD", "AD", "tee", 0, 0, 0.1m, 0.1m, 9 },
+                new object[] { "R5", "GOLD", "LN", "tee", 0, 0.9m, 0.95m, 1, 1 },
+                new object[] { "R6", "GOLD", "LN", "tee", 0.5m, DBNull.Value, 0.4m, 1, 0.5m })));
+            new VIPGradeIntegralBase().WriteVIPGradeIntegralBase(Set(Table("VIPGradeIntegralBase", "VIPGradeIntegralBaseID,VipGrade,Remark,Discount:Decimal,DiscountAmount:Decimal,Integral:Decimal",
+                new object[] { "I1", "GOLD", "", 0.85m, 1, 1.2m })));
+
+            Func<string, string, decimal, string> policy = (vip, goods, dpr) =>
+            {
+                DataTable dt = VIPGradeIntegralBase.GetIntegralPolicy(vip, goods, dpr).Tables[0];
+                return dt.Rows.Count == 0 ? "none" : string.Format("{0:0.##}/{1:0.##}/{2:0.##}", dt.Rows[0][0], dt.Rows[0][1], dt.Rows[0][2]);
+            };
+            Assert.Equal("0.8/1/2", policy("v1", "g1", 1));      // full-price rule
+            Assert.Equal("0.7/1/1", policy("V1", "G1", 0.8m));   // 0.7 <= 0.8 < 0.9
+            Assert.Equal("0.9/0.5/3", policy("V1", "G2", 0.8m)); // brand-wide rule wins over the category rule
+            Assert.Equal("0.85/1/1.2", policy("V1", "G3", 1));  // no brand rule: grade fallback
+            Assert.Equal("0.95/1/1", policy("V1", "G4", 0.9m));  // lower bound only
+            Assert.Equal("0.4/1/0.5", policy("V1", "G4", 0.3m)); // upper bound only
+            Assert.Equal("0.85/1/1.2", policy("V1", "G4", 0.6m)); // between the ranges: grade fallback
+            Assert.Equal("1/1/1", policy("V2", "G1", 1));        // no grade: member discount, 0 read as 1
+            Assert.Equal("none", policy("V9", "G1", 1));
         }
     }
 }
