@@ -222,5 +222,25 @@ namespace Dorvitec.LocalBusiness.Tests
             Assert.Equal("1/1/1", policy("V2", "G1", 1));        // no grade: member discount, 0 read as 1
             Assert.Equal("none", policy("V9", "G1", 1));
         }
+
+        [Fact]
+        public void InShopDiscountMatchesBrandAndCategoryOfTheItem()
+        {
+            new GenericBusiness().UpdateDatabase();
+            Goods("G1,NK,tee", "G2,AD,Tee");
+            new GenericBusiness().WriteTableToDB(Table("InnerShopDiscount", "Brand,Category,Discount:Decimal,PriceType:Int32",
+                new object[] { "nk", "TEE", 0.9m, 1 }, new object[] { "", "全部", 0.95m, 1 }, new object[] { "NK", "", 0.85m, 2 },
+                new object[] { "AD", "tee", 0.5m, 1 }, new object[] { "NK", "pant", 0.7m, 1 }), "InnerShopDiscount");
+            Func<string, string> rows = goods =>
+            {
+                var list = new System.Collections.Generic.List<string>();
+                foreach (DataRow r in InnerShopDiscount.SelectByGoodsNo(goods).Rows) list.Add(string.Format("{0}/{1}/{2:0.##}/{3}", r["Brand"], r["Category"], r["Discount"], r["PriceType"]));
+                list.Sort(StringComparer.Ordinal);
+                return string.Join(" ", list);
+            };
+            Assert.Equal("/全部/0.95/1 NK//0.85/2 nk/TEE/0.9/1", rows(" g1 "));
+            Assert.Equal("/全部/0.95/1 AD/tee/0.5/1", rows("G2"));
+            Assert.Equal("", rows("G9"));
+        }
     }
 }
