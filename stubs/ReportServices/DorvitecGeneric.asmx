@@ -1,0 +1,1 @@
+<%@ WebService Class="Dorvitec.ReportServices.DorvitecGeneric, ReportServices" %>
