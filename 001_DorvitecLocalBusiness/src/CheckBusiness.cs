@@ -216,7 +216,6 @@ namespace Dorvitec.LocalBusiness
                         #region LocalCheck
                         // Column list of the staging table. It must contain every column named by
                         // the INSERT INTO [LocalCheck] ... SELECT below, or that statement fails.
-                        // MarketVipCardType is staged here but not copied.
                         comm.CommandText = String.Format(
             @"CREATE {0} TABLE '{1}LocalCheck' (
 	'CheckID' VARCHAR COLLATE NOCASE NOT NULL,
@@ -432,7 +431,7 @@ namespace Dorvitec.LocalBusiness
                         StringBuilder sbCmd = new StringBuilder();
                         if (dsCheck.Tables.Contains("LocalCheck"))
                             sbCmd.AppendLine(string.Format(
-                @"INSERT INTO [LocalCheck]('CheckID','Warehouse_No','Customer_ID','ClassName','CheckDate','Remark','Modi_Date','Operator','CheckQt','PaymentWay','PaymentWay1','VIP_Card','Class','Type','Status','Posted','PostedDate','PostUser' ,'Money','Money1','Input_Date','BuisnessManID','Manual_ID','CheckTime','TotalMoney','FormulaID','Stamp','UsedStamp','BuyType','PaymentWay2','PaymentWay3','Money2','Money3','MachineID','IntegralAmount','TokenCoilAmount','DiscountAmount','JiZhang','JzOperator','JzDate','BusinessType','DegressionIntegral','DegressionMoney','EqualMoney','Weather','Temperature1','Temperature2','Dealed','CheckCounteractAmount','CheckCounteractIntegral','CheckOrderID','MarketCheckID','MarketVip','MarketSPromoID','SPromoEx12Integral') SELECT CheckID,Warehouse_No,Customer_ID,ClassName,CheckDate,Remark,Modi_Date,Operator,CheckQt,PaymentWay,PaymentWay1,VIP_Card,Class,Type,Status,Posted,PostedDate,PostUser ,Money,Money1,Input_Date,BuisnessManID,Manual_ID,CheckTime,TotalMoney,FormulaID,Stamp,UsedStamp,BuyType,PaymentWay2,PaymentWay3,Money2,Money3,MachineID,IntegralAmount,TokenCoilAmount,DiscountAmount,JiZhang,JzOperator,JzDate,BusinessType,DegressionIntegral,DegressionMoney,EqualMoney,Weather,Temperature1,Temperature2,Dealed,CheckCounteractAmount,CheckCounteractIntegral,CheckOrderID,MarketCheckID,MarketVip,MarketSPromoID,SPromoEx12Integral FROM [{0}LocalCheck];"
+                @"INSERT INTO [LocalCheck]('CheckID','Warehouse_No','Customer_ID','ClassName','CheckDate','Remark','Modi_Date','Operator','CheckQt','PaymentWay','PaymentWay1','VIP_Card','Class','Type','Status','Posted','PostedDate','PostUser' ,'Money','Money1','Input_Date','BuisnessManID','Manual_ID','CheckTime','TotalMoney','FormulaID','Stamp','UsedStamp','BuyType','PaymentWay2','PaymentWay3','Money2','Money3','MachineID','IntegralAmount','TokenCoilAmount','DiscountAmount','JiZhang','JzOperator','JzDate','BusinessType','DegressionIntegral','DegressionMoney','EqualMoney','Weather','Temperature1','Temperature2','Dealed','CheckCounteractAmount','CheckCounteractIntegral','CheckOrderID','MarketCheckID','MarketVip','MarketSPromoID','SPromoEx12Integral','MarketVipCardType') SELECT CheckID,Warehouse_No,Customer_ID,ClassName,CheckDate,Remark,Modi_Date,Operator,CheckQt,PaymentWay,PaymentWay1,VIP_Card,Class,Type,Status,Posted,PostedDate,PostUser ,Money,Money1,Input_Date,BuisnessManID,Manual_ID,CheckTime,TotalMoney,FormulaID,Stamp,UsedStamp,BuyType,PaymentWay2,PaymentWay3,Money2,Money3,MachineID,IntegralAmount,TokenCoilAmount,DiscountAmount,JiZhang,JzOperator,JzDate,BusinessType,DegressionIntegral,DegressionMoney,EqualMoney,Weather,Temperature1,Temperature2,Dealed,CheckCounteractAmount,CheckCounteractIntegral,CheckOrderID,MarketCheckID,MarketVip,MarketSPromoID,SPromoEx12Integral,MarketVipCardType FROM [{0}LocalCheck];"
                                 , "tmpx_"));
                         if (dsCheck.Tables.Contains("LocalPayment"))
                             sbCmd.AppendLine(string.Format(
@@ -1652,10 +1651,10 @@ namespace Dorvitec.LocalBusiness
                 // that length equals the length of the shop + machine + date prefix.
                 string id = date.ToString("yyMMdd") + customerID + machineId;
 
-                // GetMaxCheckId returns the next number, with random characters and the O-to-A
-                // change already applied. The digits after the prefix are parsed into currentID,
-                // and if that fails currentID stays 0.
-                string maxId = GetMaxCheckId(customerID, machineId, date);
+                // GetMaxCheckId2 returns the current number, prefix plus the 4-digit sequence.
+                // The digits after the prefix are parsed into currentID, and if that fails
+                // currentID stays 0.
+                string maxId = GetMaxCheckId2(customerID, machineId, date);
 
                 int currentID = 0;
                 int.TryParse(maxId.Substring(id.Length, maxId.Length - id.Length), out currentID);
@@ -1675,15 +1674,15 @@ namespace Dorvitec.LocalBusiness
                         // added below, to the INSERT. The same key is used for both.
                         AddParameter(comm, customerID + machineId);
                         int ID = 0;
-                        // A 4-character tail is the plain sequence. Otherwise the last 2
-                        // characters are cut off before parsing.
+                        // A 4-character tail is the plain sequence. Otherwise the first 2
+                        // (random) characters are skipped before parsing.
                         if (checkId.Length - id.Length == 4)
                         {
                             int.TryParse(checkId.Substring(id.Length, checkId.Length - id.Length), out ID);
                         }
                         else
                         {
-                            int.TryParse(checkId.Substring(id.Length, checkId.Length - id.Length - 2), out ID);
+                            int.TryParse(checkId.Substring(id.Length + 2, checkId.Length - id.Length - 2), out ID);
                         }
                         sb.AppendFormat("INSERT INTO [LocalCheckID] " +
                             "VALUES(?,'{0}','{1}');"

@@ -1,0 +1,92 @@
+using System;
+using System.Data;
+using Xunit;
+
+namespace Dorvitec.LocalBusiness.Tests
+{
+    public class CheckTests : TestDb
+    {
+        static readonly DateTime Day = new DateTime(2026, 3, 15, 9, 0, 0);
+
+        /// <summary>A detail line: goods, colour, size, quantity, unit price, salesperson.</summary>
+        static object[] L(string goods, string color, string size, decimal qty, decimal price, string man)
+        {
+            return new object[] { goods, color, size, qty, price, man };
+        }
+
+        /// <summary>A ticket as the till sends it to WriteCheck: shop S01, machine 01, one cash payment of the total.</summary>
+        static DataSet Ticket(string id, int minute, string shift, int posted, params object[][] lines)
+        {
+            DateTime time = Day.AddMinutes(minute);
+            var ds = new DataSet();
+            ds.Tables.Add(Table("LocalCheck", "CheckID,Customer_ID,MachineID,ClassName,CheckDate:DateTime,CheckTime:DateTime,Operator,VIP_Card,"
+                + "Manual_ID,CheckOrderID,MarketVipCardType,Type:Int32,Status:Int32,Posted:Int32,Money:Decimal,CheckCounteractIntegral:Decimal",
+                new object[] { id, "S01", "01", shift, time, time, "U1", null, "M" + minute, "O" + minute, null, 0, 0, posted, 0m, null }));
+            var detail = Table("LocalCheckDetail", "CheckID,lSale,Barcode,GoodsId,ColorID,GoodsLong,GoodsSize,Quantity:Decimal,UnitPrice:Decimal,Amount:Decimal,BuisnessMan");
+            decimal total = 0;
+            foreach (object[] l in lines)
+            {
+                decimal amount = (decimal)l[3] * (decimal)l[4];
+                total += amount;
+                detail.Rows.Add(id, "S", null, l[0], l[1], "-", l[2], l[3], l[4], amount, l[5]);
+            }
+            ds.Tables.Add(detail);
+            ds.Tables.Add(Table("LocalPayment", "CheckID,PaymentId,PaymentName,Amount:Decimal", new object[] { id, "01", "Cash", total }));
+            return ds;
+        }
+
+        /// <summary>Adds every optional part of a ticket, one row each.</summary>
+        static void AddParts(DataSet ds)
+        {
+            string id = (string)ds.Tables["LocalCheck"].Rows[0]["CheckID"];
+            ds.Tables.Add(Table("CheckTokenCoil", "CheckID,TokenCoilID,PaymentID", new object[] { id, "T1", "05" }));
+            ds.Tables.Add(Table("CheckVipAmount", "CheckID,Vip,Amount,PayAmount", new object[] { id, "V1", "20", "15" }));
+            ds.Tables.Add(Table("CheckScale", "CheckID,Employee,Scale:Decimal", new object[] { id, "E1", 0.6m }, new object[] { id, "E2", 0.4m }));
+            ds.Tables.Add(Table("CheckSPromoEx", "CheckID,SPromoID,ReturnMoney:Double", new object[] { id, "P1", 5.0 }));
+            ds.Tables.Add(Table("DepositCardUse", "CheckID,CardID,Amount:Decimal,SequenceNo,BusiManID", new object[] { id, "C1", 30m, "Q1", "E1" }));
+            ds.Tables.Add(Table("GoodsLabelBill", "LabelNo,AccBillType,AccBillNo,CartonMark", new object[] { "LB1", "核销单", id, "K1" }));
+            ds.Tables.Add(Table("CheckBankCardTran", "CheckID,ID,Data,TranID", new object[] { id, "B1", "d", "TR1" }));
+            ds.Tables.Add(Table("CheckAlipay", "CheckID,TradeDate:DateTime,Customer_ID,Amount:Decimal,Quantity:Decimal,SellerID,BuyerID,TradeNo,OutTradeNo,IsManual:Int32",
+                new object[] { id, Day, "S01", 12m, 1m, "SE", "BU", "AT1", "AO1", 0 }));
+            ds.Tables.Add(Table("CheckWeiXinPay", "CheckID,TradeNo,OutTradeNo,TradeDate:DateTime,Customer_ID,Amount:Decimal,MchID,OutRefundNo,Openid,IsManual:Int32",
+                new object[] { id, "WT1", "WO1", Day, "S01", 8m, "MC", null, "OP", 1 }));
+        }
+
+        [Fact]
+        public void WriteCheckStoresHeaderDetailPaymentsAndAdvancesTheDayCounter()
+        {
+            new GenericBusiness().UpdateDatabase();
+            var bll = new CheckBusiness();
+            var ds = Ticket("S0101260315K70007", 0, "A", 0, L("G1", "RED", "M", 2, 100m, "E1"), L("G2", "BLUE", "L", 1, 50m, "E2"));
+            ds.Tables["LocalCheck"].Rows[0]["MarketVipCardType"] = "GOLD";
+            AddParts(ds);
+            bll.WriteCheck("AA-BB", ds);
+
+            Assert.Equal("GOLD", Scalar("SELECT MarketVipCardType FROM LocalCheck WHERE CheckID='S0101260315K70007'"));
+            Assert.Equal(250m, Convert.ToDecimal(Scalar("SELECT SUM(Amount) FROM LocalCheckDetail")));
+            Assert.Equal(250m, Convert.ToDecimal(Scalar("SELECT Amount FROM LocalPayment")));
+            Assert.Equal(7L, Scalar("SELECT ID FROM LocalCheckID WHERE Customer_ID='S0101' AND Date='2026-03-15'"));
+            Assert.Equal("S0101260315" + "0007", bll.GetMaxCheckId2("S01", "01", Day));
+        }
+
+        [Fact]
+        public void DayNumberingHandsOutTheNextNumberAndWriteCheckIdKeepsTheHighest()
+        {
+            new GenericBusiness().UpdateDatabase();
+            var bll = new CheckBusiness();
+            Assert.Equal("S0101260315" + "0000", bll.GetMaxCheckId2("s01 ", "01", Day));
+            string first = bll.GetMaxCheckId("s01 ", "01", Day);
+            Assert.Matches("^S0101260315[1-9A-Z]{2}0001$", first);
+            bll.WriteCheckID("S01", "01", Day, first);
+            Assert.Equal("S0101260315" + "0001", bll.GetMaxCheckId2("S01", "01", Day));
+            string second = bll.GetMaxCheckId("S01", "01", Day);
+            Assert.EndsWith("0002", second);
+            bll.WriteCheckID("S01", "01", Day, second);
+            bll.WriteCheckID("S01", "01", Day, first);
+            Assert.Equal("S0101260315" + "0002", bll.GetMaxCheckId2("S01", "01", Day));
+            // another machine and another day count on their own
+            Assert.EndsWith("0001", bll.GetMaxCheckId("S01", "02", Day));
+            Assert.EndsWith("0001", bll.GetMaxCheckId("S01", "01", Day.AddDays(1)));
+        }
+    }
+}
