@@ -2151,9 +2151,9 @@ namespace Dorvitec.LocalBusiness
 
                     string id = mac;
                     int currentID = 0;
-                    // Reads exactly 4 characters after the MAC. The value is then stored as the
+                    // Reads the 8-digit counter after the MAC. The value is then stored as the
                     // new counter, replacing the old row through the DELETE followed by INSERT.
-                    int.TryParse(checkId.Substring(id.Length, 4), out currentID);
+                    int.TryParse(checkId.Substring(id.Length, 8), out currentID);
 
                     sb.AppendFormat("INSERT INTO [Generic] " +
                         "VALUES(?,'{0}','{1}');"

@@ -88,5 +88,21 @@ namespace Dorvitec.LocalBusiness.Tests
             Assert.EndsWith("0001", bll.GetMaxCheckId("S01", "02", Day));
             Assert.EndsWith("0001", bll.GetMaxCheckId("S01", "01", Day.AddDays(1)));
         }
+
+        [Fact]
+        public void MacNumberingAdvancesPerMachine()
+        {
+            new GenericBusiness().UpdateDatabase();
+            var bll = new CheckBusiness();
+            Assert.Equal("AABBCC00000000", bll.GetMaxCheckIdFromMac2("S01", "aabbcc "));
+            for (int i = 1; i <= 3; i++)
+            {
+                string id = bll.GetMaxCheckIdFromMac("S01", "aabbcc");
+                Assert.Equal("AABBCC" + i.ToString().PadLeft(8, '0'), id);
+                bll.WriteCheckIDByMac("aabbcc", id);
+            }
+            Assert.Equal("AABBCC00000003", bll.GetMaxCheckIdFromMac2("S01", "AABBCC"));
+            Assert.Equal("DDEEFF00000001", bll.GetMaxCheckIdFromMac("S01", "DDEEFF"));
+        }
     }
 }
