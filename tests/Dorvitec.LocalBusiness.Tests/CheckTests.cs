@@ -52,6 +52,13 @@ namespace Dorvitec.LocalBusiness.Tests
                 new object[] { id, "WT1", "WO1", Day, "S01", 8m, "MC", null, "OP", 1 }));
         }
 
+        static void LoadStaff()
+        {
+            var ds = new DataSet();
+            ds.Tables.Add(Table("BuisnessMan", "BuisnessManID,Name,Sex,CustomerID", new object[] { "E1", "Ann", "F", "S01" }, new object[] { "E2", "Bob", "M", "S01" }));
+            new BuisnessManBusiness().WriteBuisnessMan(ds);
+        }
+
         [Fact]
         public void WriteCheckStoresHeaderDetailPaymentsAndAdvancesTheDayCounter()
         {
@@ -103,6 +110,43 @@ namespace Dorvitec.LocalBusiness.Tests
             }
             Assert.Equal("AABBCC00000003", bll.GetMaxCheckIdFromMac2("S01", "AABBCC"));
             Assert.Equal("DDEEFF00000001", bll.GetMaxCheckIdFromMac("S01", "DDEEFF"));
+        }
+
+        [Fact]
+        public void OneTicketIsLoadedWithAllItsParts()
+        {
+            new GenericBusiness().UpdateDatabase();
+            LoadStaff();
+            Scalar("INSERT INTO SPromoEx (SPromoID, SPromoTypeID, Description) VALUES ('P1', 6, 'Spring')");
+            var bll = new CheckBusiness();
+            var ds = Ticket("S0101260315K70001", 0, "A", 0, L("G1", "RED", "M", 2, 100m, "E1"));
+            ds.Tables["LocalCheck"].Rows[0]["CheckCounteractIntegral"] = 12m;
+            AddParts(ds);
+            bll.WriteCheck("", ds);
+
+            const string id = " s0101260315k70001 ";
+            Assert.True(bll.IsExistsCheckId(id));
+            Assert.False(bll.IsExistsCheckId("S0101260315K70002"));
+            Assert.Equal("U1", bll.GetCheck(id).Rows[0]["Operator"]);
+            Assert.Equal(200m, Convert.ToDecimal(bll.GetCheckDetail(id).Rows[0]["Amount"]));
+            Assert.Equal(200m, Convert.ToDecimal(bll.GetPayment(id).Rows[0]["Amount"]));
+            Assert.Equal(2, bll.GetCheckScale(id).Rows.Count);
+            DataRow scale = bll.GetCheckScaleAndLScale(id).Rows[0];
+            Assert.Equal("Ann/Bob", scale["Name"]);
+            Assert.Equal("0.6/0.4", scale["Scale"]);
+            Assert.Equal("T1", bll.GetCheckTokenCoil(id).Rows[0]["TokenCoilID"]);
+            Assert.Equal("15", bll.GetCheckVipAmount(id).Rows[0]["PayAmount"]);
+            Assert.Equal(30m, Convert.ToDecimal(bll.GetDepositCardUse(id).Rows[0]["Amount"]));
+            DataRow promo = bll.GetCheckSPromoEx(id).Rows[0];
+            Assert.Equal("买满立减(按单)", promo["SPromoType"]);
+            Assert.Equal("Spring", promo["Description"]);
+            Assert.Equal("LB1", bll.GetGoodsLabelBill(id).Rows[0]["LabelNo"]);
+            Assert.Equal("TR1", bll.GetCheckBankCardTran(id).Rows[0]["TranID"]);
+            Assert.Equal("AT1", bll.GetCheckAlipay(id).Rows[0]["TradeNo"]);
+            DataTable wx = bll.GetCheckWeiXinPay(id);
+            Assert.Equal("CheckWeiXinPay", wx.TableName);
+            Assert.Equal(8m, Convert.ToDecimal(wx.Rows[0]["Amount"]));
+            Assert.Equal(12m, bll.GetCheckCounteractIntegral(id));
         }
     }
 }
