@@ -1878,8 +1878,8 @@ namespace Dorvitec.LocalBusiness
 
                     dsResult.Tables[0].Merge(ds.Tables[0].Copy());
                 }
+                return dsResult;
             }
-            return null;
         }
 
         /// <summary>

@@ -19,9 +19,9 @@ namespace Dorvitec.LocalBusiness.Tests
         {
             DateTime time = Day.AddMinutes(minute);
             var ds = new DataSet();
-            ds.Tables.Add(Table("LocalCheck", "CheckID,Customer_ID,MachineID,ClassName,CheckDate:DateTime,CheckTime:DateTime,Operator,VIP_Card,"
+            ds.Tables.Add(Table("LocalCheck", "CheckID,Customer_ID,MachineID,ClassName,CheckDate:DateTime,CheckTime:DateTime,Operator,PostUser,VIP_Card,"
                 + "Manual_ID,CheckOrderID,MarketVipCardType,Type:Int32,Status:Int32,Posted:Int32,Money:Decimal,CheckCounteractIntegral:Decimal",
-                new object[] { id, "S01", "01", shift, time, time, "U1", null, "M" + minute, "O" + minute, null, 0, 0, posted, 0m, null }));
+                new object[] { id, "S01", "01", shift, time.Date, time, "U1", null, null, "M" + minute, "O" + minute, null, 0, 0, posted, 0m, null }));
             var detail = Table("LocalCheckDetail", "CheckID,lSale,Barcode,GoodsId,ColorID,GoodsLong,GoodsSize,Quantity:Decimal,UnitPrice:Decimal,Amount:Decimal,BuisnessMan");
             decimal total = 0;
             foreach (object[] l in lines)
@@ -147,6 +147,38 @@ namespace Dorvitec.LocalBusiness.Tests
             Assert.Equal("CheckWeiXinPay", wx.TableName);
             Assert.Equal(8m, Convert.ToDecimal(wx.Rows[0]["Amount"]));
             Assert.Equal(12m, bll.GetCheckCounteractIntegral(id));
+        }
+
+        [Fact]
+        public void ReprintPickersListTheNewestTicketsAndSizeVerticalAddsShopAndUsers()
+        {
+            new GenericBusiness().UpdateDatabase();
+            Scalar(@"INSERT INTO Customer (Customer_ID, Customer_Na, Abbrev) VALUES ('S01', 'Shop One', 'One');
+                INSERT INTO [Right] (UserNo, UserName) VALUES ('U1', 'Cashier'), ('P1', 'Poster')");
+            var bll = new CheckBusiness();
+            bll.WriteCheck("", Ticket("S0101260315K70001", 0, "A", 0, L("G1", "RED", "M", 2, 100m, "E1")));
+            var ds = Ticket("S0101260316K70001", 1440, "A", 0, L("G1", "RED", "M", 1, 100m, "E1"), L("G2", "RED", "M", 3, 10m, "E1"));
+            ds.Tables["LocalCheck"].Rows[0]["PostUser"] = "P1";
+            bll.WriteCheck("", ds);
+
+            DataTable dt = bll.GetCheckListForRePrint("S01", 1).Tables["LocalCheckData"];
+            Assert.Equal(1, dt.Rows.Count);
+            Assert.Equal("S0101260316K70001", dt.Rows[0]["CheckID"]);
+            Assert.Equal(4m, Convert.ToDecimal(dt.Rows[0]["Quantity"]));
+            Assert.Equal(130m, Convert.ToDecimal(dt.Rows[0]["Amount"]));
+            dt = bll.GetCheckOrderListForRePrint("S01", 10).Tables["LocalCheckData"];
+            Assert.Equal(new object[] { "O1440", "O0" }, new[] { dt.Rows[0]["CheckOrderID"], dt.Rows[1]["CheckOrderID"] });
+            Assert.Equal(200m, Convert.ToDecimal(dt.Rows[1]["Amount"]));
+
+            DataSet sv = bll.GetShopSalesForSizeVertical("s0101260316k70001");
+            DataTable check = sv.Tables["Check"];
+            // the shop and the two users come as rows of their own after the ticket row
+            Assert.Equal(4, check.Rows.Count);
+            Assert.Equal("S0101260316K70001", check.Rows[0]["CheckID"]);
+            Assert.Equal("Shop One", check.Rows[1]["check_Customer_Na"]);
+            Assert.Equal("Cashier", check.Rows[2]["operator_UserName"]);
+            Assert.Equal("Poster", check.Rows[3]["postedUser_UserName"]);
+            Assert.Null(bll.GetShopSalesForSizeVertical("T9"));
         }
     }
 }
