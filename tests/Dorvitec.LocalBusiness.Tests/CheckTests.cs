@@ -180,5 +180,30 @@ namespace Dorvitec.LocalBusiness.Tests
             Assert.Equal("Poster", check.Rows[3]["postedUser_UserName"]);
             Assert.Null(bll.GetShopSalesForSizeVertical("T9"));
         }
+
+        [Fact]
+        public void UnsentTicketsAreListedAndMarkedSentInOneGo()
+        {
+            new GenericBusiness().UpdateDatabase();
+            var bll = new CheckBusiness();
+            bll.WriteCheck("", Ticket("S0101260315K70001", 0, "A", 0, L("G1", "RED", "M", 2, 100m, "E1"), L("G2", "RED", "M", 1, 30m, "E1")));
+            bll.WriteCheck("", Ticket("S0101260315K70002", 1, "A", 0, L("G1", "RED", "M", 1, 100m, "E1")));
+            bll.WriteCheck("", Ticket("S0101260315K70003", 2, "A", 1, L("G1", "RED", "M", 1, 100m, "E1")));
+
+            DataTable dt = CheckBusiness.GetCheckByNotPosted();
+            Assert.Equal(2, dt.Rows.Count);
+            DataRow first = dt.Select("CheckID='S0101260315K70001'")[0];
+            Assert.Equal(3m, Convert.ToDecimal(first["Quantity"]));
+            Assert.Equal(230m, Convert.ToDecimal(first["DpAmount"]));
+
+            var sent = Table("LocalCheck", "CheckID,Posted:Int32,PostedDate,PostUser",
+                new object[] { "S0101260315K70001", 1, "2026-03-15 18:00:00", " P1 " }, new object[] { "S0101260315K70002", 1, "not a date", "P1" });
+            Assert.Equal(0, CheckBusiness.UpdateCheckData(sent));
+            Assert.Equal(2, CheckBusiness.GetCheckByNotPosted().Rows.Count);
+            sent.Rows[1]["PostedDate"] = "2026-03-15 18:00:00";
+            Assert.Equal(1, CheckBusiness.UpdateCheckData(sent));
+            Assert.Equal(0, CheckBusiness.GetCheckByNotPosted().Rows.Count);
+            Assert.Equal("P1", bll.GetCheck("S0101260315K70001").Rows[0]["PostUser"]);
+        }
     }
 }
