@@ -205,5 +205,33 @@ namespace Dorvitec.LocalBusiness.Tests
             Assert.Equal(0, CheckBusiness.GetCheckByNotPosted().Rows.Count);
             Assert.Equal("P1", bll.GetCheck("S0101260315K70001").Rows[0]["PostUser"]);
         }
+
+        [Fact]
+        public void PendingTicketsAreListedCountedAndDealt()
+        {
+            new GenericBusiness().UpdateDatabase();
+            var bll = new CheckBusiness();
+            int n = 0;
+            foreach (var t in new[] { new object[] { "S01", "01", 1 }, new object[] { "S01", "02", 1 }, new object[] { "S01", "01", 0 }, new object[] { "S02", "01", 1 } })
+            {
+                string shop = (string)t[0], mac = (string)t[1];
+                var ds = Ticket(shop + mac + "260315K7000" + ++n, n, "A", (int)t[2], L("G1", "RED", "M", 1, 100m, "E1"));
+                ds.Tables["LocalCheck"].Rows[0]["Customer_ID"] = shop;
+                ds.Tables["LocalCheck"].Rows[0]["MachineID"] = mac;
+                bll.WriteCheck("", ds);
+            }
+            Assert.Equal(4, bll.GetToDealCheckList().Rows.Count);
+            Assert.Equal(3, bll.GetToDealCheckList("S01").Rows.Count);
+            Assert.Equal(2, bll.GetToDealCheckList("S01", "01").Rows.Count);
+            // the counts take posted tickets only
+            Assert.Equal(3, bll.GetToDealCheckListCount());
+            Assert.Equal(2, bll.GetToDealCheckListCount(" s01"));
+            Assert.Equal(1, bll.GetToDealCheckListCount("S01", "01"));
+
+            bll.DealCheck(" s0101260315k70001");
+            Assert.Equal(3, bll.GetToDealCheckList().Rows.Count);
+            Assert.Equal(0, bll.GetToDealCheckListCount("S01", "01"));
+            Assert.Equal(1, bll.GetToDealCheckList("S01", "01").Rows.Count);
+        }
     }
 }
