@@ -1292,11 +1292,10 @@ namespace Dorvitec.LocalBusiness
 
                     foreach (DataRow dr in ds.Tables[0].Rows)
                     {
-                        if (!string.IsNullOrEmpty(dr["SalesManId"].ToString()))
+                        if (dr["SalesManId"].ToString().Contains(":"))
                         {
-                            // Precondition: a non-empty BuisnessMan value has the form "id:name".
-                            // The part after the first ':' replaces the joined name, and a value
-                            // without ':' throws here.
+                            // A BuisnessMan value of the form "id:name": the part after the first
+                            // ':' replaces the joined name. A bare id keeps the joined name.
                             dr["SalesManName"] = dr["SalesManId"].ToString().Split(':')[1].ToString();
                         }
                     }
@@ -1976,7 +1975,7 @@ namespace Dorvitec.LocalBusiness
 
             // 准备结果
             DataTable dtPaymentName = dt.DefaultView.ToTable(true, new string[] { "PaymentName" });
-            DataTable dtClassName = dt.DefaultView.ToTable(true, new string[] { "ClassName" });
+            DataTable dtClassName = dt.DefaultView.ToTable(true, new string[] { "ClassName", "MachineID" });
             DataTable dtMachineID = dt.DefaultView.ToTable(true, new string[] { "MachineID" });
 
             DataTable dtResult = new DataTable();
@@ -1994,16 +1993,15 @@ namespace Dorvitec.LocalBusiness
 
                 int cnt = 0;
                 int.TryParse(fieldName, out cnt);
-                // Builds the Total expression as "0+Name1+Name2…". Example: payments Cash and Card
-                // give "0+Cash+Card". A payment name that is not a valid expression identifier,
-                // such as one with spaces, makes the Expression assignment throw.
-                sum += "+" + fieldName;
+                // Builds the Total expression as "0+IsNull([Name1],0)+…". Example: payments Cash and
+                // Card give "0+IsNull([Cash],0)+IsNull([Card],0)"; the brackets admit any name.
+                sum += "+IsNull([" + fieldName + "],0)";
             }
             foreach (DataRow ClassName in dtClassName.Rows)
             {
                 DataRow drResult = dtResult.NewRow();
                 drResult[0] = ClassName[0];
-                if (dtMachineID.Rows.Count == 1) drResult[1] = dtMachineID.Rows[0][0];
+                drResult[1] = ClassName[1];
 
                 dtResult.Rows.Add(drResult);
             }

@@ -233,5 +233,53 @@ namespace Dorvitec.LocalBusiness.Tests
             Assert.Equal(0, bll.GetToDealCheckListCount("S01", "01"));
             Assert.Equal(1, bll.GetToDealCheckList("S01", "01").Rows.Count);
         }
+
+        [Fact]
+        public void ShiftAndDayReportsJoinMasterDataAndPaymentsPivotPerShiftAndMachine()
+        {
+            new GenericBusiness().UpdateDatabase();
+            LoadStaff();
+            var colors = new DataSet();
+            colors.Tables.Add(Table("DictColor", "ColorID,Color", new object[] { "RED", "Red" }, new object[] { "BLUE", "Blue" }));
+            new DictColorBusiness().WriteDictColor(colors);
+            Scalar(@"INSERT INTO Goods (Goods_No, Goods_Name, Brand) VALUES ('G1', 'Shirt', 'BR'), ('G2', 'Hat', 'BR');
+                INSERT INTO Customer (Customer_ID, Abbrev) VALUES ('S01', 'One');
+                INSERT INTO Barcode (Goods_No, ColorID, Long, Size, Barcode) VALUES ('G1', 'RED', '-', 'M', '690001')");
+            var bll = new CheckBusiness();
+            bll.WriteCheck("", Ticket("S0101260315K70001", 0, "A", 1, L("G1", "RED", "M", 2, 100m, "E1"), L("G2", "BLUE", "L", 1, 50m, "E2")));
+            var ds = Ticket("S0102260315K70001", 1, "B", 1, L("G1", "RED", "M", 1, 100m, "E1"));
+            ds.Tables["LocalCheck"].Rows[0]["MachineID"] = "02";
+            ds.Tables["LocalPayment"].Rows[0]["PaymentName"] = "Credit Card";
+            ds.Tables["LocalPayment"].Rows[0]["Amount"] = 60m;
+            ds.Tables["LocalPayment"].Rows.Add("S0102260315K70001", "02", "微信(扫码)", 40m);
+            bll.WriteCheck("", ds);
+            bll.WriteCheck("", Ticket("S0101260315K70002", 2, "A", 0, L("G1", "RED", "M", 1, 100m, "E1")));
+
+            DataTable dt = bll.GetLocalCheckData("s01", Day, "a");
+            Assert.Equal(2, dt.Rows.Count);
+            DataRow shirt = dt.Select("GoodsID='G1'")[0];
+            Assert.Equal(new object[] { "Ann", "Shirt", "Red", 2m, 200m }, new[] { shirt["SalesManName"], shirt["GoodsName"], shirt["ColorName"],
+                Convert.ToDecimal(shirt["Quantity"]), Convert.ToDecimal(shirt["Amount"]) });
+
+            Assert.Equal(3, bll.GetLocalCheckCount("S01", Day));
+            bll.DealCheck("S0101260315K70002");
+            Assert.Equal(2, bll.GetLocalCheckCount("S01", Day));
+            Assert.Equal(3, bll.GetLocalCheckData("S01", Day, Day, "", false).Rows.Count);
+            dt = bll.GetLocalCheckData("S01", Day.AddDays(-1), Day, "A", true);
+            Assert.Equal(3, dt.Rows.Count);
+            Assert.Equal(300m, Convert.ToDecimal(dt.Compute("SUM(DpAmount)", "GoodsID='G1'")));
+
+            dt = bll.GetLocalCheckDetailData("S01", Day, "", Table("G", "Goods", new object[] { "G2" }));
+            Assert.Equal(1, dt.Rows.Count);
+            Assert.Equal(new object[] { "One", "Bob", "Blue" }, new[] { dt.Rows[0]["CustomerAbbrev"], dt.Rows[0]["SalesManName"], dt.Rows[0]["ColorName"] });
+            dt = bll.GetLocalCheckDetailData("S01", Day, "", "690001");
+            Assert.Equal(3m, Convert.ToDecimal(dt.Compute("SUM(Quantity)", "")));
+
+            dt = bll.GetPosPayment("S01", Day);
+            Assert.Equal(2, dt.Rows.Count);
+            DataRow a = dt.Select("ClassName='A'")[0], b = dt.Select("ClassName='B'")[0];
+            Assert.Equal(new object[] { "01", 250m, 250m }, new[] { a["MachineID"], a["Cash"], a["Total"] });
+            Assert.Equal(new object[] { "02", 60m, 40m, 100m }, new[] { b["MachineID"], b["Credit Card"], b["微信(扫码)"], b["Total"] });
+        }
     }
 }
