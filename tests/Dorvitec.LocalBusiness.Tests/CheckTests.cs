@@ -281,5 +281,29 @@ namespace Dorvitec.LocalBusiness.Tests
             Assert.Equal(new object[] { "01", 250m, 250m }, new[] { a["MachineID"], a["Cash"], a["Total"] });
             Assert.Equal(new object[] { "02", 60m, 40m, 100m }, new[] { b["MachineID"], b["Credit Card"], b["微信(扫码)"], b["Total"] });
         }
+
+        [Fact]
+        public void PendingQuantityOfAnItemAndPendingVipPointsLeaveDealtTicketsOut()
+        {
+            new GenericBusiness().UpdateDatabase();
+            var bll = new CheckBusiness();
+            var tickets = new[] {
+                Ticket("S0101260315K70001", 0, "A", 1, L("G1", "RED", "M", 2, 100m, "E1"), L("G1", "RED", "L", 1.5m, 100m, "E1")),
+                Ticket("S0101260315K70002", 1, "A", 0, L("G1", "RED", "M", 1, 100m, "E1")),
+                Ticket("S0101260315K70003", 2, "A", 1, L("G1", "RED", "M", 4, 100m, "E1")) };
+            for (int i = 0; i < 3; i++)
+            {
+                tickets[i].Tables["LocalCheck"].Rows[0]["VIP_Card"] = "V1";
+                tickets[i].Tables["LocalCheck"].Rows[0]["CheckCounteractIntegral"] = 10m * (i + 1);
+                bll.WriteCheck("", tickets[i]);
+            }
+            bll.DealCheck("S0101260315K70003");
+
+            Assert.Equal(3, bll.GetLocalCheckQuantity(" s01", "g1", "red ", "-", "m"));
+            Assert.Equal(1.5m, bll.GetLocalCheckQuantityByDecimal("S01", "G1", "RED", "-", "L"));
+            Assert.Equal(0m, bll.GetLocalCheckQuantityByDecimal("S01", "G1", "BLUE", "-", "M"));
+            Assert.Equal(30m, bll.GetNotDealedCheckCounteractIntegral(" v1 "));
+            Assert.Equal(0m, bll.GetNotDealedCheckCounteractIntegral("V2"));
+        }
     }
 }
