@@ -3015,9 +3015,7 @@ namespace Dorvitec.LocalBusiness
                 {
                     foreach (string value in idList)
                     {
-                        // A blank entry stops processing of the whole list. Entries after it are
-                        // not cleared.
-                        if (string.IsNullOrWhiteSpace(value)) return;
+                        if (string.IsNullOrWhiteSpace(value)) continue;
 
                         switch (value.ToLower().Trim())
                         {

@@ -305,5 +305,39 @@ namespace Dorvitec.LocalBusiness.Tests
             Assert.Equal(30m, bll.GetNotDealedCheckCounteractIntegral(" v1 "));
             Assert.Equal(0m, bll.GetNotDealedCheckCounteractIntegral("V2"));
         }
+
+        [Fact]
+        public void TicketsAreDeletedOrPurgedAndModuleCachesCleared()
+        {
+            new GenericBusiness().UpdateDatabase();
+            var bll = new CheckBusiness();
+            var old = Ticket("S0101260314K70001", -1440, "A", 1, L("G1", "RED", "M", 1, 100m, "E1"));
+            AddParts(old);
+            bll.WriteCheck("", old);
+            bll.WriteCheck("", Ticket("S0101260315K70001", 0, "A", 1, L("G1", "RED", "M", 1, 100m, "E1")));
+            bll.WriteCheck("", Ticket("S0101260315K70002", 1, "A", 1, L("G1", "RED", "M", 1, 100m, "E1")));
+            bll.WriteCheck("", Ticket("S0101260315K70003", 2, "A", 1, L("G1", "RED", "M", 1, 100m, "E1")));
+            bll.DealCheck("S0101260314K70001");
+            bll.DealCheck("S0101260315K70001");
+
+            // dealt tickets before the day go, with their label and bank card rows
+            bll.DeleteDealedCheck(Day);
+            Assert.False(bll.IsExistsCheckId("S0101260314K70001"));
+            Assert.Equal(0, bll.GetGoodsLabelBill("S0101260314K70001").Rows.Count);
+            Assert.Equal(0, bll.GetCheckBankCardTran("S0101260314K70001").Rows.Count);
+            Assert.True(bll.IsExistsCheckId("S0101260315K70001"));
+
+            bll.DeleteCheck(" s0101260315k70002 ");
+            Assert.False(bll.IsExistsCheckId("S0101260315K70002"));
+            Assert.Equal(2, CheckBusiness.DeleteLocalCheck("s0101260315k70003"));
+            Assert.Equal(0, bll.GetCheckDetail("S0101260315K70003").Rows.Count);
+
+            Scalar(@"INSERT INTO Goods (Goods_No) VALUES ('G1');
+                INSERT INTO UpdateTimeList (ModuleID, Customer_ID, Key, UpdateTimestamp) VALUES ('Goods', 'S01', 'k', 1), ('Goods', 'S02', 'k', 1)");
+            bll.ClearLocalCache(new System.Collections.Generic.List<string> { "Goods", " ", "check" }, "S01");
+            Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM Goods"));
+            Assert.Equal("S02", Scalar("SELECT Customer_ID FROM UpdateTimeList"));
+            Assert.Equal(0L, Scalar("SELECT (SELECT COUNT(*) FROM LocalCheck) + (SELECT COUNT(*) FROM LocalCheckDetail) + (SELECT COUNT(*) FROM CheckScale)"));
+        }
     }
 }
