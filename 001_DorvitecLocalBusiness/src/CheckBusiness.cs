@@ -216,7 +216,6 @@ namespace Dorvitec.LocalBusiness
                         #region LocalCheck
                         // Column list of the staging table. It must contain every column named by
                         // the INSERT INTO [LocalCheck] ... SELECT below, or that statement fails.
-                        // MarketVipCardType is staged here but not copied.
                         comm.CommandText = String.Format(
             @"CREATE {0} TABLE '{1}LocalCheck' (
 	'CheckID' VARCHAR COLLATE NOCASE NOT NULL,
@@ -432,7 +431,7 @@ namespace Dorvitec.LocalBusiness
                         StringBuilder sbCmd = new StringBuilder();
                         if (dsCheck.Tables.Contains("LocalCheck"))
                             sbCmd.AppendLine(string.Format(
-                @"INSERT INTO [LocalCheck]('CheckID','Warehouse_No','Customer_ID','ClassName','CheckDate','Remark','Modi_Date','Operator','CheckQt','PaymentWay','PaymentWay1','VIP_Card','Class','Type','Status','Posted','PostedDate','PostUser' ,'Money','Money1','Input_Date','BuisnessManID','Manual_ID','CheckTime','TotalMoney','FormulaID','Stamp','UsedStamp','BuyType','PaymentWay2','PaymentWay3','Money2','Money3','MachineID','IntegralAmount','TokenCoilAmount','DiscountAmount','JiZhang','JzOperator','JzDate','BusinessType','DegressionIntegral','DegressionMoney','EqualMoney','Weather','Temperature1','Temperature2','Dealed','CheckCounteractAmount','CheckCounteractIntegral','CheckOrderID','MarketCheckID','MarketVip','MarketSPromoID','SPromoEx12Integral') SELECT CheckID,Warehouse_No,Customer_ID,ClassName,CheckDate,Remark,Modi_Date,Operator,CheckQt,PaymentWay,PaymentWay1,VIP_Card,Class,Type,Status,Posted,PostedDate,PostUser ,Money,Money1,Input_Date,BuisnessManID,Manual_ID,CheckTime,TotalMoney,FormulaID,Stamp,UsedStamp,BuyType,PaymentWay2,PaymentWay3,Money2,Money3,MachineID,IntegralAmount,TokenCoilAmount,DiscountAmount,JiZhang,JzOperator,JzDate,BusinessType,DegressionIntegral,DegressionMoney,EqualMoney,Weather,Temperature1,Temperature2,Dealed,CheckCounteractAmount,CheckCounteractIntegral,CheckOrderID,MarketCheckID,MarketVip,MarketSPromoID,SPromoEx12Integral FROM [{0}LocalCheck];"
+                @"INSERT INTO [LocalCheck]('CheckID','Warehouse_No','Customer_ID','ClassName','CheckDate','Remark','Modi_Date','Operator','CheckQt','PaymentWay','PaymentWay1','VIP_Card','Class','Type','Status','Posted','PostedDate','PostUser' ,'Money','Money1','Input_Date','BuisnessManID','Manual_ID','CheckTime','TotalMoney','FormulaID','Stamp','UsedStamp','BuyType','PaymentWay2','PaymentWay3','Money2','Money3','MachineID','IntegralAmount','TokenCoilAmount','DiscountAmount','JiZhang','JzOperator','JzDate','BusinessType','DegressionIntegral','DegressionMoney','EqualMoney','Weather','Temperature1','Temperature2','Dealed','CheckCounteractAmount','CheckCounteractIntegral','CheckOrderID','MarketCheckID','MarketVip','MarketSPromoID','SPromoEx12Integral','MarketVipCardType') SELECT CheckID,Warehouse_No,Customer_ID,ClassName,CheckDate,Remark,Modi_Date,Operator,CheckQt,PaymentWay,PaymentWay1,VIP_Card,Class,Type,Status,Posted,PostedDate,PostUser ,Money,Money1,Input_Date,BuisnessManID,Manual_ID,CheckTime,TotalMoney,FormulaID,Stamp,UsedStamp,BuyType,PaymentWay2,PaymentWay3,Money2,Money3,MachineID,IntegralAmount,TokenCoilAmount,DiscountAmount,JiZhang,JzOperator,JzDate,BusinessType,DegressionIntegral,DegressionMoney,EqualMoney,Weather,Temperature1,Temperature2,Dealed,CheckCounteractAmount,CheckCounteractIntegral,CheckOrderID,MarketCheckID,MarketVip,MarketSPromoID,SPromoEx12Integral,MarketVipCardType FROM [{0}LocalCheck];"
                                 , "tmpx_"));
                         if (dsCheck.Tables.Contains("LocalPayment"))
                             sbCmd.AppendLine(string.Format(
@@ -1293,11 +1292,10 @@ namespace Dorvitec.LocalBusiness
 
                     foreach (DataRow dr in ds.Tables[0].Rows)
                     {
-                        if (!string.IsNullOrEmpty(dr["SalesManId"].ToString()))
+                        if (dr["SalesManId"].ToString().Contains(":"))
                         {
-                            // Precondition: a non-empty BuisnessMan value has the form "id:name".
-                            // The part after the first ':' replaces the joined name, and a value
-                            // without ':' throws here.
+                            // A BuisnessMan value of the form "id:name": the part after the first
+                            // ':' replaces the joined name. A bare id keeps the joined name.
                             dr["SalesManName"] = dr["SalesManId"].ToString().Split(':')[1].ToString();
                         }
                     }
@@ -1652,10 +1650,10 @@ namespace Dorvitec.LocalBusiness
                 // that length equals the length of the shop + machine + date prefix.
                 string id = date.ToString("yyMMdd") + customerID + machineId;
 
-                // GetMaxCheckId returns the next number, with random characters and the O-to-A
-                // change already applied. The digits after the prefix are parsed into currentID,
-                // and if that fails currentID stays 0.
-                string maxId = GetMaxCheckId(customerID, machineId, date);
+                // GetMaxCheckId2 returns the current number, prefix plus the 4-digit sequence.
+                // The digits after the prefix are parsed into currentID, and if that fails
+                // currentID stays 0.
+                string maxId = GetMaxCheckId2(customerID, machineId, date);
 
                 int currentID = 0;
                 int.TryParse(maxId.Substring(id.Length, maxId.Length - id.Length), out currentID);
@@ -1675,15 +1673,15 @@ namespace Dorvitec.LocalBusiness
                         // added below, to the INSERT. The same key is used for both.
                         AddParameter(comm, customerID + machineId);
                         int ID = 0;
-                        // A 4-character tail is the plain sequence. Otherwise the last 2
-                        // characters are cut off before parsing.
+                        // A 4-character tail is the plain sequence. Otherwise the first 2
+                        // (random) characters are skipped before parsing.
                         if (checkId.Length - id.Length == 4)
                         {
                             int.TryParse(checkId.Substring(id.Length, checkId.Length - id.Length), out ID);
                         }
                         else
                         {
-                            int.TryParse(checkId.Substring(id.Length, checkId.Length - id.Length - 2), out ID);
+                            int.TryParse(checkId.Substring(id.Length + 2, checkId.Length - id.Length - 2), out ID);
                         }
                         sb.AppendFormat("INSERT INTO [LocalCheckID] " +
                             "VALUES(?,'{0}','{1}');"
@@ -1879,8 +1877,8 @@ namespace Dorvitec.LocalBusiness
 
                     dsResult.Tables[0].Merge(ds.Tables[0].Copy());
                 }
+                return dsResult;
             }
-            return null;
         }
 
         /// <summary>
@@ -1977,7 +1975,7 @@ namespace Dorvitec.LocalBusiness
 
             // 准备结果
             DataTable dtPaymentName = dt.DefaultView.ToTable(true, new string[] { "PaymentName" });
-            DataTable dtClassName = dt.DefaultView.ToTable(true, new string[] { "ClassName" });
+            DataTable dtClassName = dt.DefaultView.ToTable(true, new string[] { "ClassName", "MachineID" });
             DataTable dtMachineID = dt.DefaultView.ToTable(true, new string[] { "MachineID" });
 
             DataTable dtResult = new DataTable();
@@ -1995,16 +1993,15 @@ namespace Dorvitec.LocalBusiness
 
                 int cnt = 0;
                 int.TryParse(fieldName, out cnt);
-                // Builds the Total expression as "0+Name1+Name2…". Example: payments Cash and Card
-                // give "0+Cash+Card". A payment name that is not a valid expression identifier,
-                // such as one with spaces, makes the Expression assignment throw.
-                sum += "+" + fieldName;
+                // Builds the Total expression as "0+IsNull([Name1],0)+…". Example: payments Cash and
+                // Card give "0+IsNull([Cash],0)+IsNull([Card],0)"; the brackets admit any name.
+                sum += "+IsNull([" + fieldName + "],0)";
             }
             foreach (DataRow ClassName in dtClassName.Rows)
             {
                 DataRow drResult = dtResult.NewRow();
                 drResult[0] = ClassName[0];
-                if (dtMachineID.Rows.Count == 1) drResult[1] = dtMachineID.Rows[0][0];
+                drResult[1] = ClassName[1];
 
                 dtResult.Rows.Add(drResult);
             }
@@ -2152,9 +2149,9 @@ namespace Dorvitec.LocalBusiness
 
                     string id = mac;
                     int currentID = 0;
-                    // Reads exactly 4 characters after the MAC. The value is then stored as the
+                    // Reads the 8-digit counter after the MAC. The value is then stored as the
                     // new counter, replacing the old row through the DELETE followed by INSERT.
-                    int.TryParse(checkId.Substring(id.Length, 4), out currentID);
+                    int.TryParse(checkId.Substring(id.Length, 8), out currentID);
 
                     sb.AppendFormat("INSERT INTO [Generic] " +
                         "VALUES(?,'{0}','{1}');"
@@ -3018,9 +3015,7 @@ namespace Dorvitec.LocalBusiness
                 {
                     foreach (string value in idList)
                     {
-                        // A blank entry stops processing of the whole list. Entries after it are
-                        // not cleared.
-                        if (string.IsNullOrWhiteSpace(value)) return;
+                        if (string.IsNullOrWhiteSpace(value)) continue;
 
                         switch (value.ToLower().Trim())
                         {
