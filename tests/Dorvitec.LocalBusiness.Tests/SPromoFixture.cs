@@ -98,20 +98,35 @@ namespace Dorvitec.LocalBusiness.Tests
         }
 
         /// <summary>
-        /// Lists the promotions that apply to the sale on Day and applies them all, as the till
-        /// does; returns the Detail table of the result.
+        /// Lists the promotions that apply to the sale on Day and applies them (only the given
+        /// IDs, when any are given) with 2 discount digits and prices rounded to cents, as the
+        /// till does; returns the DataSet Exec returns.
         /// </summary>
-        protected static DataTable Apply(DataTable detail, string vip = "", string customerID = "C1")
+        protected static DataSet Apply(DataTable detail, string vip, params string[] ids)
         {
             decimal discount = 0m;
-            DataTable list = SPromoEx.GetSPromoExList(Day, customerID, detail, vip);
-            return SPromoEx.Exec(list, detail, vip, 2, 0, ref discount).Tables["Detail"];
+            DataTable list = SPromoEx.GetSPromoExList(Day, "C1", detail, vip);
+            foreach (DataRow row in list.Select()) if (ids.Length > 0 && !ids.Contains((string)row["SPromoID"])) row.Delete();
+            list.AcceptChanges();
+            return SPromoEx.Exec(list, detail, vip, 2, 0, ref discount);
         }
 
-        /// <summary>The Amount of each line, in line order.</summary>
-        protected static decimal[] Amounts(DataTable detail)
+        /// <summary>The Amount of each Detail line, in line order.</summary>
+        protected static decimal[] Amounts(DataSet ds)
         {
-            return detail.Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r["Amount"])).ToArray();
+            return ds.Tables["Detail"].Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r["Amount"])).ToArray();
+        }
+
+        /// <summary>A goods master row with its brand.</summary>
+        protected static void AddGoods(string goodsNo, string brand)
+        {
+            Scalar(string.Format("INSERT INTO Goods (Goods_No, Brand) VALUES ('{0}', '{1}')", goodsNo, brand));
+        }
+
+        /// <summary>A member card with its grade and birth date.</summary>
+        protected static void AddVip(string vip, string grade, DateTime birthDate)
+        {
+            Scalar(string.Format("INSERT INTO CustomerVip (VIP, BegainDate, ExpireDate, Name, VipGrade, BirthDate) VALUES ('{0}', '2020-01-01 00:00:00', '2099-01-01 00:00:00', 'n', '{1}', '{2:yyyy-MM-dd} 00:00:00')", vip, grade, birthDate));
         }
     }
 }
