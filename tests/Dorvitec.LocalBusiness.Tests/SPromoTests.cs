@@ -90,5 +90,32 @@ namespace Dorvitec.LocalBusiness.Tests
             // a customer's promotions: date, week and customer conditions only
             Assert.Equal("L01,L03,L06,L07,L09,L10,L11", Ids(SPromoEx.CustomerSPromoExList("C2", Day)));
         }
+
+        [Fact]
+        public void AppliesTheChosenPromotionsInOrderAndRechecksOne()
+        {
+            new GenericBusiness().UpdateDatabase();
+            WriteTypes(2, 4);
+            WritePromo(Table("SPromoEx", HeaderColumns, HeaderRow("P1", 2, 1), HeaderRow("P2", 4, 2)), Props("P1"), Props("P2"),
+                Table("SPromoExSpType2", Type2Tiers, new object[] { "P1", 1, 0m, 0.9m }),
+                Table("SPromoExSpType4", "SPromoID,ConditionAmount:Decimal,Surcharge:Decimal,SPromoAmount:Decimal", new object[] { "P2", 200m, 0m, 30m }));
+            DataTable sale = Detail(Line(1, "G1", 1, 150m), Line(2, "G2", 1, 100m));
+            DataTable list = SPromoEx.GetSPromoExList(Day, "C1", sale, "");
+            Assert.Equal(new[] { "P1", "P2" }, list.Rows.Cast<DataRow>().Select(r => (string)r["SPromoID"]));
+
+            decimal discount = 0m;
+            DataTable result = SPromoEx.Exec(list, sale, "", 2, 0, ref discount).Tables["Detail"];
+            // P1: 150*0.9=135, 100*0.9=90 (225); P2: 225>=200 takes 30 off by share: 135-18=117, 90-12=78
+            Assert.Equal(new[] { 117m, 78m }, result.Rows.Cast<DataRow>().Select(r => (decimal)r["Amount"]));
+            Assert.Equal(55m, discount);
+            Assert.Equal("促销|P1,P2|0.78", result.Rows[0]["lSale"] + "|" + result.Rows[0]["SPromoInfo"] + "|" + result.Rows[0]["Discount"]);
+            Assert.Equal(250m, sale.Compute("SUM(Amount)", ""));
+
+            // the re-check tests type 4's threshold on the sale as it stands; other types pass
+            Assert.True(SPromoEx.CheckSPromoEx("P2", sale, ""));
+            DataTable small = Detail(Line(1, "G1", 1, 150m));
+            Assert.False(SPromoEx.CheckSPromoEx("P2", small, ""));
+            Assert.True(SPromoEx.CheckSPromoEx("P1", small, ""));
+        }
     }
 }
