@@ -133,12 +133,10 @@ namespace Dorvitec.LocalBusiness
 
             using (DbCommand cm = cnn.CreateCommand())
             {
-                // Recurring promotions are inserted with no date-range test, and their later
-                // filters match SpDateType=2. This insert writes the literal 1 as SpDateType, so
-                // the year, month and day deletes below do not match these rows; only the week and
-                // time filters apply to them.
+                // Recurring promotions are inserted with no date-range test; the year, month and
+                // day deletes below then keep only those recurring on this date.
                 string sql = @"INSERT INTO [{0}](SPromoID,TakeEffectDate,LapseDate,SpDateType,GroupID)
-                        SELECT DISTINCT A.SPromoID,TakeEffectDate,LapseDate,1 SpDateType,0
+                        SELECT DISTINCT A.SPromoID,TakeEffectDate,LapseDate,2 SpDateType,0
                         FROM SPromoEx A
                             INNER JOIN SPromoExProp C ON A.SPromoID=C.SPromoID AND Name='SpDateType' AND VALUE='2'
                         WHERE A.Cancel=0 AND A.Posted=1 AND A.SPromoTypeID=11
