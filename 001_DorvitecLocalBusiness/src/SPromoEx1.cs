@@ -206,10 +206,8 @@ namespace Dorvitec.LocalBusiness
                                             view1[k]["__Flag"] = -2;
                                         }
                                     }
-                                    // Adds the surcharge of the best tier found so far
-                                    // (conditionSurcharge), not this tier's Surcharge. On the
-                                    // first qualifying tier it is still 0.
-                                    couple = couple + conditionSurcharge;
+                                    // Adds this tier's surcharge once per application.
+                                    couple = couple + Surcharge;
                                     //重新统计
                                     ContinueCondition = 0;
                                 }

@@ -26,10 +26,8 @@ namespace Dorvitec.LocalBusiness
                 cnn.Open();
                 string tbDetail = "##" + Guid.NewGuid().ToString("N");
                 GenericBusiness gb = new GenericBusiness();
-                // Only Tables[0] is written, and it is assumed to be the Detail table that this
-                // method edits.
-                gb.WriteTableToDB(fact, cnn, null, ds.Tables[0], tbDetail, true, true);
-                bool isOk = CheckSPromoEx(fact, cnn, spromoID, tbDetail, vip, false);
+                gb.WriteTableToDB(fact, cnn, null, dt, tbDetail, true, true);
+                bool isOk = CheckSPromoEx(fact, cnn, spromoID, tbDetail, vip, true);
                 ///如果满足则走正常模式，如果不满足则直接退出
                 if (!isOk)
                 {
@@ -68,10 +66,7 @@ namespace Dorvitec.LocalBusiness
                 decimal groupSales = 0;
                 if (usePriceType)
                 {
-                    // UnitPrice is summed here without Quantity, while CheckSPromoEx multiplies by
-                    // Quantity. With more than one unit of an item, the tier chosen here can be
-                    // lower than the one that passed the check.
-                    groupSales = ConvertService.ConvertToDecimal(dt.Compute("SUM(UnitPrice)", "_IsCondition=1"));
+                    foreach (DataRow dr in dt.Select("_IsCondition=1")) groupSales += ConvertService.ConvertToDecimal(dr["UnitPrice"]) * ConvertService.ConvertToDecimal(dr["Quantity"]);
                 }
                 else
                 {

@@ -76,7 +76,7 @@ namespace Dorvitec.LocalBusiness
                 decimal amount = 0.0M;
                 if (priceTypeIsUnitPrice)
                 {
-                    amount = ConvertService.ConvertToDecimal(dt.Compute("SUM(UnitPrice)", "_IsCondition=1"));
+                    foreach (DataRow dr in dt.Select("_IsCondition=1")) amount += ConvertService.ConvertToDecimal(dr["UnitPrice"]) * ConvertService.ConvertToDecimal(dr["Quantity"]);
                 }
                 else
                 {

@@ -74,10 +74,14 @@ namespace Dorvitec.LocalBusiness.Tests
         [Fact]
         public void Type7GivesTheSpecialRetailPriceOfAGoods()
         {
-            Promo("P7", 7, new string[0], Tiers(7, "GroupID:Int32,Goods_No,IsDiscount:Int32,Discount:Decimal,UnitPrice:Decimal", new object[] { "P7", 0, "G1", 0, 1m, 79.9m }));
-            DataTable price = SPromoEx7.GetGoodsRetailPrice(Day, "C1", "G1");
-            Assert.Equal("P7|79.9", price.Rows[0]["SPromoID"] + "|" + price.Rows[0]["RetailPrice"]);
-            Assert.Equal(0, SPromoEx7.GetGoodsRetailPrice(Day, "C1", "G2").Rows.Count);
+            Promo("P7", 7, new[] { "Digits=1" }, Tiers(7, "GroupID:Int32,Goods_No,IsDiscount:Int32,Discount:Decimal,UnitPrice:Decimal",
+                new object[] { "P7", 0, "G1", 0, 1m, 79.94m }, new object[] { "P7", 0, "G2", 1, 0.75m, 0m }));
+            Scalar("INSERT INTO Goods (Goods_No, UnitPrice) VALUES ('G2', 199.9)");
+            Func<string, string> price = goods => string.Join(",", SPromoEx7.GetGoodsRetailPrice(Day, "C1", goods, "").Rows.Cast<DataRow>().Select(r => r["SPromoID"] + " " + r["RetailPrice"]));
+            // fixed 79.94 and 0.75 * 199.9 = 149.925, each to the promotion's 1 digit
+            Assert.Equal("P7 79.9", price("G1"));
+            Assert.Equal("P7 149.9", price("G2"));
+            Assert.Equal("", price("G3"));
         }
 
         [Fact]
@@ -157,6 +161,46 @@ namespace Dorvitec.LocalBusiness.Tests
             Promo("P13", 13, new string[0], Tiers(13, "ConditionAmount:Decimal,Surcharge:Decimal,Discount:Decimal", new object[] { "P13", 200m, 5m, 0.9m }));
             // 250 >= 200 at 0.9: 135, 90 (225); surcharge 5 by share: 135+3=138, 90+2=92
             Assert.Equal(new[] { 138m, 92m }, Amounts(Apply(Detail(Line(1, "G1", 1, 150m), Line(2, "G2", 1, 100m)), "")));
+        }
+        [Fact]
+        public void Type1MinPayChargesTheChosenTiersSurchargeForTheGift()
+        {
+            Promo("P1", 1, new[] { "MinPay=1" }, Tiers(1, "ConditionQuantity:Int32,Surcharge:Decimal,SPromoQuantity:Int32", new object[] { "P1", 1, 10m, 1 }));
+            // buy 1 (100), the other line is the gift for the tier's surcharge 10
+            Assert.Equal(new[] { 100m, 10m }, Amounts(Apply(Detail(Line(1, "G1", 1, 100m), Line(2, "G2", 1, 60m)), "")));
+        }
+
+        [Fact]
+        public void Types5And13ExecTotalTheSaleAsTheirCheckDoes()
+        {
+            DataTable sale = Detail(Line(1, "G1", 2, 120m));
+            Promo("P5", 5, new[] { "PriceType=1" }, Tiers(5, "ConditionAmount:Decimal,Surcharge:Decimal,Discount:Decimal", new object[] { "P5", 200m, 0m, 0.9m }));
+            // 2*120=240 >= 200 at 0.9: 240-24=216
+            Assert.Equal(new[] { 216m }, Amounts(Apply(sale, "")));
+            Promo("P13", 13, new[] { "PriceType=1" }, Tiers(13, "ConditionAmount:Decimal,Surcharge:Decimal,Discount:Decimal", new object[] { "P13", 200m, 0m, 0.9m }));
+            // 2*120=240 >= 200: 2*(120*0.9)=216
+            Assert.Equal(new[] { 216m }, Amounts(Apply(sale, "", "P13")));
+            // a member's line at 90 (retail 120): listed on retail 240, but applied on the amount 180 < 200, so it stays 180
+            Promo("P14", 13, new[] { "UseRetailPriceWhenVipNotDiscount=1" }, Tiers(13, "ConditionAmount:Decimal,Surcharge:Decimal,Discount:Decimal", new object[] { "P14", 200m, 0m, 0.9m }));
+            AddVip("V1", "GOLD", new DateTime(1990, 1, 1));
+            sale.Rows[0]["RetailPriceUP"] = 90m;
+            sale.Rows[0]["Amount"] = 180m;
+            Assert.Equal(new[] { 180m }, Amounts(Apply(sale, "V1", "P14")));
+        }
+
+        [Fact]
+        public void Type13AppliesAfterType12InTheSameSale()
+        {
+            new GenericBusiness().UpdateDatabase();
+            WriteTypes(12, 13);
+            AddVip("V1", "GOLD", new DateTime(1990, 1, 1));
+            WritePromo(Table("SPromoEx", HeaderColumns, HeaderRow("P12", 12, 1), HeaderRow("P13", 13, 2)), Props("P12"), Props("P13"),
+                Tiers(12, "VipGrade,IntegralAmount:Decimal,Goods_No,Surcharge:Decimal", new object[] { "P12", "GOLD", 500m, "G1", 20m }),
+                Tiers(13, "ConditionAmount:Decimal,Surcharge:Decimal,Discount:Decimal", new object[] { "P13", 200m, 0m, 0.9m }));
+            DataSet ds = Apply(Detail(Line(1, "G1", 1, 150m), Line(2, "G2", 1, 100m)), "V1");
+            // 250 >= 200 at 0.9: 135, 90; G1 stays redeemable
+            Assert.Equal(new[] { 135m, 90m }, Amounts(ds));
+            Assert.Single(ds.Tables["ExchangeIntegral"].Rows);
         }
     }
 }
