@@ -77,6 +77,20 @@ namespace Dorvitec.LocalBusiness.Tests
             SPromoEx.WriteSPromoEx(PromoSet(given));
         }
 
+        /// <summary>Updates the database, makes type the only kind of promotion and stores promotion id with its props and rule rows.</summary>
+        protected static void Promo(string id, int type, string[] props, params DataTable[] rules)
+        {
+            new GenericBusiness().UpdateDatabase();
+            WriteTypes(type);
+            WritePromo(rules.Concat(new[] { Header(id, type), Props(id, props) }).ToArray());
+        }
+
+        /// <summary>The rule rows (SPromoExSpType{type}) of a promotion type.</summary>
+        protected static DataTable Tiers(int type, string columns, params object[][] rows)
+        {
+            return Table("SPromoExSpType" + type, "SPromoID," + columns, rows);
+        }
+
         /// <summary>Writes the kinds of promotion (SPromoExType) as the POS program writes server tables.</summary>
         protected static void WriteTypes(params int[] typeIDs)
         {

@@ -7,19 +7,6 @@ namespace Dorvitec.LocalBusiness.Tests
 {
     public class SPromoTypeTests : SPromoFixture
     {
-        /// <summary>A fresh database holding promotion id of the given type with its props and rule rows.</summary>
-        static void Promo(string id, int type, string[] props, params DataTable[] rules)
-        {
-            new GenericBusiness().UpdateDatabase();
-            WriteTypes(type);
-            WritePromo(rules.Concat(new[] { Header(id, type), Props(id, props) }).ToArray());
-        }
-
-        static DataTable Tiers(int type, string columns, params object[][] rows)
-        {
-            return Table("SPromoExSpType" + type, "SPromoID," + columns, rows);
-        }
-
         [Fact]
         public void Type1BuyNConditionItemsGetTheCheapestAsGift()
         {
