@@ -149,6 +149,7 @@ namespace Dorvitec.LocalBusiness.Tests
             // 250 >= 200 at 0.9: 135, 90 (225); surcharge 5 by share: 135+3=138, 90+2=92
             Assert.Equal(new[] { 138m, 92m }, Amounts(Apply(Detail(Line(1, "G1", 1, 150m), Line(2, "G2", 1, 100m)), "")));
         }
+
         [Fact]
         public void Type1MinPayChargesTheChosenTiersSurchargeForTheGift()
         {
@@ -163,7 +164,7 @@ namespace Dorvitec.LocalBusiness.Tests
             DataTable sale = Detail(Line(1, "G1", 2, 120m));
             Promo("P5", 5, new[] { "PriceType=1" }, Tiers(5, "ConditionAmount:Decimal,Surcharge:Decimal,Discount:Decimal", new object[] { "P5", 200m, 0m, 0.9m }));
             // 2*120=240 >= 200 at 0.9: 240-24=216
-            Assert.Equal(new[] { 216m }, Amounts(Apply(sale, "")));
+            Assert.Equal(new[] { 216m }, Amounts(Apply(sale, "", "P5")));
             Promo("P13", 13, new[] { "PriceType=1" }, Tiers(13, "ConditionAmount:Decimal,Surcharge:Decimal,Discount:Decimal", new object[] { "P13", 200m, 0m, 0.9m }));
             // 2*120=240 >= 200: 2*(120*0.9)=216
             Assert.Equal(new[] { 216m }, Amounts(Apply(sale, "", "P13")));
