@@ -168,7 +168,7 @@ namespace Dorvitec.LocalBusiness
                         Thread.Sleep(1);
                         //更新商品颜色
                         sb.Length = 0;
-                        // When count is 0 the builder stays empty and an empty command runs, so
+                        // When count is 0 the builder stays empty and no command runs, so
                         // the child tables are left untouched. In that case the LEFT JOIN insert
                         // that follows is what prevents duplicate rows.
                         if (count >= 1)
@@ -181,7 +181,7 @@ namespace Dorvitec.LocalBusiness
                             sb.AppendLine(" WHERE [GoodsColor].Goods_No=a.Goods_No);");
                         }
                         cmd.CommandText = sb.ToString();
-                        cmd.ExecuteNonQuery();
+                        if (count >= 1) cmd.ExecuteNonQuery();
                         Thread.Sleep(1);
                         //更新商品颜色
                         sb.Length = 0;
@@ -206,7 +206,7 @@ namespace Dorvitec.LocalBusiness
                             sb.AppendLine(" WHERE [DictGoodsColor].Goods_No=a.Goods_No);");
                         }
                         cmd.CommandText = sb.ToString();
-                        cmd.ExecuteNonQuery();
+                        if (count >= 1) cmd.ExecuteNonQuery();
                         Thread.Sleep(1);
                         //更新字典商品颜色
                         sb.Length = 0;
@@ -228,7 +228,7 @@ namespace Dorvitec.LocalBusiness
                             sb.AppendLine(" WHERE [GoodsLong].Goods_No=a.Goods_No);");
                         }
                         cmd.CommandText = sb.ToString();
-                        cmd.ExecuteNonQuery();
+                        if (count >= 1) cmd.ExecuteNonQuery();
                         Thread.Sleep(1);
                         //更新长度
                         sb.Length = 0;
@@ -367,7 +367,7 @@ namespace Dorvitec.LocalBusiness
                             sb.AppendLine(" WHERE [GoodsColor].Goods_No=a.Goods_No);");
                         }
                         cmd.CommandText = sb.ToString();
-                        cmd.ExecuteNonQuery();
+                        if (count >= 1) cmd.ExecuteNonQuery();
                         Thread.Sleep(1);
                         //更新商品颜色
                         sb.Length = 0;
@@ -387,7 +387,7 @@ namespace Dorvitec.LocalBusiness
                             sb.AppendLine(" WHERE [DictGoodsColor].Goods_No=a.Goods_No);");
                         }
                         cmd.CommandText = sb.ToString();
-                        cmd.ExecuteNonQuery();
+                        if (count >= 1) cmd.ExecuteNonQuery();
                         Thread.Sleep(1);
                         //更新字典商品颜色
                         sb.Length = 0;
@@ -404,7 +404,7 @@ namespace Dorvitec.LocalBusiness
                             sb.AppendLine(" WHERE [GoodsLong].Goods_No=a.Goods_No);");
                         }
                         cmd.CommandText = sb.ToString();
-                        cmd.ExecuteNonQuery();
+                        if (count >= 1) cmd.ExecuteNonQuery();
                         Thread.Sleep(1);
                         //更新长度
                         sb.Length = 0;

@@ -166,9 +166,7 @@ namespace Dorvitec.LocalBusiness
                         // the deletes above ran, so the new rows replace the old ones instead of
                         // mixing with them in the same transaction.
                         cmdtxt.AppendLine(string.Format("INSERT INTO [Right] SELECT * FROM [{0}Right];", "tmp_"));
-                        // AddIn is left out of the copy, so imported rows get the column default
-                        // for AddIn and not the incoming value.
-                        cmdtxt.AppendLine(string.Format("INSERT INTO [RightAdd](UserNo,ModuleID,AddNew,Modify,DeleteRec,ReadRec,Post) SELECT TRIM(UserNo),ModuleID,AddNew,Modify,DeleteRec,ReadRec,Post FROM [{0}RightAdd];", "tmp_"));
+                        cmdtxt.AppendLine(string.Format("INSERT INTO [RightAdd](UserNo,ModuleID,AddNew,Modify,DeleteRec,ReadRec,Post,AddIn) SELECT TRIM(UserNo),ModuleID,AddNew,Modify,DeleteRec,ReadRec,Post,AddIn FROM [{0}RightAdd];", "tmp_"));
                         // DISTINCT with TRIM folds duplicate and space-padded pairs into one row.
                         // For example, "A01 " and "A01" for the same user become one grant.
                         cmdtxt.AppendLine(string.Format("INSERT INTO [RightCust] (UserNo,Customer_ID) SELECT DISTINCT TRIM(UserNo),TRIM(Customer_ID) FROM [{0}RightCust];", "tmp_"));

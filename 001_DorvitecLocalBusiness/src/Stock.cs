@@ -60,6 +60,7 @@ namespace Dorvitec.LocalBusiness
         {
             if (dsStock.Tables["CustomerStock"].Rows.Count == 0)
                 return;
+            CreateStockTable();
 
             // Every row is stored under the first row's customer.
             string custId = dsStock.Tables["CustomerStock"].Rows[0]["Customer_ID"].ToString();
@@ -89,7 +90,7 @@ namespace Dorvitec.LocalBusiness
                     {
                         sbSql.Clear();
                         sbSql.Append("DELETE FROM [CustomerStock] WHERE Customer_ID = ?");
-                        AddParameter(fact, cmd, custId);
+                        AddParameter(fact, cmd, custId.Trim());
 
                         cmd.CommandText = sbSql.ToString();
                         cmd.Transaction = tran;

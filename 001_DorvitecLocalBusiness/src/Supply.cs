@@ -98,10 +98,10 @@ namespace Dorvitec.LocalBusiness
                         string sql = string.Format(@"DELETE FROM [Supply] WHERE EXISTS (SELECT 0 FROM [{0}Supply] a WHERE [Supply].Supply_No=a.Supply_No);
                             INSERT INTO [Supply] (Supply_No,Supply_Na,Supply_Abv,[Address],Tele1,Tele2,Zipcode,Fax,Keyman,E_mail,Accounts,Bank,AccountsName,
 WebAddress,[Status],Remark,Recipients,ShutOut,Region,[Group],Province,City,Sort,TaxRate,Company_ID,Xingzhi,
-Tag,ProcessUser,Payment,Type,RebateCalculateType,Rebate,UpdateTimeStamp) 
+Tag,ProcessUser,Payment,Type,RebateCalculateType,Rebate,UpdateTimeStamp,_UpdateTimestamp) 
                             SELECT Supply_No,Supply_Na,Supply_Abv,[Address],Tele1,Tele2,Zipcode,Fax,Keyman,E_mail,Accounts,Bank,AccountsName,
 WebAddress,[Status],Remark,Recipients,ShutOut,Region,[Group],Province,City,Sort,TaxRate,Company_ID,Xingzhi,
-Tag,ProcessUser,Payment,Type,RebateCalculateType,Rebate,UpdateTimeStamp FROM [{0}Supply];
+Tag,ProcessUser,Payment,Type,RebateCalculateType,Rebate,UpdateTimeStamp,_UpdateTimestamp FROM [{0}Supply];
                             ",Common.PrefixCharacter);
                         command.CommandText = sql;
                         command.Transaction = trans;
