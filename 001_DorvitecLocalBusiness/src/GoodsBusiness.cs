@@ -1187,8 +1187,7 @@ namespace Dorvitec.LocalBusiness
                 {
                     // Each check sets Status only where it is still 0, so a row keeps the first
                     // failure found, in the order goods, colour, length, size, brand.
-                    var cmdText = string.Format(@"UPDATE a SET Status=-4
-                        FROM [{0}] a
+                    var cmdText = string.Format(@"UPDATE [{0}] AS a SET Status=-4
                         WHERE a.Status=0 AND NOT EXISTS (SELECT * FROM Goods g WHERE a.GoodsID=g.Goods_No)
                     ", tempTableName);
                     cmd.CommandText = cmdText;
@@ -1197,8 +1196,7 @@ namespace Dorvitec.LocalBusiness
                 //标记没有颜色的记录
                 using (DbCommand cmd = conn.CreateCommand())
                 {
-                    var cmdText = string.Format(@"UPDATE a SET Status=-5
-                        FROM [{0}] a
+                    var cmdText = string.Format(@"UPDATE [{0}] AS a SET Status=-5
                         WHERE a.Status=0 AND NOT EXISTS (SELECT * FROM vGoodsColor clr WHERE a.GoodsID=clr.Goods_No AND a.ColorID=clr.ColorID)
                     ", tempTableName);
                     cmd.CommandText = cmdText;
@@ -1207,8 +1205,7 @@ namespace Dorvitec.LocalBusiness
                 //标记还没有长的记录
                 using (DbCommand cmd = conn.CreateCommand())
                 {
-                    var cmdText = string.Format(@"UPDATE a SET Status=-6
-                        FROM [{0}] a
+                    var cmdText = string.Format(@"UPDATE [{0}] AS a SET Status=-6
                         WHERE a.Status=0 AND NOT EXISTS (SELECT * FROM GoodsLong l WHERE a.GoodsID=l.Goods_No AND a.GoodsLong=l.Long)
                     ", tempTableName);
                     cmd.CommandText = cmdText;
@@ -1217,9 +1214,8 @@ namespace Dorvitec.LocalBusiness
                 //标记没有尺码的记录
                 using (DbCommand cmd = conn.CreateCommand())
                 {
-                    var cmdText = string.Format(@"UPDATE a SET Status=-7
-                        FROM [{0}] a
-                        WHERE a.Status=0 AND ISNULL(FieldName,'')=''
+                    var cmdText = string.Format(@"UPDATE [{0}] AS a SET Status=-7
+                        WHERE a.Status=0 AND IFNULL(FieldName,'')=''
                     ", tempTableName);
                     cmd.CommandText = cmdText;
                     cmd.ExecuteNonQuery();
@@ -1230,8 +1226,7 @@ namespace Dorvitec.LocalBusiness
                     //标记没有此品牌权限的纪录
                     using (DbCommand cmd = conn.CreateCommand())
                     {
-                        var cmdText = string.Format(@"UPDATE a SET Status=-2
-                            FROM [{0}] a
+                        var cmdText = string.Format(@"UPDATE [{0}] AS a SET Status=-2
                             WHERE a.Status=0 AND NOT EXISTS (SELECT * FROM RightBrand rb WHERE rb.UserNo=? AND a.Brand=rb.Brand)
                         ", tempTableName);
                         cmd.CommandText = cmdText;
