@@ -168,7 +168,7 @@ namespace Dorvitec.LocalBusiness
                         Thread.Sleep(1);
                         //更新商品颜色
                         sb.Length = 0;
-                        // When count is 0 the builder stays empty and an empty command runs, so
+                        // When count is 0 the builder stays empty and no command runs, so
                         // the child tables are left untouched. In that case the LEFT JOIN insert
                         // that follows is what prevents duplicate rows.
                         if (count >= 1)
@@ -181,7 +181,7 @@ namespace Dorvitec.LocalBusiness
                             sb.AppendLine(" WHERE [GoodsColor].Goods_No=a.Goods_No);");
                         }
                         cmd.CommandText = sb.ToString();
-                        cmd.ExecuteNonQuery();
+                        if (count >= 1) cmd.ExecuteNonQuery();
                         Thread.Sleep(1);
                         //更新商品颜色
                         sb.Length = 0;
@@ -206,7 +206,7 @@ namespace Dorvitec.LocalBusiness
                             sb.AppendLine(" WHERE [DictGoodsColor].Goods_No=a.Goods_No);");
                         }
                         cmd.CommandText = sb.ToString();
-                        cmd.ExecuteNonQuery();
+                        if (count >= 1) cmd.ExecuteNonQuery();
                         Thread.Sleep(1);
                         //更新字典商品颜色
                         sb.Length = 0;
@@ -228,7 +228,7 @@ namespace Dorvitec.LocalBusiness
                             sb.AppendLine(" WHERE [GoodsLong].Goods_No=a.Goods_No);");
                         }
                         cmd.CommandText = sb.ToString();
-                        cmd.ExecuteNonQuery();
+                        if (count >= 1) cmd.ExecuteNonQuery();
                         Thread.Sleep(1);
                         //更新长度
                         sb.Length = 0;
@@ -367,7 +367,7 @@ namespace Dorvitec.LocalBusiness
                             sb.AppendLine(" WHERE [GoodsColor].Goods_No=a.Goods_No);");
                         }
                         cmd.CommandText = sb.ToString();
-                        cmd.ExecuteNonQuery();
+                        if (count >= 1) cmd.ExecuteNonQuery();
                         Thread.Sleep(1);
                         //更新商品颜色
                         sb.Length = 0;
@@ -387,7 +387,7 @@ namespace Dorvitec.LocalBusiness
                             sb.AppendLine(" WHERE [DictGoodsColor].Goods_No=a.Goods_No);");
                         }
                         cmd.CommandText = sb.ToString();
-                        cmd.ExecuteNonQuery();
+                        if (count >= 1) cmd.ExecuteNonQuery();
                         Thread.Sleep(1);
                         //更新字典商品颜色
                         sb.Length = 0;
@@ -404,7 +404,7 @@ namespace Dorvitec.LocalBusiness
                             sb.AppendLine(" WHERE [GoodsLong].Goods_No=a.Goods_No);");
                         }
                         cmd.CommandText = sb.ToString();
-                        cmd.ExecuteNonQuery();
+                        if (count >= 1) cmd.ExecuteNonQuery();
                         Thread.Sleep(1);
                         //更新长度
                         sb.Length = 0;
@@ -1187,8 +1187,7 @@ namespace Dorvitec.LocalBusiness
                 {
                     // Each check sets Status only where it is still 0, so a row keeps the first
                     // failure found, in the order goods, colour, length, size, brand.
-                    var cmdText = string.Format(@"UPDATE a SET Status=-4
-                        FROM [{0}] a
+                    var cmdText = string.Format(@"UPDATE [{0}] AS a SET Status=-4
                         WHERE a.Status=0 AND NOT EXISTS (SELECT * FROM Goods g WHERE a.GoodsID=g.Goods_No)
                     ", tempTableName);
                     cmd.CommandText = cmdText;
@@ -1197,8 +1196,7 @@ namespace Dorvitec.LocalBusiness
                 //标记没有颜色的记录
                 using (DbCommand cmd = conn.CreateCommand())
                 {
-                    var cmdText = string.Format(@"UPDATE a SET Status=-5
-                        FROM [{0}] a
+                    var cmdText = string.Format(@"UPDATE [{0}] AS a SET Status=-5
                         WHERE a.Status=0 AND NOT EXISTS (SELECT * FROM vGoodsColor clr WHERE a.GoodsID=clr.Goods_No AND a.ColorID=clr.ColorID)
                     ", tempTableName);
                     cmd.CommandText = cmdText;
@@ -1207,8 +1205,7 @@ namespace Dorvitec.LocalBusiness
                 //标记还没有长的记录
                 using (DbCommand cmd = conn.CreateCommand())
                 {
-                    var cmdText = string.Format(@"UPDATE a SET Status=-6
-                        FROM [{0}] a
+                    var cmdText = string.Format(@"UPDATE [{0}] AS a SET Status=-6
                         WHERE a.Status=0 AND NOT EXISTS (SELECT * FROM GoodsLong l WHERE a.GoodsID=l.Goods_No AND a.GoodsLong=l.Long)
                     ", tempTableName);
                     cmd.CommandText = cmdText;
@@ -1217,9 +1214,8 @@ namespace Dorvitec.LocalBusiness
                 //标记没有尺码的记录
                 using (DbCommand cmd = conn.CreateCommand())
                 {
-                    var cmdText = string.Format(@"UPDATE a SET Status=-7
-                        FROM [{0}] a
-                        WHERE a.Status=0 AND ISNULL(FieldName,'')=''
+                    var cmdText = string.Format(@"UPDATE [{0}] AS a SET Status=-7
+                        WHERE a.Status=0 AND IFNULL(FieldName,'')=''
                     ", tempTableName);
                     cmd.CommandText = cmdText;
                     cmd.ExecuteNonQuery();
@@ -1230,8 +1226,7 @@ namespace Dorvitec.LocalBusiness
                     //标记没有此品牌权限的纪录
                     using (DbCommand cmd = conn.CreateCommand())
                     {
-                        var cmdText = string.Format(@"UPDATE a SET Status=-2
-                            FROM [{0}] a
+                        var cmdText = string.Format(@"UPDATE [{0}] AS a SET Status=-2
                             WHERE a.Status=0 AND NOT EXISTS (SELECT * FROM RightBrand rb WHERE rb.UserNo=? AND a.Brand=rb.Brand)
                         ", tempTableName);
                         cmd.CommandText = cmdText;
