@@ -24,9 +24,6 @@ namespace Dorvitec.LocalBusiness.Tests
             goods.Tables.Add(Table("GoodsColor", "Goods_No,ColorID", new object[] { "G1", "RED" }));
             goods.Tables.Add(Table("DictGoodsColor", "Goods_No,ColorID,Color", new object[] { "G1", "RED", "Red" }));
             goods.Tables.Add(Table("GoodsLong", "Goods_No,Long"));
-            // a stored G1 first: on a goods number not yet stored WriteGoods runs an empty statement,
-            // which throws here (GoodsBusiness.cs:174, the goods loader's issue)
-            Scalar("INSERT INTO Goods (Goods_No) VALUES ('G1')");
             new GoodsBusiness().WriteGoods(goods);
             var shop = new DataSet();
             shop.Tables.Add(Table("Customer", "Customer_ID,Customer_Na,Abbrev,DpPriceType", new object[] { "S01", "Shop One", "One", "吊牌价2" }));

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Linq;
 using Xunit;
 
 namespace Dorvitec.LocalBusiness.Tests
@@ -26,11 +27,13 @@ namespace Dorvitec.LocalBusiness.Tests
             return Table("CustomerVipChildren", "Vip,Name,Sex,BirthDay:DateTime", rows);
         }
 
-        /// <summary>Goods rows (number, brand, category in its own case). GoodsBusiness.WriteGoods fails on a new file
-        /// (it runs an empty command when no goods existed), so they go in directly.</summary>
+        /// <summary>Goods rows (number, brand, category in its own case), loaded as the server sends them.</summary>
         static void Goods(params string[] rows)
         {
-            foreach (string row in rows) Scalar("INSERT INTO Goods (Goods_No, Brand, Category) VALUES ('" + row.Replace(",", "','") + "')");
+            var ds = new DataSet();
+            ds.Tables.Add(Table("Goods", "Goods_No,Brand,Category", rows.Select(r => (object[])r.Split(',')).ToArray()));
+            foreach (string name in new[] { "GoodsColor", "DictGoodsColor", "GoodsLong" }) ds.Tables.Add(Table(name, "Goods_No"));
+            new GoodsBusiness().WriteGoods(ds);
         }
 
         static void Grades(params object[][] rows)
