@@ -75,6 +75,10 @@ namespace Dorvitec.LocalBusiness
                     da.Fill(ds);
                     dtSPromo = ds.Tables[0];
                 }
+                // The shared step clears the flags on each call, so it is given the goods groups of
+                // every matching promotion so far.
+                List<string> matchWhere = new List<string>();
+                bool matchAll = false;
                 foreach (DataRow drSPromo in dtSPromo.Rows)
                 {
                     string tempSPromoID = drSPromo[0].ToString();
@@ -87,10 +91,12 @@ namespace Dorvitec.LocalBusiness
                     {
                         continue;
                     }
+                    matchWhere.AddRange(brandList);
+                    matchAll |= usePriceType;
                     List<string> m_lstNoUpdateFieldName = new List<string>();
                     // This shared step is expected to set _IsCondition on the goods in tbDetail
                     // that match, which the query below reads.
-                    SPromoEx.PrepareExecSPromoEx(fact, cnn, tempSPromoID, tbDetail, "", usePriceType, false, iConditionCount, 0, brandList, m_lstNoUpdateFieldName);
+                    SPromoEx.PrepareExecSPromoEx(fact, cnn, tempSPromoID, tbDetail, "", matchAll, false, iConditionCount, 0, matchWhere, m_lstNoUpdateFieldName);
                 }
 
                 //返回不匹配的商品

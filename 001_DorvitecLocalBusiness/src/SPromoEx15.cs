@@ -331,10 +331,13 @@ namespace Dorvitec.LocalBusiness
             //判断该额度和该VIP的等级是否满足优惠政策条件
             using (DbCommand cmd = cnn.CreateCommand())
             {
-                // Bands of every promotion are counted because SPromoID is not part of the filter,
-                // and both band ends are inclusive.
-                string sql = "SELECT COUNT(0) FROM SPromoExSpType15 WHERE VipGrade=?  AND ? BETWEEN MinAmount AND MaxAmount";
+                // Only this promotion's bands are counted, and both band ends are inclusive.
+                string sql = "SELECT COUNT(0) FROM SPromoExSpType15 WHERE SPromoID=? AND VipGrade=?  AND ? BETWEEN MinAmount AND MaxAmount";
                 DbParameter param = fact.CreateParameter();
+                param.Value = spromoID;
+                cmd.Parameters.Add(param);
+
+                param = fact.CreateParameter();
                 param.Value = vipGlobalGrade;
                 cmd.Parameters.Add(param);
 

@@ -121,7 +121,7 @@ namespace Dorvitec.LocalBusiness
                 using (DbCommand cmd = connection.CreateCommand())
                 {
                     string sql = @"INSERT INTO [{0}](SPromoID,TakeEffectDate,LapseDate,SpDateType,GroupID)
-                        SELECT DISTINCT A.SPromoID,TakeEffectDate,LapseDate,1 SpDateType,0
+                        SELECT DISTINCT A.SPromoID,TakeEffectDate,LapseDate,2 SpDateType,0
                         FROM SPromoEx A
                             INNER JOIN SPromoExType B ON A.SPromoTypeID=B.SPromoTypeID
                             INNER JOIN SPromoExProp C ON A.SPromoID=C.SPromoID AND Name='SpDateType' AND VALUE='2'

@@ -273,8 +273,7 @@ namespace Dorvitec.LocalBusiness
                                 int tmpConNecessaryQty = 0;
                                 // Condition lines that are not also content lines sort first
                                 // (_IsContent ASC), so dual-role lines stay free for the content
-                                // pass below. The first loop stops when it reaches the content
-                                // quantity, not the condition quantity.
+                                // pass below.
                                 DataRow[] crrows = dtContent.Select("_IsCondition = 1 ", "_IsContent ASC ");
                                 foreach (DataRow crrow in crrows)
                                 {
@@ -287,7 +286,7 @@ namespace Dorvitec.LocalBusiness
                                         AddGroupItem(dtGroup, groupID, tmpID, "C");
                                         tmpConNecessaryQty++;
                                     }
-                                    if (tmpConNecessaryQty == conContentQty) break;
+                                    if (tmpConNecessaryQty == conConditionQty) break;
                                 }
 
                                 int tmpConSelectiveQty = 0;

@@ -68,8 +68,8 @@ namespace Dorvitec.LocalBusiness {
                             DateTime temp = Torvoza.Core.ConvertService.ConvertToDateTime(drTemp["LapseDate"]);
                             int newDValue = (temp - DateTime.Today).Days;
                             if (dValue > newDValue || dValue == -1) {
-                                s = Torvoza.Core.ConvertService.ConvertToString(dvTemp[0]["SPromoID"]);
-                                gid = Torvoza.Core.ConvertService.ConvertToInt(dvTemp[0]["GroupID"]);
+                                s = Torvoza.Core.ConvertService.ConvertToString(drTemp["SPromoID"]);
+                                gid = Torvoza.Core.ConvertService.ConvertToInt(drTemp["GroupID"]);
                                 dValue = newDValue;
                             }
                         }

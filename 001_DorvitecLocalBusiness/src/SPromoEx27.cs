@@ -90,8 +90,8 @@ namespace Dorvitec.LocalBusiness
                         int n = (lapseDate - DateTime.Today).Days;
                         if (gapEnd > n || gapEnd == -1)
                         {
-                            spromoID = v[0]["SPromoID"].ConvertToString();
-                            gid = v[0]["GroupID"].ConvertToInt();
+                            spromoID = row["SPromoID"].ConvertToString();
+                            gid = row["GroupID"].ConvertToInt();
                             gapEnd = n;
                         }
                     }
