@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 
 namespace Dorvitec.LocalBusiness.Tests
@@ -131,10 +132,14 @@ namespace Dorvitec.LocalBusiness.Tests
             return ds.Tables["Detail"].Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r["Amount"])).ToArray();
         }
 
-        /// <summary>A goods master row with its brand.</summary>
-        protected static void AddGoods(string goodsNo, string brand)
+        /// <summary>Goods master rows "number,brand,unit price", loaded as the server sends them.</summary>
+        protected static void AddGoods(params string[] rows)
         {
-            Scalar(string.Format("INSERT INTO Goods (Goods_No, Brand) VALUES ('{0}', '{1}')", goodsNo, brand));
+            DataSet ds = new DataSet();
+            ds.Tables.Add(Table("Goods", "Goods_No,Brand,UnitPrice:Decimal", rows.Select(r => r.Split(','))
+                .Select(p => new object[] { p[0], p[1], p.Length > 2 ? (object)decimal.Parse(p[2], CultureInfo.InvariantCulture) : DBNull.Value }).ToArray()));
+            foreach (string name in new[] { "GoodsColor", "DictGoodsColor", "GoodsLong" }) ds.Tables.Add(Table(name, "Goods_No"));
+            new GoodsBusiness().WriteGoods(ds);
         }
 
         /// <summary>A member card with its grade and birth date.</summary>

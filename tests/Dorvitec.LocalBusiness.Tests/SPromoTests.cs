@@ -66,7 +66,7 @@ namespace Dorvitec.LocalBusiness.Tests
             WriteTypes(2);
             Scalar("INSERT INTO Customer (Customer_ID, Region) VALUES ('C1', 'North'); INSERT INTO Customer (Customer_ID, Region) VALUES ('C2', 'South')");
             AddVip("V1", "GOLD", new DateTime(1990, 1, 1));
-            AddGoods("G1", "NIKE");
+            AddGoods("G1,NIKE");
             string[] ids = { "L01", "L02", "L03", "L04", "L05", "L06", "L07", "L08", "L09", "L10", "L11" };
             DataTable header = Table("SPromoEx", HeaderColumns, ids.Select(id => HeaderRow(id, 2)).ToArray());
             header.Rows[1]["LapseDate"] = Day;

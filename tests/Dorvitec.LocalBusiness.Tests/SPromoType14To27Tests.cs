@@ -7,12 +7,11 @@ namespace Dorvitec.LocalBusiness.Tests
 {
     public class SPromoType14To27Tests : SPromoFixture
     {
-        /// <summary>A new database holding goods rows "number,brand,unit price". GoodsBusiness.WriteGoods fails on
-        /// a new file (it runs an empty command when no goods existed), so they go in directly.</summary>
+        /// <summary>A new database holding goods rows "number,brand,unit price".</summary>
         static void NewDb(params string[] rows)
         {
             new GenericBusiness().UpdateDatabase();
-            foreach (string row in rows) Scalar("INSERT INTO Goods (Goods_No, Brand, UnitPrice) VALUES ('" + row.Replace(",", "','") + "')");
+            if (rows.Length > 0) AddGoods(rows);
         }
 
         /// <summary>A member of the given grade, born this month, as the server sends members.</summary>
@@ -176,7 +175,7 @@ namespace Dorvitec.LocalBusiness.Tests
             WritePromo(Header("P22", 22), Props("P22"), Table("SPromoExSpType22", "SPromoID,ConditionQuantity:Int32,SPromoAmount:Decimal",
                 new object[] { "P22", 2, 30m }, new object[] { "P22", 5, 80m }));
             // 3 items reach the 2-item tier: 30 off spread by amount over 200 -> 100-15=85, 50-7.5=42.5, last takes the rest 42.5
-            Assert.Equal(new[] { 85m, 42.5m, 42.5m }, Amounts(Apply(Detail(Line(1, "G1", 1, 100m), Line(2, "G2", 1, 50m), Line(3, "G3", 1, 50m)))));
+            Assert.Equal(new[] { 85m, 42.5m, 42.5m }, Amounts(Apply(Detail(Line(1, "G1", 1, 100m), Line(2, "G2", 1, 50m), Line(3, "G3", 1, 50m)), "")));
         }
 
         [Fact]
@@ -201,7 +200,7 @@ namespace Dorvitec.LocalBusiness.Tests
             WritePromo(Header("P24", 24), Props("P24"), Table("SPromoExSpType24", "SPromoID,ID,Package,Amount:Decimal", new object[] { "P24", "K1", "set", 150m }),
                 Table("SPromoEx24GoodsCondition", "ID,GroupID:Int32,FieldName,Value,Quantity:Int32", new object[] { "K1", 1, "Brand", "A", 1 }, new object[] { "K1", 2, "Brand", "B", 1 }));
             // one A plus one B sell for 150: G1 100/160*150=93.75, G2 the rest 56.25; G3 is outside the bundle
-            Assert.Equal(new[] { 93.75m, 56.25m, 30m }, Amounts(Apply(Detail(Line(1, "G1", 1, 100m), Line(2, "G2", 1, 60m), Line(3, "G3", 1, 30m)))));
+            Assert.Equal(new[] { 93.75m, 56.25m, 30m }, Amounts(Apply(Detail(Line(1, "G1", 1, 100m), Line(2, "G2", 1, 60m), Line(3, "G3", 1, 30m)), "")));
         }
 
         [Fact]
@@ -212,7 +211,7 @@ namespace Dorvitec.LocalBusiness.Tests
             WritePromo(Header("P25", 25), Props("P25"), Rule("SPromoExGoodsCondition", "P25", "Brand", "A"), Rule("SPromoExGoodsContent", "P25", "Brand", "B"),
                 Table("SPromoExSpType25", "SPromoID,ConditionQuantity:Int32,ContentQuantity:Int32,Surcharge:Decimal,Discount:Decimal", new object[] { "P25", 2, 1, 0m, 0.5m }));
             // two A items make one set, which gives one B item at 0.5: 80*0.5=40
-            Assert.Equal(new[] { 100m, 100m, 40m, 80m }, Amounts(Apply(Detail(Line(1, "A1", 1, 100m), Line(2, "A2", 1, 100m), Line(3, "B1", 1, 80m), Line(4, "B2", 1, 80m)))));
+            Assert.Equal(new[] { 100m, 100m, 40m, 80m }, Amounts(Apply(Detail(Line(1, "A1", 1, 100m), Line(2, "A2", 1, 100m), Line(3, "B1", 1, 80m), Line(4, "B2", 1, 80m)), "")));
         }
 
         /// <summary>Two promotions of a type that start on the same day; A lapses first.</summary>

@@ -63,7 +63,7 @@ namespace Dorvitec.LocalBusiness.Tests
         {
             Promo("P7", 7, new[] { "Digits=1" }, Tiers(7, "GroupID:Int32,Goods_No,IsDiscount:Int32,Discount:Decimal,UnitPrice:Decimal",
                 new object[] { "P7", 0, "G1", 0, 1m, 79.94m }, new object[] { "P7", 0, "G2", 1, 0.75m, 0m }));
-            Scalar("INSERT INTO Goods (Goods_No, UnitPrice) VALUES ('G2', 199.9)");
+            AddGoods("G2,,199.9");
             Func<string, string> price = goods => string.Join(",", SPromoEx7.GetGoodsRetailPrice(Day, "C1", goods, "").Rows.Cast<DataRow>().Select(r => r["SPromoID"] + " " + r["RetailPrice"]));
             // fixed 79.94 and 0.75 * 199.9 = 149.925, each to the promotion's 1 digit
             Assert.Equal("P7 79.9", price("G1"));
@@ -76,8 +76,7 @@ namespace Dorvitec.LocalBusiness.Tests
         {
             new GenericBusiness().UpdateDatabase();
             WriteTypes(8);
-            AddGoods("G1", "B");
-            AddGoods("G2", "B");
+            AddGoods("G1,B", "G2,B");
             string[] ids = { "P80", "P81", "P82", "P83" };
             WritePromo(Table("SPromoEx", HeaderColumns, ids.Select(id => HeaderRow(id, 8)).ToArray()),
                 Props("P80", "SuitType=0"), Props("P81", "SuitType=1"), Props("P82", "SuitType=2"), Props("P83", "SuitType=3"),
