@@ -15,13 +15,6 @@ namespace Dorvitec.LocalBusiness.Tests
 
         protected static object[] R(params object[] values) { return values; }
 
-        protected static DataSet Ds(params DataTable[] tables)
-        {
-            var ds = new DataSet();
-            foreach (DataTable t in tables) ds.Tables.Add(t);
-            return ds;
-        }
-
         /// <summary>The rows as "a|b,a|b" for the columns "A|B", in the given sort order.</summary>
         protected static string Col(DataTable dt, string cols, string sort = "")
         {

@@ -135,11 +135,8 @@ namespace Dorvitec.LocalBusiness.Tests
         /// <summary>Goods master rows "number,brand,unit price", loaded as the server sends them.</summary>
         protected static void AddGoods(params string[] rows)
         {
-            DataSet ds = new DataSet();
-            ds.Tables.Add(Table("Goods", "Goods_No,Brand,UnitPrice:Decimal", rows.Select(r => r.Split(','))
+            LoadGoods(Table("Goods", "Goods_No,Brand,UnitPrice:Decimal", rows.Select(r => r.Split(','))
                 .Select(p => new object[] { p[0], p[1], p.Length > 2 ? (object)decimal.Parse(p[2], CultureInfo.InvariantCulture) : DBNull.Value }).ToArray()));
-            foreach (string name in new[] { "GoodsColor", "DictGoodsColor", "GoodsLong" }) ds.Tables.Add(Table(name, "Goods_No"));
-            new GoodsBusiness().WriteGoods(ds);
         }
 
         /// <summary>A member card with its grade and birth date.</summary>

@@ -39,6 +39,19 @@ namespace Dorvitec.LocalBusiness.Tests
             return dt;
         }
 
+        protected static DataSet Ds(params DataTable[] tables)
+        {
+            var ds = new DataSet();
+            foreach (DataTable t in tables) ds.Tables.Add(t);
+            return ds;
+        }
+
+        /// <summary>Loads goods rows as the server sends them, with no colours or lengths.</summary>
+        protected static void LoadGoods(DataTable goods)
+        {
+            new GoodsBusiness().WriteGoods(Ds(goods, Table("GoodsColor", "Goods_No"), Table("DictGoodsColor", "Goods_No"), Table("GoodsLong", "Goods_No")));
+        }
+
         protected static object Scalar(string sql)
         {
             var fact = Common.NewDbProviderFactory();

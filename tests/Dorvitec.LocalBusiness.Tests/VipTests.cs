@@ -15,13 +15,6 @@ namespace Dorvitec.LocalBusiness.Tests
             return new object[] { vip, name, Begin, End, customer, grade, discount, "", false, true, "", "", stamp, "p.jpg" };
         }
 
-        static DataSet Set(params DataTable[] tables)
-        {
-            var ds = new DataSet();
-            foreach (DataTable t in tables) ds.Tables.Add(t);
-            return ds;
-        }
-
         static DataTable Children(params object[][] rows)
         {
             return Table("CustomerVipChildren", "Vip,Name,Sex,BirthDay:DateTime", rows);
@@ -30,22 +23,19 @@ namespace Dorvitec.LocalBusiness.Tests
         /// <summary>Goods rows (number, brand, category in its own case), loaded as the server sends them.</summary>
         static void Goods(params string[] rows)
         {
-            var ds = new DataSet();
-            ds.Tables.Add(Table("Goods", "Goods_No,Brand,Category", rows.Select(r => (object[])r.Split(',')).ToArray()));
-            foreach (string name in new[] { "GoodsColor", "DictGoodsColor", "GoodsLong" }) ds.Tables.Add(Table(name, "Goods_No"));
-            new GoodsBusiness().WriteGoods(ds);
+            LoadGoods(Table("Goods", "Goods_No,Brand,Category", rows.Select(r => (object[])r.Split(',')).ToArray()));
         }
 
         static void Grades(params object[][] rows)
         {
-            new VipGrade().WriteVipGrade(Set(Table("VipGrade", "VipGradeSN:Int32,VipGrade,Discount:Decimal,VipGradeName,IsDefault:Int32", rows)));
+            new VipGrade().WriteVipGrade(Ds(Table("VipGrade", "VipGradeSN:Int32,VipGrade,Discount:Decimal,VipGradeName,IsDefault:Int32", rows)));
         }
 
         /// <summary>Accounts S01 and S02 in use group G1, S03 in G2, as the server sends them.</summary>
         static void Accounts()
         {
             new GenericBusiness().UpdateDatabase();
-            new CustomerBusiness().WriteCustomer(Set(Table("Customer", "Customer_ID,Abbrev,VipUseGroup",
+            new CustomerBusiness().WriteCustomer(Ds(Table("Customer", "Customer_ID,Abbrev,VipUseGroup",
                 new object[] { "S01", "Shop 1", "G1" }, new object[] { "S02", "Shop 2", "g1 " }, new object[] { "S03", "Shop 3", "G2" }), Table("CustomerMachine", "Customer_ID,MachineID")));
         }
 
@@ -55,10 +45,10 @@ namespace Dorvitec.LocalBusiness.Tests
             Accounts();
             var bll = new CustomerVip();
             Assert.Equal(0L, bll.GetMaxCustomerTimestamp());
-            bll.WriteCustomerVip(Set(Table("CustomerVip", MemberCols, Member("V1", "Ann", "S01", "GOLD", 0.9m, 100),
+            bll.WriteCustomerVip(Ds(Table("CustomerVip", MemberCols, Member("V1", "Ann", "S01", "GOLD", 0.9m, 100),
                 Member("V2", "Bob", "S03", "", 0, 300)), Children(new object[] { "V1", "Kid", "M", new DateTime(2015, 5, 1) })));
             // a second download replaces V1 and its children, leaves V2
-            bll.WriteCustomerVip(Set(Table("CustomerVip", MemberCols, Member("V1", "Anna", "S01", "GOLD", 0.85m, 200)),
+            bll.WriteCustomerVip(Ds(Table("CustomerVip", MemberCols, Member("V1", "Anna", "S01", "GOLD", 0.85m, 200)),
                 Children(new object[] { "V1", "Kid2", "F", DBNull.Value })));
             Assert.Equal("Anna|0.85", Scalar("SELECT Name || '|' || Discount FROM CustomerVip WHERE Vip='V1'"));
             Assert.Equal("Kid2", Scalar("SELECT group_concat(Name) FROM CustomerVipChildren"));
@@ -76,12 +66,12 @@ namespace Dorvitec.LocalBusiness.Tests
         {
             Accounts();
             var bll = new CustomerVip();
-            bll.WriteCustomerVip(Set(Table("CustomerVip", MemberCols, Member("V1", "Ann", "S01", "", 1, 100),
+            bll.WriteCustomerVip(Ds(Table("CustomerVip", MemberCols, Member("V1", "Ann", "S01", "", 1, 100),
                 Member("V2", "Bob", "S02", "", 1, 150), Member("V3", "Cy", "S03", "", 1, 300))));
             // first call seeds the sync point from the members of the group's accounts
             Assert.Equal(150L, bll.GetMaxCustomerTimestamp("G1", "S01"));
             Assert.Equal(0L, bll.GetMaxCustomerTimestamp("", "S01"));
-            bll.WriteCustomerVip(Set(Table("CustomerVip", MemberCols, Member("V1", "Anna", "S01", "", 1, 400), Member("V4", "Dan", "S01", "", 1, 500)),
+            bll.WriteCustomerVip(Ds(Table("CustomerVip", MemberCols, Member("V1", "Anna", "S01", "", 1, 400), Member("V4", "Dan", "S01", "", 1, 500)),
                 Children(new object[] { "V4", "Kid", "M", DBNull.Value })), "S01", "G1");
             Assert.Equal(500L, bll.GetMaxCustomerTimestamp("G1", "S01"));
             Assert.Equal(300L, bll.GetMaxCustomerTimestamp("G2", "S01"));
@@ -101,7 +91,7 @@ namespace Dorvitec.LocalBusiness.Tests
             members.Rows[0]["EncryptVIP"] = "X1";
             members.Rows[1]["Posted"] = false;
             var bll = new CustomerVip();
-            bll.WriteCustomerVip(Set(members));
+            bll.WriteCustomerVip(Ds(members));
             Assert.Equal("Ann", bll.GetCustomerVip(" v1 ").Rows[0]["Name"]);
 
             string status;
@@ -117,7 +107,7 @@ namespace Dorvitec.LocalBusiness.Tests
             Assert.Equal("此VIP已过期!", status);
             // unposted cards pass until the option refuses them
             Assert.True(bll.VerifyVip(false, "V2", day, "S01", out status));
-            new OptionsBusiness().WriteOptions(Set(Table("Options", "Name,Data", new object[] { "VIPCannotUseWhenUnPosted", "1" })));
+            new OptionsBusiness().WriteOptions(Ds(Table("Options", "Name,Data", new object[] { "VIPCannotUseWhenUnPosted", "1" })));
             Assert.False(bll.VerifyVip(false, "V2", day, "S01", out status));
             Assert.Equal("此VIP未审核!", status);
             Assert.True(bll.VerifyVip(false, "V1", day, "S01", out status));
@@ -145,7 +135,7 @@ namespace Dorvitec.LocalBusiness.Tests
             for (int i = 0; i < 5; i++) members.Rows[i]["Status"] = states[i];
             members.Rows[3]["Flag"] = true;
             var bll = new CustomerVip();
-            bll.WriteCustomerVip(Set(members));
+            bll.WriteCustomerVip(Ds(members));
             string status;
             var got = new System.Collections.Generic.List<string>();
             foreach (string vip in new[] { "V1", "V2", "V3", "V4", "V5" })
@@ -165,7 +155,7 @@ namespace Dorvitec.LocalBusiness.Tests
             members.Rows[1]["BirthDate"] = new DateTime(1990, 12, 1);
             members.Rows[1]["Tel"] = "0571-8800";
             var bll = new CustomerVip();
-            bll.WriteCustomerVip(Set(members));
+            bll.WriteCustomerVip(Ds(members));
 
             DataTable dt = bll.GetVipInfo(Table("Filter", "ID,DATA", new object[] { "Name", "ann" }, new object[] { "FKCustomer_ID", "s01" },
                 new object[] { "customer_id", "S03" }, new object[] { "tel", DBNull.Value }));
@@ -198,8 +188,8 @@ namespace Dorvitec.LocalBusiness.Tests
         {
             new GenericBusiness().UpdateDatabase();
             Goods("G1,NK,tee", "G2,AD,Tee", "G3,PU,tee", "G4,LN,tee");
-            new CustomerVip().WriteCustomerVip(Set(Table("CustomerVip", MemberCols, Member("V1", "Ann", "", "GOLD", 0.8m, 1), Member("V2", "Bob", "", "", 0, 2))));
-            new VIPGradeDiscountBase().WriteVIPGradeDiscountBase(Set(Table("VIPGradeDiscountBase",
+            new CustomerVip().WriteCustomerVip(Ds(Table("CustomerVip", MemberCols, Member("V1", "Ann", "", "GOLD", 0.8m, 1), Member("V2", "Bob", "", "", 0, 2))));
+            new VIPGradeDiscountBase().WriteVIPGradeDiscountBase(Ds(Table("VIPGradeDiscountBase",
                 "VIPGradeDiscountBaseID,VipGrade,Brand,Category,DiscountUpLimit:Decimal,DiscountDownLimit:Decimal,Discount:Decimal,DiscountAmount:Decimal,Integral:Decimal",
                 new object[] { "R1", "gold", "NK", "tee", 1, 1, 0.8m, 1, 2 },
                 new object[] { "R2", "GOLD", "nk", "tee", 0.9m, 0.7m, 0.7m, 1, 1 },
@@ -207,7 +197,7 @@ namespace Dorvitec.LocalBusiness.Tests
                 new object[] { "R4", "GOLD", "AD", "tee", 0, 0, 0.1m, 0.1m, 9 },
                 new object[] { "R5", "GOLD", "LN", "tee", 0, 0.9m, 0.95m, 1, 1 },
                 new object[] { "R6", "GOLD", "LN", "tee", 0.5m, DBNull.Value, 0.4m, 1, 0.5m })));
-            new VIPGradeIntegralBase().WriteVIPGradeIntegralBase(Set(Table("VIPGradeIntegralBase", "VIPGradeIntegralBaseID,VipGrade,Remark,Discount:Decimal,DiscountAmount:Decimal,Integral:Decimal",
+            new VIPGradeIntegralBase().WriteVIPGradeIntegralBase(Ds(Table("VIPGradeIntegralBase", "VIPGradeIntegralBaseID,VipGrade,Remark,Discount:Decimal,DiscountAmount:Decimal,Integral:Decimal",
                 new object[] { "I1", "GOLD", "", 0.85m, 1, 1.2m })));
 
             Func<string, string, decimal, string> policy = (vip, goods, dpr) =>
