@@ -539,7 +539,7 @@ namespace Dorvitec.LocalBusiness
                         {
                             using (DbCommand cmdda = cnn.CreateCommand())
                             {
-                                cmdda.CommandText = "DELETE FROM [" + dbTableName + "]";
+                                cmdda.CommandText = "DROP TABLE [" + dbTableName + "]";
                                 cmdda.ExecuteNonQuery();
                             }
                         }

@@ -678,17 +678,10 @@ namespace Dorvitec.LocalBusiness
                     sb.Clear();
                     sb.AppendLine("SELECT COUNT(*) FROM [RightBrand] WHERE UserNo=? AND Brand='全部'");
                     sb.Append("");
-                    // Here the brand filter applies to the RightBrand row itself. Brand there is
-                    // '全部', so the '全部' right counts only if '全部' also appears in the customer's
-                    // list.
-                    if (isCheckGoodsList)
-                    {
-                        sb.AppendLine("AND Brand IN (SELECT key FROM UpdateTimeList WHERE Customer_ID=? AND ModuleID = 'Goods')");
-                    }
+                    // The customer's brand list limits the goods query below, not this right.
                     cmd.CommandText = sb.ToString();
                     cmd.Parameters.Clear();
                     cmd.Parameters.Add(paraUser);
-                    if (isCheckGoodsList) cmd.Parameters.Add(paraCustomer);
                     object objCountUser = cmd.ExecuteScalar();
                     int.TryParse(objCountUser.ToString(), out intCount);
                     if (intCount >= 1)
@@ -1014,14 +1007,14 @@ namespace Dorvitec.LocalBusiness
                 intStartNum = bll.GetValue("BarcodeStartNum").Trim();
                 intEndNum = bll.GetValue("BarcodeEndNum").Trim();
                 // Options path: both numbers must be set and non-zero. StartNum is 1-based and
-                // EndNum is used as a length capped at the code length, e.g. start 2, end 5 on
-                // "ABCDEFG" gives "BCDEF".
+                // EndNum is used as a length capped at what is left after the start, e.g. start 2,
+                // end 5 on "ABCDEFG" gives "BCDEF".
                 if (intStartNum != "0" && intStartNum != "" && intEndNum != "0" && intEndNum != "")
                 {
                     int s1 = ConvertService.ConvertToInt(intEndNum);
-                    if (s1 > barcode.Length)
+                    if (s1 > barcode.Length - (ConvertService.ConvertToInt(intStartNum) - 1))
                     {
-                        s1 = barcode.Length;
+                        s1 = barcode.Length - (ConvertService.ConvertToInt(intStartNum) - 1);
                     }
                     return barcode.Substring(ConvertService.ConvertToInt(intStartNum) - 1, s1);
                 }

@@ -45,10 +45,16 @@ namespace Dorvitec.LocalBusiness
                 using (DbCommand cmd = cnn.CreateCommand())
                 {
 					sql = string.Format(StockTable, "", "", "IF NOT EXISTS", sbSql.ToString());
-                    // IF NOT EXISTS leaves an existing table with its old size columns, even if
-                    // the size count has grown since.
+                    // IF NOT EXISTS leaves an existing table with its old size columns, so the
+                    // sizes added since are added as columns.
                     cmd.CommandText = string.Format(StockTable, "", "", "IF NOT EXISTS", sbSql.ToString());
                     cmd.ExecuteNonQuery();
+                    for (int i = 1; i <= iCount; i++)
+                    {
+                        if (new GenericBusiness().ExistsField("CustomerStock", "s" + i)) continue;
+                        cmd.CommandText = string.Format("ALTER TABLE [CustomerStock] ADD [s{0}] INTEGER;", i);
+                        cmd.ExecuteNonQuery();
+                    }
                 }
             }         
         } 

@@ -20,6 +20,11 @@ namespace Dorvitec.LocalBusiness.Tests
             DataTable dt = GenericBusiness.GetTableData("Warehouse", "Warehouse_No,Qty", "ORDER BY Warehouse_No");
             Assert.Equal(new[] { "W3", "W4" }, new[] { dt.Rows[0][0], dt.Rows[1][0] });
 
+            // the server added a column: overwrite makes the table anew
+            bll.WriteTableToDB(Table("W", "Warehouse_No,Name,Qty:Decimal,Size", new object[] { "W5", "Sized", 1, "M" }), "Warehouse");
+            Assert.Equal("W5|M", Scalar("SELECT group_concat(Warehouse_No || '|' || Size) FROM Warehouse"));
+            bll.WriteTableToDB(Table("W", "Warehouse_No,Name,Qty:Decimal", new object[] { "W3", "New", 1 }), "Warehouse");
+
             var update = Table("U", "FieldName,Data,DataType", new object[] { "Qty", "7.5", "numeric" }, new object[] { "Name", " Renamed ", "varchar" });
             new Common().UpdateData("Warehouse", update, "WHERE Warehouse_No='W3'");
             dt = GenericBusiness.GetTableData("Warehouse", "Name,Qty", "AND Warehouse_No='W3'");

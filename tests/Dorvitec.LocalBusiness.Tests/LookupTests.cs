@@ -58,6 +58,9 @@ namespace Dorvitec.LocalBusiness.Tests
             Assert.False(bll.IsExistGoods("C02", "U1", "G1"));
             Assert.True(bll.IsExistGoods("C02", "", "G2"));
             Assert.False(bll.IsExistGoods("C02", "", "G1"));
+            // the all-brands right at a shop with a list: the list limits the goods
+            Assert.True(bll.IsExistGoods("C02", "U2", "G2"));
+            Assert.False(bll.IsExistGoods("C02", "U2", "G1"));
             Assert.Equal("Jet Black|Red", bll.GetGoodsColor("g1", " blk") + "|" + bll.GetGoodsColor("G1", "RED"));
             Assert.Equal("BLK|Jet Black,RED|Red", Col(bll.GetGoodsColor("G1"), "ColorID|Color", "ColorID"));
             Assert.Equal("L1", Col(bll.GetGoodsLong("G1"), "Long"));
@@ -85,6 +88,8 @@ namespace Dorvitec.LocalBusiness.Tests
             Assert.False(bll.IsExistBarcode("C02", "U2", "6900001"));
             new OptionsBusiness().WriteOptions(Ds(Table("Options", "NAME,Data", R("BarcodeStartNum", "3"), R("BarcodeEndNum", "7"))));
             Assert.Equal("6900001", GoodsBusiness.GetBarcodeByOption("U1", "C01", "XX690000199"));
+            // a code typed without the scanner's extra characters: the cut takes what is left
+            Assert.Equal("00001", GoodsBusiness.GetBarcodeByOption("U1", "C01", "6900001"));
         }
 
         [Fact]

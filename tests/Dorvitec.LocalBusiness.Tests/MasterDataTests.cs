@@ -257,6 +257,11 @@ namespace Dorvitec.LocalBusiness.Tests
             Stock.WriteStock(stock);
             Stock.WriteStock(stock);
             Assert.Equal("C01|G1|1|2|3", Scalar("SELECT group_concat(Customer_ID || '|' || Goods_No || '|' || s1 || '|' || s2 || '|' || s3) FROM CustomerStock"));
+            // a fourth size after the table was made
+            new DictSizeBusiness().WriteDictSize(Ds(Table("DictSize", "Size,Size_Class,DisplayIndex:Int32,FieldName",
+                R("S", "A", 1, "S1"), R("M", "A", 2, "S2"), R("L", "A", 3, "S3"), R("XL", "A", 4, "S4"))));
+            Stock.WriteStock(Ds(Table("CustomerStock", "Customer_ID,Goods_No,ColorID,Long,S1:Int32,S2:Int32,S3:Int32,S4:Int32", R("C01", "G1", "RED", "L1", 1, 2, 3, 4))));
+            Assert.Equal("C01|G1|4", Scalar("SELECT group_concat(Customer_ID || '|' || Goods_No || '|' || s4) FROM CustomerStock"));
         }
     }
 }

@@ -223,7 +223,7 @@ namespace Dorvitec.LocalBusiness.Tests
             Goods("G1,NK,tee", "G2,AD,Tee");
             new GenericBusiness().WriteTableToDB(Table("InnerShopDiscount", "Brand,Category,Discount:Decimal,PriceType:Int32",
                 new object[] { "nk", "TEE", 0.9m, 1 }, new object[] { "", "全部", 0.95m, 1 }, new object[] { "NK", "", 0.85m, 2 },
-                new object[] { "AD", "tee", 0.5m, 1 }, new object[] { "NK", "pant", 0.7m, 1 }), "InnerShopDiscount");
+                new object[] { "AD", "tee", 0.5m, 1 }, new object[] { "NK", "pant", 0.7m, 1 }), "InnerShopDiscount", false);
             Func<string, string> rows = goods =>
             {
                 var list = new System.Collections.Generic.List<string>();
