@@ -191,23 +191,27 @@ namespace Dorvitec.LocalBusiness
                                 // counter starts again for the next application.
                                 if (ContinueCondition >= ConditionQuantity)
                                 {
-                                    for (int k = 0; k < SPromoQuantity && k < view1.Count; k++)
+                                    // A flagged gift leaves view1, so the next gift is again
+                                    // view1[0].
+                                    int k = 0;
+                                    for (; k < SPromoQuantity && view1.Count > 0; k++)
                                     {
-                                        checkPrice += ConvertService.ConvertToDecimal(view1[k]["UnitPrice"]);
-                                        if (ConvertService.ConvertToInt(view1[k]["_IsCondition"]) == 1)
+                                        checkPrice += ConvertService.ConvertToDecimal(view1[0]["UnitPrice"]);
+                                        if (ConvertService.ConvertToInt(view1[0]["_IsCondition"]) == 1)
                                         {
                                             // Gift lines that are also main lines are marked -1
                                             // and gift-only lines -2. Both values are picked up by
                                             // the "__Flag=-1 OR __Flag=-2" filter further down.
-                                            view1[k]["__Flag"] = -1;
+                                            view1[0]["__Flag"] = -1;
                                         }
                                         else
                                         {
-                                            view1[k]["__Flag"] = -2;
+                                            view1[0]["__Flag"] = -2;
                                         }
                                     }
-                                    // Adds this tier's surcharge once per application.
-                                    couple = couple + Surcharge;
+                                    // Adds this tier's surcharge once per application that found
+                                    // a gift.
+                                    if (k > 0) couple = couple + Surcharge;
                                     //重新统计
                                     ContinueCondition = 0;
                                 }

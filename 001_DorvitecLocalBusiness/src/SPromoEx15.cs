@@ -310,17 +310,16 @@ namespace Dorvitec.LocalBusiness
                 switch (spType15PriceType)
                 {
                     case 1:
-                        sql = "SELECT SUM(UnitPrice) FROM [{0}] WHERE _IsCondition=1";
+                        sql = "SELECT SUM(UnitPrice*Quantity) FROM [{0}] WHERE _IsCondition=1";
                         break;
                     case 2:
-                        sql = "SELECT SUM(RetailPrice) FROM [{0}] WHERE _IsCondition=1";
+                        sql = "SELECT SUM(RetailPrice*Quantity) FROM [{0}] WHERE _IsCondition=1";
                         break;
                     default:
-                        // PriceType 1 sums UnitPrice and 2 sums RetailPrice; anything else sums
-                        // RetailPriceUP. Only lines marked _IsCondition=1 count. These are unit
-                        // prices, not multiplied by quantity, which differs from the total built
-                        // in ExecSPromoEx.
-                        sql = "SELECT SUM(RetailPriceUP) FROM [{0}] WHERE _IsCondition=1";
+                        // PriceType 1 sums UnitPrice and 2 sums RetailPrice times Quantity;
+                        // anything else sums Amount, as ExecSPromoEx totals the bill. Only lines
+                        // marked _IsCondition=1 count.
+                        sql = "SELECT SUM(Amount) FROM [{0}] WHERE _IsCondition=1";
                         break;
                 }
                 // The detail table name is formatted directly into the SQL, so it must be a valid

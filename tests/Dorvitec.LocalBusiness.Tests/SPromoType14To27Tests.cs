@@ -73,13 +73,13 @@ namespace Dorvitec.LocalBusiness.Tests
             Member("V1", "GOLD");
             WriteTypes(15);
             DataTable band = Table("SPromoExSpType15", "SPromoID,VipGrade,MinAmount:Decimal,MaxAmount:Decimal,Discount:Decimal,IntegralAmount:Decimal",
-                new object[] { "P15", "GOLD", 100m, 300m, 0.9m, 0m }, new object[] { "Q15", "GOLD", 500m, 1000m, 0.8m, 0m });
+                new object[] { "P15", "GOLD", 150m, 300m, 0.9m, 0m }, new object[] { "Q15", "GOLD", 500m, 1000m, 0.8m, 0m });
             WritePromo(Header("P15", 15), Header("Q15", 15), Props("P15", "PriceType=0"), Props("Q15", "PriceType=0"), band);
-            DataTable detail = Detail(Line(1, "G1", 1, 120m), Line(2, "G2", 1, 80m));
+            DataTable detail = Detail(Line(1, "G1", 2, 60m), Line(2, "G2", 1, 80m));
             detail.Columns.Add("CurrentShopID");
             detail.Columns.Add("DiscountPrice", typeof(decimal));
             detail.Columns.Add("DpDiscount", typeof(decimal));
-            // a bill of 120+80=200 is in P15's band (100..300) only, not in Q15's (500..1000)
+            // a bill of 2*60+80=200 is in P15's band (150..300) only, not in Q15's (500..1000)
             Assert.Equal(new[] { "P15" }, Ids(SPromoEx.GetSPromoExList(Day, "C1", detail, "V1")));
             // every line at 0.9: 108, 72
             Assert.Equal(new[] { 108m, 72m }, Amounts(Apply(detail, "V1")));

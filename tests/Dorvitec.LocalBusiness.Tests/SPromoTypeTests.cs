@@ -155,6 +155,12 @@ namespace Dorvitec.LocalBusiness.Tests
             Promo("P1", 1, new[] { "MinPay=1" }, Tiers(1, "ConditionQuantity:Int32,Surcharge:Decimal,SPromoQuantity:Int32", new object[] { "P1", 1, 10m, 1 }));
             // buy 1 (100), the other line is the gift for the tier's surcharge 10
             Assert.Equal(new[] { 100m, 10m }, Amounts(Apply(Detail(Line(1, "G1", 1, 100m), Line(2, "G2", 1, 60m)), "")));
+            // buy 1, get 1 for 12 on three lines: buy 130, the dearest other line is the gift; 50 finds no gift left
+            Promo("P1", 1, new[] { "MinPay=1" }, Tiers(1, "ConditionQuantity:Int32,Surcharge:Decimal,SPromoQuantity:Int32", new object[] { "P1", 1, 12m, 1 }));
+            Assert.Equal(new[] { 130m, 12m, 50m }, Amounts(Apply(Detail(Line(1, "G1", 1, 130m), Line(2, "G2", 1, 85m), Line(3, "G3", 1, 50m)), "")));
+            // buy 1, get 2 for 20: both other lines are gifts, 10 each
+            Promo("P1", 1, new[] { "MinPay=1" }, Tiers(1, "ConditionQuantity:Int32,Surcharge:Decimal,SPromoQuantity:Int32", new object[] { "P1", 1, 20m, 2 }));
+            Assert.Equal(new[] { 130m, 10m, 10m }, Amounts(Apply(Detail(Line(1, "G1", 1, 130m), Line(2, "G2", 1, 85m), Line(3, "G3", 1, 50m)), "")));
         }
 
         [Fact]
