@@ -1012,11 +1012,12 @@ namespace Dorvitec.LocalBusiness
                 if (intStartNum != "0" && intStartNum != "" && intEndNum != "0" && intEndNum != "")
                 {
                     int s1 = ConvertService.ConvertToInt(intEndNum);
-                    if (s1 > barcode.Length - (ConvertService.ConvertToInt(intStartNum) - 1))
+                    int start = ConvertService.ConvertToInt(intStartNum) - 1;
+                    if (s1 > barcode.Length - start)
                     {
-                        s1 = barcode.Length - (ConvertService.ConvertToInt(intStartNum) - 1);
+                        s1 = barcode.Length - start;
                     }
-                    return barcode.Substring(ConvertService.ConvertToInt(intStartNum) - 1, s1);
+                    return barcode.Substring(start, s1);
                 }
             }
             else
