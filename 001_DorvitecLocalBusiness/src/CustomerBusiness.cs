@@ -170,7 +170,7 @@ namespace Dorvitec.LocalBusiness
 
                         #region 通道优惠 ChannelOption
                         // Existing customer channel options are removed for every downloaded
-                        // customer even when the download has no ChannelOptions table. ChannelID
+                        // customer only when the download has a ChannelOptions table. ChannelID
                         // is compared exactly, without UPPER/RTRIM.
                         string sql = string.Format(
                                     @"DELETE FROM [ChannelOptions]
@@ -180,9 +180,10 @@ namespace Dorvitec.LocalBusiness
 
                         cmd.CommandText = sql;
                         cmd.Transaction = trans;
-                        cmd.ExecuteNonQuery();
+                        if (dsCustomer.Tables.Contains("ChannelOptions"))
+                            cmd.ExecuteNonQuery();
 
-                        // When this table is absent, options deleted just above are not restored.
+                        // When this table is absent, existing local options are kept.
                         if (dsCustomer.Tables.Contains("ChannelOptions"))//防止未升级服务器
                         {
                             DataTable channelOption = dsCustomer.Tables["ChannelOptions"];

@@ -186,6 +186,9 @@ namespace Dorvitec.LocalBusiness.Tests
             Assert.Equal(800L, bll.GetMaxCustomerTimestamp());
             Assert.Equal("NIKE|0.9", Col(bll.GetCustomerBrandMarketPlaceDiscount("C01"), "Brand|Discount"));
             Assert.Equal("01", ChannelOptions.GetCustomerValue("C01", "Cust_CustomerRetailPayment"));
+            // a server that sends no ChannelOptions table leaves the local options alone
+            bll.WriteCustomer(Ds(Table("Customer", "Customer_ID,Abbrev,_UpdateTimestamp:Double", R("C01", "Shop 1", 900.0)), Table("CustomerMachine", "Customer_ID,MachineID")));
+            Assert.Equal("01", ChannelOptions.GetCustomerValue("C01", "Cust_CustomerRetailPayment"));
         }
 
         [Fact]
