@@ -98,6 +98,8 @@ namespace Dorvitec.LocalBusiness
             var dtCustomerVip = dsCustomerVip.Tables["CustomerVip"];
             // Picture is never copied to the local table.
             if (dtCustomerVip.Columns.Contains("Picture")) dtCustomerVip.Columns.Remove("Picture");
+            // The staging and local Name columns are NOT NULL, so a member sent without a name gets "".
+            foreach (DataRow row in dtCustomerVip.Select("Name IS NULL")) row["Name"] = "";
 
             var dbProviderFactory = Common.NewDbProviderFactory();
             using (var conn = dbProviderFactory.CreateConnection())
@@ -178,6 +180,8 @@ namespace Dorvitec.LocalBusiness
             var dtCustomerVip = dsCustomerVip.Tables["CustomerVip"];
             var dtCustomerVipChildren = dsCustomerVip.Tables["CustomerVipChildren"];
             if (dtCustomerVip.Columns.Contains("Picture")) dtCustomerVip.Columns.Remove("Picture");
+            // The staging and local Name columns are NOT NULL, so a member sent without a name gets "".
+            foreach (DataRow row in dtCustomerVip.Select("Name IS NULL")) row["Name"] = "";
            
             var dbProviderFactory = Common.NewDbProviderFactory();
             using (var conn = dbProviderFactory.CreateConnection())

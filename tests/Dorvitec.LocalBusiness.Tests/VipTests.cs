@@ -78,6 +78,9 @@ namespace Dorvitec.LocalBusiness.Tests
             Assert.Equal("Anna", bll.GetCustomerVip("v1").Rows[0]["Name"]);
             Assert.Equal(4L, Scalar("SELECT COUNT(*) FROM CustomerVip"));
             Assert.Equal("V4:Kid", Scalar("SELECT Vip || ':' || Name FROM CustomerVipChildren"));
+            // a member sent without a name is stored with an empty one
+            bll.WriteCustomerVip(Ds(Table("CustomerVip", MemberCols, Member("V5", null, "S01", "", 1, 600)), Children()), "S01", "G1");
+            Assert.Equal("", Scalar("SELECT Name FROM CustomerVip WHERE Vip='V5'"));
         }
 
         [Fact]
