@@ -80,12 +80,12 @@ namespace Dorvitec.LocalBusiness
                     StringBuilder sql = new StringBuilder();
                     sql.AppendLine("SELECT s.FieldName FROM DictSize s");
                     sql.AppendLine("INNER JOIN Goods g ON s.Size_Class=g.Size_Class");
-                    sql.AppendLine(string.Format("WHERE RTRIM(s.Size)=? AND g.Goods_No=?"));
+                    sql.AppendLine(string.Format("WHERE RTRIM(s.Size) COLLATE NOCASE=? AND g.Goods_No=?"));
                     cmd.CommandText = sql.ToString();
 
                     //Padding parameters
                     DbParameter parameter = factory.CreateParameter();
-                    // Size is trimmed and upper-cased. The column is NOCASE, so the case change
+                    // Size is trimmed and upper-cased. The comparison is NOCASE, so the case change
                     // does not alter which row matches.
                     parameter.Value = size.Trim().ToUpper();
                     cmd.Parameters.Add(parameter);
@@ -128,7 +128,7 @@ namespace Dorvitec.LocalBusiness
                     cmd.Parameters.Add(paramater);
 
                     // RTRIM lets stored values with trailing spaces match the trimmed parameter.
-                    cmd.CommandText = "SELECT * FROM [DictSize] WHERE (RTRIM(size_class))=?";
+                    cmd.CommandText = "SELECT * FROM [DictSize] WHERE (RTRIM(size_class) COLLATE NOCASE)=?";
 
                     DbDataAdapter adapter = factory.CreateDataAdapter();
 
