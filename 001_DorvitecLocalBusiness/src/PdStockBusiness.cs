@@ -32,7 +32,7 @@ namespace Dorvitec.LocalBusiness
             #region PdStockDetail数据格式化
 
             //克隆PdStockDetail
-            DataTable dtPdStockDetail = dsPdStock.Tables["PdStockDetail"].Copy();
+            DataTable dtPdStockDetail = dsPdStock.Tables.Contains("PdStockDetail") ? dsPdStock.Tables["PdStockDetail"].Copy() : new DataTable();
             //添加Data字段
             dtPdStockDetail.Columns.Add("Data");
             //Data字段存放S1..Sn数值
@@ -65,7 +65,8 @@ namespace Dorvitec.LocalBusiness
             {
                 // The S columns are dropped so the copied table's columns line up with the
                 // temporary detail table that Common.UpdateData fills.
-                dtPdStockDetail.Columns.Remove("S" + i.ToString());
+                if (dsPdStock.Tables.Contains("PdStockDetail"))
+                    dtPdStockDetail.Columns.Remove("S" + i.ToString());
             }
 
             #endregion
