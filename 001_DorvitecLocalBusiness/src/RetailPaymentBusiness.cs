@@ -87,11 +87,11 @@ namespace Dorvitec.LocalBusiness
                         Common.UpdateData(dbFactory, dbConnection, "ing_RetailPayment", dsRetailPayment.Tables["RetailPayment"]);
 
                         sbTableColumn.Length = 0;
-                        sbTableColumn.AppendLine("DROP TABLE [RetailPayment];");
+                        sbTableColumn.AppendLine("DROP TABLE IF EXISTS [RetailPayment];");
                         sbTableColumn.AppendFormat(newTableSql, "", "");
                         sbTableColumn.AppendLine("");
-                        // DROP without IF EXISTS fails on a database with no RetailPayment table,
-                        // which rolls back the transaction.
+                        // DROP uses IF EXISTS, so a database with no RetailPayment table yet
+                        // still gets the table created and filled.
                         sbTableColumn.AppendLine(string.Format("INSERT INTO [RetailPayment] SELECT * FROM [{0}RetailPayment];", "ing_"));
 
                         //重建正式表并从临时表复制数据
