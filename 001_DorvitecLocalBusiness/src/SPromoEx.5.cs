@@ -81,11 +81,11 @@ namespace Dorvitec.LocalBusiness
                             DELETE FROM [SPromoExSpType19] WHERE SPromoID IN (SELECT SPromoID FROM [SPromoEx] a WHERE a.Cancel=1);
                             DELETE FROM [SPromoExSpType22] WHERE SPromoID IN (SELECT SPromoID FROM [SPromoEx] a WHERE a.Cancel=1);
                             DELETE FROM [SPromoExSpType23] WHERE SPromoID IN (SELECT SPromoID FROM [SPromoEx] a WHERE a.Cancel=1);
-                            DELETE FROM [SPromoExSpType24] WHERE SPromoID IN (SELECT SPromoID FROM [SPromoEx] a WHERE a.Cancel=1);
                             DELETE FROM [SPromoEx24GoodsCondition] WHERE ID IN (SELECT b.ID FROM [SPromoEx] a 
                                                                                       INNER JOIN SPromoExSpType24 b ON a.SpromoID = b.SpromoID
                                                                                       --INNER JOIN SPromoEx24GoodsCondition c ON b.ID = c.ID 
                                                                                       WHERE a.Cancel=1);
+                            DELETE FROM [SPromoExSpType24] WHERE SPromoID IN (SELECT SPromoID FROM [SPromoEx] a WHERE a.Cancel=1);
                             DELETE FROM [SPromoExSpType25] WHERE SPromoID IN (SELECT SPromoID FROM [SPromoEx] a WHERE a.Cancel=1);
 
                             DELETE FROM [SPromoExOverlap] WHERE SPromoID IN (SELECT SPromoID FROM [SPromoEx] a WHERE a.Cancel=1);
