@@ -59,9 +59,11 @@ namespace Dorvitec.LocalBusiness
                     DataSet ds = new DataSet();
                     using (DbCommand cmd = connection.CreateCommand())
                     {
-                        cmd.CommandText = string.Format(@"SELECT SPromoID,Manual_ID,SPromoTypeID,SPromoType,Description,Remark,
-                            Priority,SameID,BalanceDiscount,0 IsManual
-                        FROM [{0}]", templateID);
+                        cmd.CommandText = @"SELECT A.SPromoID,A.Manual_ID,A.SPromoTypeID,B.SPromoType,A.Description,A.Remark,
+                            A.Priority,'' SameID,A.BalanceDiscount,0 IsManual
+                        FROM SPromoEx A
+                            INNER JOIN SPromoExType B ON A.SPromoTypeID=B.SPromoTypeID
+                        WHERE A.Cancel=0 AND A.Posted=1";
                         DbDataAdapter da = factory.CreateDataAdapter();
                         da.SelectCommand = cmd;
                         da.Fill(ds);
