@@ -687,7 +687,7 @@ namespace Dorvitec.LocalBusiness
                         }
                         // An exchange line, or any other type that does not start with '促销', ends
                         // up as plain '促销'.
-                        if (saleType.Equals("换货"))
+                        else if (saleType.Equals("换货"))
                         {
                             dr["lSale"] = defaultSaleType;
                         }
