@@ -47,8 +47,8 @@ namespace Dorvitec.LocalBusiness
                     dv.Sort = "UnitPrice ASC";
                 else
                     dv.Sort = "RetailPrice ASC";
-                // Throws when no line qualifies, because dv[0] does not exist on an empty view.
-                int centerAutoId = ConvertService.ConvertToInt(dv[0].Row["AutoID"]);
+                // When no line qualifies, the view is empty and no cheapest line is taken.
+                int centerAutoId = dv.Count > 0 ? ConvertService.ConvertToInt(dv[0].Row["AutoID"]) : 0;
                 //是不是偶数
                 bool isOdd = dv.Count % 2 == 0;
 
