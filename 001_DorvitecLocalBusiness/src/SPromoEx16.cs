@@ -76,8 +76,8 @@ namespace Dorvitec.LocalBusiness
          )
         {
 
-            // Trim runs before the empty check, so a null vip throws instead of returning false.
-            vip = vip.Trim().ToUpper();
+            // A null vip is treated as empty, so the check returns false.
+            vip = (vip ?? string.Empty).Trim().ToUpper();
             if (string.IsNullOrEmpty(vip)) return false;
             #region 检验是否符合
             DataTable vipTable = GenericBusiness.GetTableData("CustomerVip", "VipGrade,BirthDate", string.Format("AND Vip='{0}' ", vip.Replace("'", "''")));
