@@ -166,6 +166,9 @@ namespace Dorvitec.LocalBusiness
                         // Only content lines that UpdateSaleStatus marked as promoted, with lSale
                         // starting with '促销', take a share of the surcharge.
                         dv.RowFilter = @"lSale LIKE '促销%' AND _IsContent=1";
+                        totalPriceOfUnits = 0.0M;
+                        for (int i = 0; i < dv.Count; i++)
+                            totalPriceOfUnits += ConvertService.ConvertToDecimal(dv[i]["Amount"]);
                         for (int i = 0; i < dv.Count; i++)
                         {
                             DataRowView drv = dv[i];
@@ -179,10 +182,9 @@ namespace Dorvitec.LocalBusiness
                             }
                             else
                             {
-                                // This divides by zero if every promoted unit price is 0. The
-                                // share is the line amount over the sum of unit prices, so it is
-                                // only proportional when the quantities are equal.
-                                decimal deno = amount / totalPriceOfUnits;
+                                // The share is the line amount over the sum of the promoted line
+                                // amounts. If that sum is 0, the surcharge is split evenly.
+                                decimal deno = totalPriceOfUnits != 0m ? amount / totalPriceOfUnits : 1m / dv.Count;
                                 decimal ratio = Common.ConvertToDecimal(discountPriceType, deno * surcharge);
 
                                 // A discountDigit of -1 means no extra rounding. Any other value
