@@ -26,7 +26,7 @@ namespace Dorvitec.LocalBusiness
         /// </summary>
         public static bool CheckSPromoEx(System.Data.Common.DbProviderFactory fact, System.Data.Common.DbConnection cnn, string spromoID, string tbDetail, string vip)
         {
-            vip = vip.Trim().ToUpper();
+            vip = (vip ?? string.Empty).Trim().ToUpper();
 
             if (string.IsNullOrEmpty(vip)) return false;
 

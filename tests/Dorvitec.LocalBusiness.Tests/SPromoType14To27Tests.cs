@@ -163,6 +163,8 @@ namespace Dorvitec.LocalBusiness.Tests
             DataTable detail = Detail(Line(1, "G1", 1, 150m));
             Assert.Equal(new[] { "P21" }, Ids(SPromoEx.GetSPromoExList(Day, "C1", detail, "V1")));
             Assert.Empty(Ids(SPromoEx.GetSPromoExList(Day, "C1", detail, "V2")));
+            // a sale without a member is not listed
+            Assert.Empty(Ids(SPromoEx.GetSPromoExList(Day, "C1", detail, null)));
             // the sale itself keeps its price
             Assert.Equal(new[] { 150m }, Amounts(Apply(detail, "V1")));
         }
