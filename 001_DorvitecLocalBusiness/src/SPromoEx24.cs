@@ -77,9 +77,9 @@ namespace Dorvitec.LocalBusiness
 
                     SPromoEx.UpdateSaleStatus(spromoID, dp);
                     SPromoEx.CalByDiscountPrice(dp, discountDigit, discountPriceType);
-                    // totalUp drops by the line's Amount after CalByDiscountPrice has run, so the
-                    // remainder depends on what that call writes back to Amount.
-                    totalUp -= ConvertService.ConvertToDecimal(dp["Amount"]);
+                    // totalUp drops by the discount given to the line after CalByDiscountPrice has
+                    // run, so the remainder reflects what that call writes back to RetailPriceUP.
+                    totalUp -= ConvertService.ConvertToDecimal(dp["RetailPriceUP"]);
 
                     cont++;
                 }
