@@ -171,7 +171,7 @@ namespace Dorvitec.LocalBusiness
                     // Under the normal price way, the grant is capped by the condition amount left
                     // over after the thresholds, and the smaller of the two values becomes both
                     // contentAmount and coilAmount.
-                    contentAmount = amount - newOriginalAmount;
+                    contentAmount = loopExec ? amount : amount - newOriginalAmount;
                     if (contentAmount> coilAmount)
                     {
                         contentAmount = coilAmount;

@@ -37,6 +37,9 @@ namespace Dorvitec.LocalBusiness.Tests
             Promo("P4", 4, new string[0], Tiers(4, "ConditionAmount:Decimal,Surcharge:Decimal,SPromoAmount:Decimal", new object[] { "P4", 200m, 0m, 30m }));
             // 250 >= 200: 30 off by share, 150-30*150/250=132, 100-(30-18)=88
             Assert.Equal(new[] { 132m, 88m }, Amounts(Apply(Detail(Line(1, "G1", 1, 150m), Line(2, "G2", 1, 100m)), "")));
+            // repeated with PriceWay 1: 250 takes the tier 100 twice; the 50 left caps the 60 off, cut from the smaller line first
+            WritePromo(Header("P4L", 4), Props("P4L", "LoopCalculate=1", "PriceWay=1"), Tiers(4, "ConditionAmount:Decimal,Surcharge:Decimal,SPromoAmount:Decimal", new object[] { "P4L", 100m, 0m, 30m }));
+            Assert.Equal(new[] { 150m, 50m }, Amounts(Apply(Detail(Line(1, "G1", 1, 150m), Line(2, "G2", 1, 100m)), "", "P4L")));
         }
 
         [Fact]
