@@ -104,6 +104,8 @@ namespace Dorvitec.LocalBusiness
                             spromoAmount += spa;
                             surchargeAmount += surcharge;
                             totalAmount -= conditionAmount;
+                            if (conditionAmount <= .0m)
+                                break;
                         }
                     }
                 }
@@ -196,7 +198,7 @@ namespace Dorvitec.LocalBusiness
                                 decimal buftAmount = rate * surchargeAmount;
                                 if (discountDigit != -1)
                                     buftAmount = Math.Round(buftAmount, discountDigit, MidpointRounding.AwayFromZero);
-                                buftAmount = Common.ConvertToDecimal(discountPriceType, ((rate * surchargeAmount)));
+                                buftAmount = Common.ConvertToDecimal(discountPriceType, buftAmount);
                                 subCharge += buftAmount;
                                 drv["Amount"] = amoun + buftAmount;
                             }
