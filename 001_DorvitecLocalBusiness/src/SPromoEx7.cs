@@ -80,6 +80,7 @@ namespace Dorvitec.LocalBusiness
                 {
                     string speID = string.Empty;
                     int gid = 0;
+                    object balanceDiscount = DBNull.Value;
 
                     // Step 1 only runs when no type 2 rows exist, so the view has no filter and
                     // holds only type 1 rows. Their TakeEffectDate is on or before the date, so
@@ -125,6 +126,7 @@ namespace Dorvitec.LocalBusiness
                             {
                                 speID = ConvertService.ConvertToString(row["SPromoID"]);
                                 gid = ConvertService.ConvertToInt(row["GroupID"]);
+                                balanceDiscount = row["BalanceDiscount"];
                                 days = day;
                             }
                         }
@@ -133,6 +135,7 @@ namespace Dorvitec.LocalBusiness
                     {
                         speID = ConvertService.ConvertToString(dataType2View[0]["SPromoID"]);
                         gid = ConvertService.ConvertToInt(dataType2View[0]["GroupID"]);
+                        balanceDiscount = dataType2View[0]["BalanceDiscount"];
                     }
 
                     //获取商品的折扣
@@ -151,7 +154,7 @@ namespace Dorvitec.LocalBusiness
                     dr["VipNotDiscount"] = ("1" == SPromoEx.GetPropValue(speID, "VipNotDiscount"));
                     dr["VipNotIntegral"] = ("1" == SPromoEx.GetPropValue(speID, "VipNotIntegral"));
                     dr["RestoreDpPrice"] = ("1" == SPromoEx.GetPropValue(speID, "RestoreDpPrice"));
-                    dr["BalanceDiscount"] = dataType2View[0]["BalanceDiscount"];
+                    dr["BalanceDiscount"] = balanceDiscount;
                     dt.Rows.Add(dr);
 
                     DataRow row1 = tableGoods.Rows[0];
