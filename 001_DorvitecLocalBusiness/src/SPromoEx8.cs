@@ -43,10 +43,11 @@ namespace Dorvitec.LocalBusiness
                 //生成CONTENT条件检查表
                 new GenericBusiness().WriteTableToDB(fact, cnn, null, tb, tbDetail, true, true);
 
-                // Early return leaves the "_sn" column on the table; only the later return paths
-                // remove their helper columns.
+                // Early return removes the "_sn" column; the later return paths also remove
+                // their helper columns.
                 if (!CheckSPromoEx(fact, cnn, spromoID, tbDetail,vip))
                 {
+                    tb.Columns.Remove("_sn");
                     return ds;
                 }
 
@@ -94,6 +95,8 @@ namespace Dorvitec.LocalBusiness
                         DataTable orgDetail = ds.Tables["Detail"];
                         if (orgDetail.Columns.Contains("_OriDiscount"))
                             orgDetail.Columns.Remove("_OriDiscount");
+                        if (orgDetail.Columns.Contains("_sn"))
+                            orgDetail.Columns.Remove("_sn");
                         return ds;
                     }
                 }
@@ -173,7 +176,7 @@ namespace Dorvitec.LocalBusiness
                         //先计算销售价合计
                         decimal calAmount = 0.0M;
                         // An amountTotal of zero (no selected goods in the sale, or all priced at
-                        // zero) makes the division below throw.
+                        // zero) spreads the price evenly over the goods.
                         decimal amountTotal = ConvertService.ConvertToDecimal(tbGoods.Compute("SUM(UnitPrice)", string.Empty));
                         for (int i = 0; i < tbGoods.Rows.Count; i++)
                         {
@@ -183,7 +186,7 @@ namespace Dorvitec.LocalBusiness
                                 dr["RetailPrice"] = price - calAmount;
                             else
                             {
-                                dr["RetailPrice"] = Common.ConvertToDecimal(discountPriceType, ConvertService.ConvertToDecimal(dr["UnitPrice"]) / amountTotal * price);
+                                dr["RetailPrice"] = Common.ConvertToDecimal(discountPriceType, amountTotal == 0 ? price / tbGoods.Rows.Count : ConvertService.ConvertToDecimal(dr["UnitPrice"]) / amountTotal * price);
                                 calAmount += ConvertService.ConvertToDecimal(dr["RetailPrice"]);
                             }
                         }                        
@@ -333,6 +336,8 @@ namespace Dorvitec.LocalBusiness
                         DataTable orgDetail = ds.Tables["Detail"];
                         if (orgDetail.Columns.Contains("_OriDiscount"))
                             orgDetail.Columns.Remove("_OriDiscount");
+                        if (orgDetail.Columns.Contains("_sn"))
+                            orgDetail.Columns.Remove("_sn");
                         return ds;
                     }
 
@@ -388,7 +393,7 @@ namespace Dorvitec.LocalBusiness
                                 for (int i = 0; i < dv.Count; )
                                 {
                                     //不满足最低购件数
-                                    if (i + spromoQuantity > dv.Count)
+                                    if (spromoQuantity <= 0 || i + spromoQuantity > dv.Count)
                                         break;
                                                                      
                                     for (int j = 0; j < spromoQuantity; j++, i++)
@@ -501,7 +506,7 @@ namespace Dorvitec.LocalBusiness
                     }
 
                 }
-                // Helper columns are removed only on this path and the no-match paths, so the
+                // Helper columns are removed on this path and the early-return paths, so the
                 // table keeps the shape the caller passed in.
                 DataTable orgDetail2 = ds.Tables["Detail"];
                 if (orgDetail2.Columns.Contains("_OriDiscount"))
