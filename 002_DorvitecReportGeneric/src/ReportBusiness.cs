@@ -219,9 +219,8 @@ namespace Dorvitec.Report.Generic
 			String moduleID, 
 			WSDorvitecReport.RightType rightType) 
 		{
-			// This proxy gets no timeout, credential header or Url rewrite, unlike the proxies
-			// built by GetWebServiceReference.
-			WSDorvitecReport.DorvitecReport reportService = new WSDorvitecReport.DorvitecReport();
+			// This proxy is built by GetWebServiceReference, like the other report calls.
+			WSDorvitecReport.DorvitecReport reportService = GetWebServiceReference();
 			return reportService.IsHasRight(userNo, moduleID, rightType);
 		}
 		
