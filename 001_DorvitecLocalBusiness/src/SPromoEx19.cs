@@ -107,7 +107,7 @@ namespace Dorvitec.LocalBusiness
         {
             // The code is normalised before the empty check, so a code of only spaces is rejected.
             // A null code is not handled here.
-            vip = vip.Trim().ToUpper();
+            vip = (vip ?? string.Empty).Trim().ToUpper();
             if (string.IsNullOrEmpty(vip)) return false;
 
             //检查vip是否存在

@@ -297,8 +297,8 @@ namespace Dorvitec.LocalBusiness
             }
             if (iRequirementQty > iQuantity)
                 return false;
-            // A null vip throws here. Callers must pass an empty string when there is no member.
-            vip = vip.Trim().ToUpper();
+            // A null vip counts as no member, the same as an empty one.
+            vip = (vip ?? string.Empty).Trim().ToUpper();
             if (!string.IsNullOrEmpty(vip))
             {
                 int day = -1;	//纪念日 -1 表示 每日

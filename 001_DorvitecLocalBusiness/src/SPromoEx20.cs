@@ -228,7 +228,7 @@ namespace Dorvitec.LocalBusiness
         /// </summary>
         public static bool CheckSPromoEx(System.Data.Common.DbProviderFactory fact, System.Data.Common.DbConnection cnn, string spromoID, string tbDetail, string vip)
         {
-            vip = vip.Trim().ToUpper();
+            vip = (vip ?? string.Empty).Trim().ToUpper();
             if (string.IsNullOrEmpty(vip)) return false;
 
             DataTable dt = GenericBusiness.GetTableData("CustomerVip", "VipGrade", string.Format("AND Vip='{0}' ", vip.Replace("'", "''")));

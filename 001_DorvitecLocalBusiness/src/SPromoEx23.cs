@@ -35,7 +35,7 @@ namespace Dorvitec.LocalBusiness
         {
             int ckChectTimes = 0;
             StringBuilder sb = new StringBuilder();
-            vip = vip.Trim().ToUpper();
+            vip = (vip ?? string.Empty).Trim().ToUpper();
             if (string.IsNullOrEmpty(vip)) return false;
 
             DataTable dtVipInfo = GenericBusiness.GetTableData("CustomerVip"

@@ -463,7 +463,7 @@ namespace Dorvitec.LocalBusiness
             }
 
             // 会员生日检查
-            vip = vip.Trim().ToUpper();
+            vip = (vip ?? string.Empty).Trim().ToUpper();
             if (!string.IsNullOrEmpty(vip))
             {
                 int iComare = -1;
