@@ -117,12 +117,14 @@ namespace Dorvitec.LocalBusiness
                         decimal amount = ConvertService.ConvertToDecimal(rw["SPromoAmount"]);
                         // Greedy reuse of tiers: with tiers 5→30 and 2→10 and 9 qualifying items,
                         // 5 gives 30, then 2 twice gives 20, total 50 over 9 items. A tier with
-                        // ConditionQuantity 0 or less would never exit this loop.
+                        // ConditionQuantity 0 or less is taken once, so the loop always ends.
                         while (iQty >= qty)
                         {
                             iCondition += qty;
                             dPromoAmount += amount;
                             iQty -= qty;
+                            if (qty <= 0)
+                                break;
                         }
                     }
                 }

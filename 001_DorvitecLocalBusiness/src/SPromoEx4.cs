@@ -118,13 +118,15 @@ namespace Dorvitec.LocalBusiness
                         decimal spromoAmount = ConvertService.ConvertToDecimal(dr["SPromoAmount"]);
                         // Example: amount 250 with one tier of 100 → 20 adds 200 to
                         // newOriginalAmount, 40 to coilAmount, and leaves 50. A ConditionAmount of
-                        // zero or less would make this loop never end.
+                        // zero or less is taken once, so the loop always ends.
                         while (amount >= conditionAmount)
                         {
                             newOriginalAmount += conditionAmount;
                             coilAmount += spromoAmount;
                             surchargeAmount += surcharge;
                             amount = amount - conditionAmount;
+                            if (conditionAmount <= .0m)
+                                break;
                         }
                     }
                 }
