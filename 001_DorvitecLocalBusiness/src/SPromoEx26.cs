@@ -45,6 +45,7 @@ namespace Dorvitec.LocalBusiness {
                 if (isMatch) {
                     string s = string.Empty;
                     int gid = 0;
+                    object balanceDiscount = DBNull.Value;
                     if (result1 == 1) {
                         int dValue = -1;
                         DateTime minDate = DateTime.MinValue;
@@ -70,12 +71,14 @@ namespace Dorvitec.LocalBusiness {
                             if (dValue > newDValue || dValue == -1) {
                                 s = Torvoza.Core.ConvertService.ConvertToString(drTemp["SPromoID"]);
                                 gid = Torvoza.Core.ConvertService.ConvertToInt(drTemp["GroupID"]);
+                                balanceDiscount = drTemp["BalanceDiscount"];
                                 dValue = newDValue;
                             }
                         }
                     } else {
                         s = Torvoza.Core.ConvertService.ConvertToString(dvTemp[0]["SPromoID"]);
                         gid = Torvoza.Core.ConvertService.ConvertToInt(dvTemp[0]["GroupID"]);
+                        balanceDiscount = dvTemp[0]["BalanceDiscount"];
                     }
 
                     DataTable dtGoods = GetGoodsPriceTable(fact, cnn, s, goodsNo, colorID);
@@ -90,9 +93,7 @@ namespace Dorvitec.LocalBusiness {
                     drNew["VipNotDiscount"] = "1" == SPromoEx.GetPropValue(s, "VipNotDiscount");
                     drNew["VipNotIntegral"] = "1" == SPromoEx.GetPropValue(s, "VipNotIntegral");
                     drNew["RestoreDpPrice"] = "1" == SPromoEx.GetPropValue(s, "RestoreDpPrice");
-                    // BalanceDiscount is read from the first row of the filtered view, not looked
-                    // up by the chosen SPromoID.
-                    drNew["BalanceDiscount"] = dvTemp[0]["BalanceDiscount"];
+                    drNew["BalanceDiscount"] = balanceDiscount;
                     result.Rows.Add(drNew);
                     DataRow rowTemp = dtGoods.Rows[0];
                     bool isDiscount = Torvoza.Core.ConvertService.ConvertToBool(rowTemp["IsDiscount"]);

@@ -58,6 +58,7 @@ namespace Dorvitec.LocalBusiness
 
                 string spromoID = String.Empty;
                 int gid = 0;
+                object balanceDiscount = DBNull.Value;
                 if (dateType == 1)
                 {
                     #region 日期段比较
@@ -92,6 +93,7 @@ namespace Dorvitec.LocalBusiness
                         {
                             spromoID = row["SPromoID"].ConvertToString();
                             gid = row["GroupID"].ConvertToInt();
+                            balanceDiscount = row["BalanceDiscount"];
                             gapEnd = n;
                         }
                     }
@@ -101,6 +103,7 @@ namespace Dorvitec.LocalBusiness
                 {
                     spromoID = v[0]["SPromoID"].ConvertToString();
                     gid = v[0]["GroupID"].ConvertToInt();
+                    balanceDiscount = v[0]["BalanceDiscount"];
                 }
 
                 DataTable tGoodsSpType = GetGoodsPriceTable(fact, cnn, spromoID, goodsNo, Long, colorID, Size);
@@ -120,7 +123,7 @@ namespace Dorvitec.LocalBusiness
                 r2["VipNotDiscount"] = ("1" == SPromoEx.GetPropValue(spromoID, "VipNotDiscount"));
                 r2["VipNotIntegral"] = ("1" == SPromoEx.GetPropValue(spromoID, "VipNotIntegral"));
                 r2["RestoreDpPrice"] = ("1" == SPromoEx.GetPropValue(spromoID, "RestoreDpPrice"));
-                r2["BalanceDiscount"] = v[0]["BalanceDiscount"];
+                r2["BalanceDiscount"] = balanceDiscount;
                 rtn.Rows.Add(r2);
 
                 // Only the first price row is used if the rule has several rows for the same
