@@ -123,9 +123,9 @@ namespace Dorvitec.LocalBusiness
 
                 using (DbCommand cmd = cn.CreateCommand())
                 {
-                    DbParameter paramater = factory.CreateParameter();
-                    paramater.Value = size_class.Trim().ToUpper();
-                    cmd.Parameters.Add(paramater);
+                    DbParameter parameter = factory.CreateParameter();
+                    parameter.Value = size_class.Trim().ToUpper();
+                    cmd.Parameters.Add(parameter);
 
                     // RTRIM lets stored values with trailing spaces match the trimmed parameter.
                     cmd.CommandText = "SELECT * FROM [DictSize] WHERE (RTRIM(size_class) COLLATE NOCASE)=?";

@@ -190,15 +190,15 @@ namespace Dorvitec.LocalBusiness
             // Quantity 4 give 25 before the price rounding chosen by discountPriceType is applied.
             decimal amount = dr["Amount"].ConvertToDecimal();
             int qty = dr["Quantity"].ConvertToInt();
-            decimal retialPriceUP;
+            decimal retailPriceUP;
             // A zero quantity gives a price of 0, which avoids dividing by zero.
             if (qty == 0)
-                retialPriceUP = 0M;
+                retailPriceUP = 0M;
             else
             {
-                retialPriceUP = Common.ConvertToDecimal(discountPriceType, amount / qty);
+                retailPriceUP = Common.ConvertToDecimal(discountPriceType, amount / qty);
             }
-            dr["RetailPriceUP"] = retialPriceUP;
+            dr["RetailPriceUP"] = retailPriceUP;
             decimal retailPrice = dr["RetailPrice"].ConvertToDecimal();
             // Without a list price there is nothing to compare with, so the discount is stored as
             // 0.
@@ -209,14 +209,14 @@ namespace Dorvitec.LocalBusiness
                 // A discountDigit of -1 means the ratio is stored unrounded. For example, a price
                 // of 8 against a list price of 10 gives 0.8.
                 if (discountDigit == -1)
-                    dr["Discount"] = retialPriceUP / retailPrice;
+                    dr["Discount"] = retailPriceUP / retailPrice;
                 else
-                    dr["Discount"] = Math.Round(retialPriceUP / retailPrice, discountDigit, MidpointRounding.AwayFromZero);
+                    dr["Discount"] = Math.Round(retailPriceUP / retailPrice, discountDigit, MidpointRounding.AwayFromZero);
             }
             // The amount is recomputed from the rounded unit price, so it can differ slightly from
             // the amount that was read in. It is always rounded to 2 places, with halves rounded
             // away from zero.
-            dr["Amount"] = Math.Round(retialPriceUP * qty, 2, MidpointRounding.AwayFromZero);
+            dr["Amount"] = Math.Round(retailPriceUP * qty, 2, MidpointRounding.AwayFromZero);
             return dr;
         }
 
@@ -231,22 +231,22 @@ namespace Dorvitec.LocalBusiness
         {
             // This is used after each scheme and at the end. The stored discounted price is the
             // value everything else is derived from.
-            decimal retialPriceUP = dr["RetailPriceUP"].ConvertToDecimal();
-            retialPriceUP = Common.ConvertToDecimal(discountPriceType, retialPriceUP);
-            dr["RetailPriceUP"] = retialPriceUP;
+            decimal retailPriceUP = dr["RetailPriceUP"].ConvertToDecimal();
+            retailPriceUP = Common.ConvertToDecimal(discountPriceType, retailPriceUP);
+            dr["RetailPriceUP"] = retailPriceUP;
             int qty = dr["Quantity"].ConvertToInt();
             // The amount follows the rounded price times the whole-number quantity, rounded to 2
             // places.
-            dr["Amount"] = Math.Round(retialPriceUP * qty, 2, MidpointRounding.AwayFromZero);
+            dr["Amount"] = Math.Round(retailPriceUP * qty, 2, MidpointRounding.AwayFromZero);
             decimal retailPrice = dr["RetailPrice"].ConvertToDecimal();
             if (retailPrice == 0)
                 dr["Discount"] = 0;
             else
             {
                 if (discountDigit == -1)
-                    dr["Discount"] = retialPriceUP / retailPrice;
+                    dr["Discount"] = retailPriceUP / retailPrice;
                 else
-                    dr["Discount"] = Math.Round(retialPriceUP / retailPrice, discountDigit, MidpointRounding.AwayFromZero);
+                    dr["Discount"] = Math.Round(retailPriceUP / retailPrice, discountDigit, MidpointRounding.AwayFromZero);
             }
             return dr;
         }
@@ -271,20 +271,20 @@ namespace Dorvitec.LocalBusiness
                 dr["Discount"] = discount;
             }
             decimal retailPrice = dr["RetailPrice"].ConvertToDecimal();
-            decimal retialPriceUP;
+            decimal retailPriceUP;
             // Without a list price, the discounted price and the amount both become 0.
             if (retailPrice == 0)
             {
-                retialPriceUP = 0;
+                retailPriceUP = 0;
                 dr["RetailPriceUP"] = 0;
             }
             else
             {
-                retialPriceUP = Common.ConvertToDecimal(discountPriceType, discount * retailPrice);
-                dr["RetailPriceUP"] = retialPriceUP;
+                retailPriceUP = Common.ConvertToDecimal(discountPriceType, discount * retailPrice);
+                dr["RetailPriceUP"] = retailPriceUP;
             }
             int qty = dr["Quantity"].ConvertToInt();
-            dr["Amount"] = Math.Round(retialPriceUP * qty, 2, MidpointRounding.AwayFromZero);
+            dr["Amount"] = Math.Round(retailPriceUP * qty, 2, MidpointRounding.AwayFromZero);
             return dr;
         }
 
@@ -470,9 +470,7 @@ namespace Dorvitec.LocalBusiness
                     ds.Tables.Remove("Detail");
                     ds.Tables.Add(tempDetail.Copy());
 
-                    // The "LoopCalculate" property value of "1" is what gets passed as
-                    // noSpecPrice.
-                    bool noSpecPrice = GetPropValue(spromoID, "LoopCalculate") == "1";
+                    bool loopExec = GetPropValue(spromoID, "LoopCalculate") == "1";
 
                     #region 计算重叠折扣
                     //用于反复计算,统一结账折扣
@@ -522,70 +520,70 @@ namespace Dorvitec.LocalBusiness
                     switch (spromoTypeID)
                     {
                         case (int)enumSPromoTabType.每满X送Y:
-                            ds = SPromoEx1.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx1.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         case (int)enumSPromoTabType.每件优惠Y:
-                            ds = SPromoEx2.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx2.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         case (int)enumSPromoTabType.买X送Y:
-                            ds = SPromoEx3.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx3.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         case (int)enumSPromoTabType.买X赠送Y第二件X折:
-                            ds = SPromoEx4.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx4.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         case (int)enumSPromoTabType.每满X送Y红点积分:
-                            ds = SPromoEx5.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx5.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         case (int)enumSPromoTabType.每满X现金支付奖励红点积分:
-                            ds = SPromoEx6.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx6.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         case (int)enumSPromoTabType.每件优惠Y限定额X:
-                            ds = SPromoEx8.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx8.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         case (int)enumSPromoTabType.买X次送Y件:
-                            ds = SPromoEx9.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx9.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         case (int)enumSPromoTabType.买X送Y积分  :
-                            ds = SPromoEx10.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx10.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         case (int)enumSPromoTabType.买满X加Y元换购Z:
-                            ds = SPromoEx11.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx11.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         case (int)enumSPromoTabType.买X送红点积分:
-                            ds = SPromoEx12.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx12.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         case (int)enumSPromoTabType.满X元送小票兑换券:
-                            ds = SPromoEx13.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx13.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         case (int)enumSPromoTabType.使用大票兑换小票:
-                            ds = SPromoEx14.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx14.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         case (int)enumSPromoTabType.设置比例折扣:
-                            ds = SPromoEx15.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx15.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         case (int)enumSPromoTabType.买X系列Y项指定特价:
-                            ds = SPromoEx16.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx16.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         case (int)enumSPromoTabType.买指定商品送券:
-                            ds = SPromoEx17.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx17.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         case (int)enumSPromoTabType.两件以上指定价:
-                            ds = SPromoEx19.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx19.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         case (int)enumSPromoTabType.每件加Y元换购Z:
-                            ds = SPromoEx20.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx20.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         case (int)enumSPromoTabType.满X元每Y元送红点积分:
-                            ds = SPromoEx22.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx22.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         case (int)enumSPromoTabType.指定X商品加Y元换购Z:
-                            ds = SPromoEx23.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx23.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         case (int)enumSPromoTabType.小票兑换大票:
-                            ds = SPromoEx24.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx24.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         case (int)enumSPromoTabType.买满X元每Y元送Z:
-                            ds = SPromoEx25.ExecSPromoEx(spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, out theDiscount);
+                            ds = SPromoEx25.ExecSPromoEx(spromoID, ds, vip, loopExec, discountDigit, discountPriceType, out theDiscount);
                             break;
                         default://其他情况，检查客户端是否需要执行一些特殊的促销方案
                             // Unknown types are looked up in an optional plugin assembly by the
@@ -603,7 +601,7 @@ namespace Dorvitec.LocalBusiness
                                         // theDiscount is copied into the argument array, so a
                                         // value the plugin writes to that slot is not read back
                                         // into the local variable.
-                                        object[] arg = new object[] { spromoID, ds, vip, noSpecPrice, discountDigit, discountPriceType, theDiscount };
+                                        object[] arg = new object[] { spromoID, ds, vip, loopExec, discountDigit, discountPriceType, theDiscount };
                                         try
                                         {
                                             ds = (DataSet)methodinfo.Invoke(obj, arg);

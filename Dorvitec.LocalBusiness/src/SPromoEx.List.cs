@@ -654,7 +654,7 @@ namespace Dorvitec.LocalBusiness
                 // The option must be exactly "1" for only the best promotion to be kept.
                 if (bll.GetValue("SpromoOverlapOnlyHighest").Equals("1"))
                 {
-                    var r = FilterOnlyjHighest(dtPromo);
+                    var r = FilterOnlyHighest(dtPromo);
                     dtPromo = r;
                 }
 
@@ -670,7 +670,7 @@ namespace Dorvitec.LocalBusiness
         /// </summary>
         /// <param name="dtList"></param>
         /// <returns></returns>
-        private static DataTable FilterOnlyjHighest(DataTable dtList)
+        private static DataTable FilterOnlyHighest(DataTable dtList)
         {
             List<string> ids = new List<string>();
             List<int> ssts = new List<int>();

@@ -30,8 +30,8 @@ namespace Dorvitec.LocalBusiness
             //如果需要回算
             if ("1" == SPromoEx.GetPropValue(spromoID, "RestoreDpPrice"))
             {                
-                DataColumn dprux = new DataColumn("AutoID", Type.GetType("System.Int32"));
-                tb.Columns.Add(dprux);
+                DataColumn autoID = new DataColumn("AutoID", Type.GetType("System.Int32"));
+                tb.Columns.Add(autoID);
                 // A temporary row number puts column 0 in a known place, so the cheapest line can
                 // be identified after sorting.
                 tb.Columns["AutoID"].SetOrdinal(0);
@@ -50,13 +50,13 @@ namespace Dorvitec.LocalBusiness
                 // When no line qualifies, the view is empty and no cheapest line is taken.
                 int centerAutoId = dv.Count > 0 ? ConvertService.ConvertToInt(dv[0].Row["AutoID"]) : 0;
                 //是不是偶数
-                bool isOdd = dv.Count % 2 == 0;
+                bool isEven = dv.Count % 2 == 0;
 
                 foreach (DataRow dr in tb.Rows)
                 {
                     if (ConvertService.ConvertToBool(dr["_IsCondition"]))
                     {
-                        if (!isOdd && ConvertService.ConvertToInt(dr["AutoID"]) == centerAutoId)
+                        if (!isEven && ConvertService.ConvertToInt(dr["AutoID"]) == centerAutoId)
                         {
                             continue;
                         }

@@ -183,24 +183,24 @@ namespace Dorvitec.LocalBusiness
                         for (int i = 0; i < dv.Count; i++)
                         {
                             DataRowView drv = dv[i];
-                            decimal amoun = ConvertService.ConvertToDecimal(drv["Amount"]);
+                            decimal amount = ConvertService.ConvertToDecimal(drv["Amount"]);
                             if (i == dv.Count - 1)
                             {
                                 // The last promoted line takes whatever surcharge is left after
                                 // the earlier lines' rounded shares, so the shares always add up
                                 // to the full surcharge. Example: surcharge 10 over three lines
                                 // with shares 3.33 and 3.33 leaves 3.34 for the last.
-                                drv["Amount"] = amoun + (_surchargeSurplus - subCharge);
+                                drv["Amount"] = amount + (_surchargeSurplus - subCharge);
                             }
                             else
                             {
-                                decimal rate = amoun / bufSpRate;
-                                decimal buftAmount = rate * surchargeAmount;
+                                decimal rate = amount / bufSpRate;
+                                decimal share = rate * surchargeAmount;
                                 if (discountDigit != -1)
-                                    buftAmount = Math.Round(buftAmount, discountDigit, MidpointRounding.AwayFromZero);
-                                buftAmount = Common.ConvertToDecimal(discountPriceType, buftAmount);
-                                subCharge += buftAmount;
-                                drv["Amount"] = amoun + buftAmount;
+                                    share = Math.Round(share, discountDigit, MidpointRounding.AwayFromZero);
+                                share = Common.ConvertToDecimal(discountPriceType, share);
+                                subCharge += share;
+                                drv["Amount"] = amount + share;
                             }
                             SPromoEx.CalByAmount(drv.Row, discountDigit, discountPriceType);
                             drv.EndEdit();
@@ -234,12 +234,12 @@ namespace Dorvitec.LocalBusiness
                                 // A zero sum of promoted amounts yields a zero share instead of a
                                 // division by zero.
                                 decimal rate = (bufSpRate == decimal.Zero ? decimal.Zero : amount / bufSpRate);
-                                decimal buftAmount = ConvertService.ConvertToDecimal(rate * amountBalance);
+                                decimal share = ConvertService.ConvertToDecimal(rate * amountBalance);
                                 if (discountDigit != -1)
-                                    buftAmount = Math.Round(buftAmount, discountDigit, MidpointRounding.AwayFromZero);
-                                buftAmount = Common.ConvertToDecimal(discountPriceType, buftAmount);
-                                subAmount += buftAmount;
-                                amount -= buftAmount;
+                                    share = Math.Round(share, discountDigit, MidpointRounding.AwayFromZero);
+                                share = Common.ConvertToDecimal(discountPriceType, share);
+                                subAmount += share;
+                                amount -= share;
                             }
                             drv["Amount"] = amount;
                             SPromoEx.CalByAmount(drv.Row, discountDigit, discountPriceType);
