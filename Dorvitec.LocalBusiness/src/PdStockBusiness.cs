@@ -13,7 +13,7 @@ namespace Dorvitec.LocalBusiness
     public class PdStockBusiness
     {
         private const string TEMP = "TEMP";
-        private const string SPLIT = "jdoe_";
+        private const string TempTablePrefix = "jdoe_";
 
         /// <summary>
         /// Replaces the whole sheet with the one in dsPdStock, inside one transaction. Only the
@@ -155,7 +155,7 @@ namespace Dorvitec.LocalBusiness
             [JiZhangDate] DATE  NULL,
             [JiZhangOperator] VARCHAR(50)  NULL,
             [PartStocktake] INTEGER
-            )", TEMP, SPLIT);
+            )", TEMP, TempTablePrefix);
                         comm.ExecuteNonQuery();
 
                         Thread.Sleep(1);
@@ -169,7 +169,7 @@ namespace Dorvitec.LocalBusiness
 [Grade] VARCHAR(50)  NULL,
 [Quantity] INTEGER  NULL,
 [Explain] VARCHAR(500)  NULL
-)", TEMP, SPLIT);
+)", TEMP, TempTablePrefix);
                         comm.ExecuteNonQuery();
 
                         Thread.Sleep(1);
@@ -182,7 +182,7 @@ namespace Dorvitec.LocalBusiness
 [ColorID] VARCHAR(50)  NULL,
 [Long] VARCHAR(50)  NULL,
 [Data] VARCHAR(500)  NULL
-)", TEMP, SPLIT);
+)", TEMP, TempTablePrefix);
                         comm.ExecuteNonQuery();
 
                         Thread.Sleep(1);
@@ -194,15 +194,15 @@ namespace Dorvitec.LocalBusiness
                         // checks the same names, so a missing table is neither staged nor
                         // inserted.
                         if (dsPdStock.Tables.Contains("PdStock"))
-                            Common.UpdateData(factory, conn, "jdoe_PdStock", dsPdStock.Tables["PdStock"]);
+                            Common.UpdateData(factory, conn, TempTablePrefix + "PdStock", dsPdStock.Tables["PdStock"]);
 
                         if (dsPdStock.Tables.Contains("PdStockGoods"))
-                            Common.UpdateData(factory, conn, "jdoe_PdStockGoods", dsPdStock.Tables["PdStockGoods"]);
+                            Common.UpdateData(factory, conn, TempTablePrefix + "PdStockGoods", dsPdStock.Tables["PdStockGoods"]);
 
                         // The detail rows come from the reformatted copy holding Data, not from
                         // the original table with S1..Sn.
                         if (dsPdStock.Tables.Contains("PdStockDetail"))
-                            Common.UpdateData(factory, conn, "jdoe_PdStockDetail", dtPdStockDetail);
+                            Common.UpdateData(factory, conn, TempTablePrefix + "PdStockDetail", dtPdStockDetail);
 
                         #endregion
 
@@ -214,13 +214,13 @@ namespace Dorvitec.LocalBusiness
                         // This depends on the column order in the staging tables matching the real
                         // ones.
                         if (dsPdStock.Tables.Contains("PdStock"))
-                            sb.AppendLine(string.Format("INSERT INTO [PdStock] SELECT * FROM [{0}PdStock];", SPLIT));
+                            sb.AppendLine(string.Format("INSERT INTO [PdStock] SELECT * FROM [{0}PdStock];", TempTablePrefix));
 
                         if (dsPdStock.Tables.Contains("PdStockGoods"))
-                            sb.AppendLine(string.Format("INSERT INTO [PdStockGoods] SELECT * FROM [{0}PdStockGoods];", SPLIT));
+                            sb.AppendLine(string.Format("INSERT INTO [PdStockGoods] SELECT * FROM [{0}PdStockGoods];", TempTablePrefix));
 
                         if (dsPdStock.Tables.Contains("PdStockDetail"))
-                            sb.AppendLine(string.Format("INSERT INTO [PdStockDetail](PdStockID,PdStockGoodsID,ColorID,Long,Data) SELECT PdStockID,PdStockGoodsID,ColorID,Long,Data FROM [{0}PdStockDetail];", SPLIT));
+                            sb.AppendLine(string.Format("INSERT INTO [PdStockDetail](PdStockID,PdStockGoodsID,ColorID,Long,Data) SELECT PdStockID,PdStockGoodsID,ColorID,Long,Data FROM [{0}PdStockDetail];", TempTablePrefix));
 
                         comm.CommandText = sb.ToString();
                         comm.ExecuteNonQuery();
