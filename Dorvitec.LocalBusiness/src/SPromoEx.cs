@@ -8,7 +8,7 @@ namespace Dorvitec.LocalBusiness
     {
         /// <summary>
         /// Template for String.Format with three slots: {0} goes after CREATE (for example TEMP or
-        /// empty), {1} prefixes the table name (for example a schema such as "temp." or empty), and
+        /// empty), {1} prefixes the table name inside its quotes (for example "tmp_" or empty), and
         /// {2} sits before the name (for example IF NOT EXISTS or empty). Every constant in this
         /// class uses the same slot order, so callers can format any of them with one set of
         /// arguments.
