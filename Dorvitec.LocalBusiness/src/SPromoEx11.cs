@@ -13,7 +13,7 @@ namespace Dorvitec.LocalBusiness
     {
         public static DataSet  ExecSPromoEx(string spromoID, DataSet ds, string vip,bool loopExec, int discountDigit, int discountPriceType, out decimal discountAmount)
         {
-            discountAmount = (decimal)0.0;
+            discountAmount = 0.0M;
             
             return ds;
         }

@@ -19,14 +19,14 @@ namespace Dorvitec.LocalBusiness
 
         public static DataSet ExecSPromoEx(string spromoID, DataSet ds, string vip, bool loopExec, int discountDigit, int discountPriceType, out decimal discountAmount)
         {
-            discountAmount = (decimal)0.0;
+            discountAmount = 0.0M;
 
             // Points redemption depends on a member grade, so a sale without a member card is
             // returned unchanged.
             if (string.IsNullOrEmpty(vip)) return ds;
 
             DataTable dt = ds.Tables["Detail"];
-            discountAmount = (decimal)0.0;
+            discountAmount = 0.0M;
             if (dt != null && dt.Rows.Count > 0 
                 && dt.Columns.Contains("lSale"))//是否退换货行
             {

@@ -15,7 +15,7 @@ namespace Dorvitec.LocalBusiness
         public static DataSet  ExecSPromoEx(string spromoID, DataSet ds, string vip,bool loopExec, int discountDigit, int discountPriceType, out decimal discountAmount)
         {
             DataTable dt = ds.Tables["Detail"];
-            discountAmount = (decimal)0.0;
+            discountAmount = 0.0M;
             ///之前CheckSPromoEx已经执行，标识满足条件的商品
             /// 读取促销条件
             /// 按优惠条件金额从大到小排序，找到第一个条件钱少于满足条件商品金额， 获取满足条件的金额和折扣
@@ -73,9 +73,9 @@ namespace Dorvitec.LocalBusiness
                     groupSales = ConvertService.ConvertToDecimal(dt.Compute("SUM(Amount)", "_IsCondition=1"));
                 }
 
-                decimal potionDiscount = ((decimal)0.0);
-                decimal potionSurcharge = ((decimal)0.0);
-                decimal potionCondition = ((decimal)0.0);
+                decimal potionDiscount = 0.0M;
+                decimal potionSurcharge = 0.0M;
+                decimal potionCondition = 0.0M;
 
                 ///对比找出满足条件的值次商品集合
                 foreach (DataRow potionDr in potionData.Rows)
@@ -93,7 +93,7 @@ namespace Dorvitec.LocalBusiness
                 }
 
                 ///修改成交价=UnitPrice*折扣
-                decimal amountTotal = (decimal)0.0;
+                decimal amountTotal = 0.0M;
 
                 DataRow[] drsJoinSale = dt.Select("_IsContent=1");                
                 foreach (DataRow row in drsJoinSale)
@@ -115,7 +115,7 @@ namespace Dorvitec.LocalBusiness
                 }
 
                 ///追平差值(负差值)
-                if (potionSurcharge != (decimal)0.0)
+                if (potionSurcharge != 0.0M)
                 {
 
                     // The surcharge is split across the promotion lines in proportion to each
@@ -124,7 +124,7 @@ namespace Dorvitec.LocalBusiness
                     // surcharge of 10 over amounts 30 and 70 gives 3, and then 10 − 3 = 7.
                     decimal llAmount = potionSurcharge;//之前加价
 
-                    decimal llTotalAmount = (decimal)0.0;//之后加价
+                    decimal llTotalAmount = 0.0M;//之后加价
                     DataView dv = dt.DefaultView;
                     dv.RowFilter = "lSale LIKE '促销%' AND _IsContent=1";
                     for (int i = 0; i < dv.Count; i++)
