@@ -178,14 +178,13 @@ namespace Dorvitec.LocalBusiness
                                         AND EXISTS (SELECT * FROM [{0}Customer] a WHERE [ChannelOptions].ChannelID=a.Customer_ID);
                                     ", TableNamePrefix);
 
-                        cmd.CommandText = sql;
-                        cmd.Transaction = trans;
-                        if (dsCustomer.Tables.Contains("ChannelOptions"))
-                            cmd.ExecuteNonQuery();
-
                         // When this table is absent, existing local options are kept.
                         if (dsCustomer.Tables.Contains("ChannelOptions"))//防止未升级服务器
                         {
+                            cmd.CommandText = sql;
+                            cmd.Transaction = trans;
+                            cmd.ExecuteNonQuery();
+
                             DataTable channelOption = dsCustomer.Tables["ChannelOptions"];
                             cmd.CommandText = string.Format(@"CREATE {0} TABLE {2} '{1}ChannelOptions' (
             'OptionType' VARCHAR,'ChannelID' VARCHAR,'Name' VARCHAR,'Data' VARCHAR
