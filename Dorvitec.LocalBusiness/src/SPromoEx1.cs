@@ -134,6 +134,7 @@ namespace Dorvitec.LocalBusiness
                         int realSpromoQuantity = 0;
                         decimal conditionSurcharge = 0.0M;
                         decimal TotalPrice0 = 0.0M;
+                        object[] bestFlags = null;
                         int i = 0;
                         // For each tier the sale can meet, this simulates which gift lines would
                         // be picked and keeps the tier whose picked gifts have the highest
@@ -230,9 +231,14 @@ namespace Dorvitec.LocalBusiness
                                 realSpromoQuantity = SPromoQuantity;
                                 conditionSurcharge = Surcharge;
                                 CoupleTotalPrice = couple;
+                                bestFlags = new object[dtDetail.Rows.Count];
+                                for (int r = 0; r < bestFlags.Length; r++) bestFlags[r] = dtDetail.Rows[r]["__Flag"];
                             }
                             i++;
                         }
+                        // Puts back the best tier's flags, which a later tier's simulation overwrote.
+                        if (bestFlags != null)
+                            for (int r = 0; r < bestFlags.Length; r++) dtDetail.Rows[r]["__Flag"] = bestFlags[r];
 
                         int matchConditionQuantity = 0;
                         int matchSpromoQuantity = 0;
@@ -266,13 +272,14 @@ namespace Dorvitec.LocalBusiness
                             else
                             {
                                 // The division is done on int before widening to decimal, so the
-                                // result is already truncated, for example 7 / 3 gives 2.
+                                // result is already truncated, for example 7 / 3 gives 2. The
+                                // smaller of the main and gift multiples limits the applications.
                                 decimal conditionTimes = TConditionQuantity / ConditionQuantity;
-                                decimal spromoTimes = CurrentConditionQuantity / SPromoQuantity;
+                                decimal spromoTimes = CurrentContentQuantity / SPromoQuantity;
                                 if (conditionTimes <= spromoTimes)
-                                    times = (int)spromoTimes;
-                                else
                                     times = (int)conditionTimes;
+                                else
+                                    times = (int)spromoTimes;
                             }
                             GetRealCount = true;
                             break;
@@ -323,13 +330,13 @@ namespace Dorvitec.LocalBusiness
                                 count1++;
                             }
 
-                            // When GoodsSpromoType is not "1", the main items are also repriced at
-                            // their discount price.
+                            // When GoodsSpromoType is not "1", the main items of the picked
+                            // applications are also repriced at their discount price.
                             if (SPromoEx.GetPropValue(spromoID, "GoodsSpromoType") != "1")
                             {
                                 DataView viewConditon = new DataView(dtDetail);
                                 viewConditon.RowFilter = "_IsCondition = 1";
-                                for (int m = matchSpromoQuantity; m <= viewConditon.Count; m++)
+                                for (int m = 1; m <= viewConditon.Count && m <= times * matchConditionQuantity; m++)
                                 {
                                     DataRow drCondition = viewConditon[m - 1].Row;
                                     // With PriceType 1 the main item is priced from UnitPrice, so
@@ -401,7 +408,7 @@ namespace Dorvitec.LocalBusiness
                         view2.Sort = "_IsCondition DESC,UnitPrice DESC";
 
                         decimal total = 0;
-                        // Only lines flagged as gifts by the tier simulation share
+                        // Only lines flagged as gifts in the best tier's simulation share
                         // CoupleTotalPrice.
                         view12.RowFilter = "__Flag=-1 OR __Flag=-2"; //只算参与活动的
                         if (view12.Count >= 1)
@@ -495,6 +502,9 @@ namespace Dorvitec.LocalBusiness
                                 realSpromoQuantity = times * spromoQuantity;
                             }
                         }
+                        // Outside repeat mode the offer is applied at most once.
+                        else if (times > 0)
+                            times = 1;
                         decimal price = 0.0M;
                         // This uses the table's DefaultView, so the filter and sort set here stay
                         // on dtDetail after the method returns.

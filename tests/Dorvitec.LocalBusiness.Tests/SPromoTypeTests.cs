@@ -13,6 +13,11 @@ namespace Dorvitec.LocalBusiness.Tests
             Promo("P1", 1, new string[0], Tiers(1, "ConditionQuantity:Int32,Surcharge:Decimal,SPromoQuantity:Int32", new object[] { "P1", 2, 10m, 1 }));
             // buy 2 (100, 80), the cheapest third line is the gift for the surcharge 10
             Assert.Equal(new[] { 100m, 80m, 10m }, Amounts(Apply(Detail(Line(1, "G1", 1, 100m), Line(2, "G2", 1, 80m), Line(3, "G3", 1, 50m)), "")));
+            // MaxPay buy 1, get 1 free, not repeated: one application, so 40 is the gift and only 60 its main line
+            Promo("P1", 1, new[] { "MaxPay=1" }, Tiers(1, "ConditionQuantity:Int32,Surcharge:Decimal,SPromoQuantity:Int32", new object[] { "P1", 1, 0m, 1 }));
+            DataSet ds = Apply(Detail(Line(1, "G1", 1, 100m), Line(2, "G2", 1, 80m), Line(3, "G3", 1, 60m), Line(4, "G4", 1, 40m)), "");
+            Assert.Equal(new[] { 100m, 80m, 60m, 0m }, Amounts(ds));
+            Assert.Equal(new[] { "销售", "销售", "促销", "促销" }, ds.Tables["Detail"].Rows.Cast<DataRow>().Select(r => r["StatusDesc"].ToString()).ToArray());
         }
 
         [Fact]
@@ -164,6 +169,22 @@ namespace Dorvitec.LocalBusiness.Tests
             // buy 1, get 2 for 20: both other lines are gifts, 10 each
             Promo("P1", 1, new[] { "MinPay=1" }, Tiers(1, "ConditionQuantity:Int32,Surcharge:Decimal,SPromoQuantity:Int32", new object[] { "P1", 1, 20m, 2 }));
             Assert.Equal(new[] { 130m, 10m, 10m }, Amounts(Apply(Detail(Line(1, "G1", 1, 130m), Line(2, "G2", 1, 85m), Line(3, "G3", 1, 50m)), "")));
+            // buy 2 A, get 3 B for 30 beats buy 1, get 1 for 10 (gifts 120 to 90): all three B lines are gifts, 10 each
+            AddGoods("A1,A", "A2,A", "B1,B", "B2,B", "B3,B", "A3,A", "A4,A");
+            DataTable condition = Table("SPromoExGoodsCondition", "SPromoID,GroupID:Int32,FieldName,Value", new object[] { "P1", 1, "Brand", "A" });
+            DataTable content = Table("SPromoExGoodsContent", "SPromoID,GroupID:Int32,FieldName,Value", new object[] { "P1", 1, "Brand", "B" });
+            Promo("P1", 1, new[] { "MinPay=1" }, condition, content, Tiers(1, "ConditionQuantity:Int32,Surcharge:Decimal,SPromoQuantity:Int32",
+                new object[] { "P1", 2, 30m, 3 }, new object[] { "P1", 1, 10m, 1 }));
+            Assert.Equal(new[] { 100m, 100m, 10m, 10m, 10m }, Amounts(Apply(Detail(Line(1, "A1", 1, 100m), Line(2, "A2", 1, 100m), Line(3, "B1", 1, 50m), Line(4, "B2", 1, 40m), Line(5, "B3", 1, 30m)), "")));
+            // repeated buy 2, get 1 free: two A lines make one application, so only the dearest B line is free
+            Promo("P1", 1, new[] { "MinPay=1", "LoopCalculate=1" }, condition, content, Tiers(1, "ConditionQuantity:Int32,Surcharge:Decimal,SPromoQuantity:Int32", new object[] { "P1", 2, 0m, 1 }));
+            Assert.Equal(new[] { 100m, 100m, 0m, 40m, 30m }, Amounts(Apply(Detail(Line(1, "A1", 1, 100m), Line(2, "A2", 1, 100m), Line(3, "B1", 1, 50m), Line(4, "B2", 1, 40m), Line(5, "B3", 1, 30m)), "")));
+            // repeated buy 1, get 1 free where A is also a gift: the three B lines are free for three A lines, the fourth A line stays a sale
+            content.Rows.Add("P1", 1, "Brand", "A");
+            Promo("P1", 1, new[] { "MinPay=1", "LoopCalculate=1" }, condition, content, Tiers(1, "ConditionQuantity:Int32,Surcharge:Decimal,SPromoQuantity:Int32", new object[] { "P1", 1, 0m, 1 }));
+            DataSet ds = Apply(Detail(Line(1, "A1", 1, 100m), Line(2, "A2", 1, 90m), Line(3, "A3", 1, 80m), Line(4, "A4", 1, 70m), Line(5, "B1", 1, 60m), Line(6, "B2", 1, 60m), Line(7, "B3", 1, 60m)), "");
+            Assert.Equal(new[] { 100m, 90m, 80m, 70m, 0m, 0m, 0m }, Amounts(ds));
+            Assert.Equal(new[] { "促销", "促销", "促销", "销售" }, ds.Tables["Detail"].Rows.Cast<DataRow>().Take(4).Select(r => r["StatusDesc"].ToString()).ToArray());
         }
 
         [Fact]
