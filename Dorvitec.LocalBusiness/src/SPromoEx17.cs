@@ -44,8 +44,11 @@ namespace Dorvitec.LocalBusiness
 
             using (DbCommand cmd = cnn.CreateCommand())
             {
-                string sql = "SELECT COUNT(0) FROM SPromoExSpType17 WHERE ConditionAmount<=?";
+                string sql = "SELECT COUNT(0) FROM SPromoExSpType17 WHERE SPromoID=? AND ConditionAmount<=?";
                 DbParameter p;
+
+                p = fact.CreateParameter(); p.Value = spromoID;
+                cmd.Parameters.Add(p);
 
                 p = fact.CreateParameter(); p.Value = amount;
                 cmd.Parameters.Add(p);

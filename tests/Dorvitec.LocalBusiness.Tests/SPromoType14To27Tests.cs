@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.Common;
 using System.Linq;
 using Xunit;
 
@@ -112,6 +113,16 @@ namespace Dorvitec.LocalBusiness.Tests
             Assert.Equal("300|SILVER", gift.Rows.Cast<DataRow>().Single()["ConditionAmount"] + "|" + gift.Rows[0]["VipGrade"]);
             // the recurring promotion is held on Day only
             Assert.Equal(0, SPromoEx17.GetSPromoExSpType17(Day.AddDays(1), "C1", 400m, 350m, 500m).Tables[0].Rows.Count);
+            // a sale of 350 reaches R17's tiers, not P17's tier of 1000, so P17's check fails
+            WritePromo(Header("P17", 17), Props("P17"), Table("SPromoExSpType17", "SPromoID,ConditionAmount:Decimal,VipGrade", new object[] { "P17", 1000m, "GOLD" }));
+            DbProviderFactory fact = Common.NewDbProviderFactory();
+            using (DbConnection cnn = fact.CreateConnection())
+            {
+                cnn.ConnectionString = "Data Source=" + Common.DataBaseName;
+                cnn.Open();
+                new GenericBusiness().WriteTableToDB(fact, cnn, null, Detail(Line(1, "G1", 1, 350m)), "##sale", true, true);
+                Assert.False(SPromoEx17.CheckSPromoEx(fact, cnn, "P17", "##sale", ""));
+            }
         }
 
         [Fact]
