@@ -164,7 +164,7 @@ namespace Dorvitec.LocalBusiness
                             dr["RetailPriceUp"] = discount * ConvertService.ConvertToDecimal(dr["RetailPriceUp"]);
                         }
                         SPromoEx.CalByDiscountPrice(dr, discountDigit, discountPriceType);
-                        amountCondition += ConvertService.ConvertToDecimal(dr["RetailPrice"]);
+                        amountCondition += ConvertService.ConvertToDecimal(dr["Amount"]);
                     }
                     if (surcharge != 0)
                     {
@@ -187,9 +187,9 @@ namespace Dorvitec.LocalBusiness
                             else
                             {
                                 // Each share is weighted by the line's amount against the content
-                                // total computed above. A zero total would fail on the division
-                                // here.
-                                decimal per = amount / amountCondition;
+                                // amount total computed above. If that total is 0, the surcharge
+                                // is split evenly.
+                                decimal per = amountCondition != 0m ? amount / amountCondition : 1m / dvContent.Count;
                                 decimal s = Common.ConvertToDecimal(discountPriceType, per * surcharge);
                                 if (discountDigit != -1)
                                     s = Math.Round(s, discountDigit, MidpointRounding.AwayFromZero);

@@ -225,6 +225,10 @@ namespace Dorvitec.LocalBusiness.Tests
                 Table("SPromoExSpType25", "SPromoID,ConditionQuantity:Int32,ContentQuantity:Int32,Surcharge:Decimal,Discount:Decimal", new object[] { "P25", 2, 1, 0m, 0.5m }));
             // two A items make one set, which gives one B item at 0.5: 80*0.5=40
             Assert.Equal(new[] { 100m, 100m, 40m, 80m }, Amounts(Apply(Detail(Line(1, "A1", 1, 100m), Line(2, "A2", 1, 100m), Line(3, "B1", 1, 80m), Line(4, "B2", 1, 80m)), "")));
+            // SuitType 1, both B items free (discount 0) for a surcharge of 10: the zero total splits it evenly, 5 each
+            WritePromo(Header("P25S", 25), Props("P25S", "SuitType=1"), Rule("SPromoExGoodsCondition", "P25S", "Brand", "A"), Rule("SPromoExGoodsContent", "P25S", "Brand", "B"),
+                Table("SPromoExSpType25", "SPromoID,ConditionQuantity:Int32,ContentQuantity:Int32,Surcharge:Decimal,Discount:Decimal", new object[] { "P25S", 2, 1, 10m, 0m }));
+            Assert.Equal(new[] { 100m, 100m, 5m, 5m }, Amounts(Apply(Detail(Line(1, "A1", 1, 100m), Line(2, "A2", 1, 100m), Line(3, "B1", 1, 80m), Line(4, "B2", 1, 80m)), "", "P25S")));
         }
 
         /// <summary>Two promotions of a type that start on the same day; A lapses first.</summary>
