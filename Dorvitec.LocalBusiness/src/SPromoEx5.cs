@@ -115,10 +115,9 @@ namespace Dorvitec.LocalBusiness
                     }
                 }
                 decimal newBackupAmount = ConvertService.ConvertToDecimal(dt.Compute("SUM(Amount)", "_IsContent=1"));
-                decimal contentAmount = ConvertService.ConvertToDecimal(dt.Compute("SUM(Amount)", "lSale LIKE '销售%' OR lSale = '换货' "));
+                decimal contentAmount = ConvertService.ConvertToDecimal(dt.Compute("SUM(Amount)", "_IsContent=1"));
                 // Example: contentAmount 200 with Discount 0.8 gives a cut of 40. contentAmount
-                // counts sale and exchange lines, while the shares below are weighted by the
-                // content-line total.
+                // counts the content lines, the same lines the cut is shared over below.
                 decimal backupAmount = contentAmount * (1.0M-newOriginalAmount);
 
                 // 2.内容品原价优惠成交金额，累计>=门槛金额的情况可能出现，无法整除导致最后差额过大，过无限大。此处进行一次分摊后，数据的强迫更正。

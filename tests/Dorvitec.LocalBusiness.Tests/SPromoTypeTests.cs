@@ -48,6 +48,11 @@ namespace Dorvitec.LocalBusiness.Tests
             Promo("P5", 5, new string[0], Tiers(5, "ConditionAmount:Decimal,Surcharge:Decimal,Discount:Decimal", new object[] { "P5", 200m, 0m, 0.9m }));
             // 250 >= 200 at 0.9: cut 25 by share, 150-15=135, 100-10=90
             Assert.Equal(new[] { 135m, 90m }, Amounts(Apply(Detail(Line(1, "G1", 1, 150m), Line(2, "G2", 1, 100m)), "")));
+            // content brand B only: the cut is 0.1 of the content line G2, 100-10=90; G1 stays 150
+            AddGoods("G1,A,150", "G2,B,100");
+            WritePromo(Header("P5B", 5), Props("P5B"), Tiers(5, "ConditionAmount:Decimal,Surcharge:Decimal,Discount:Decimal", new object[] { "P5B", 200m, 0m, 0.9m }),
+                Table("SPromoExGoodsContent", "SPromoID,GroupID:Int32,FieldName,Value", new object[] { "P5B", 1, "Brand", "B" }));
+            Assert.Equal(new[] { 150m, 90m }, Amounts(Apply(Detail(Line(1, "G1", 1, 150m), Line(2, "G2", 1, 100m)), "", "P5B")));
         }
 
         [Fact]
