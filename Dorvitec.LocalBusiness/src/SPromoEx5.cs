@@ -175,7 +175,7 @@ namespace Dorvitec.LocalBusiness
                         else
                         {
                             //Calc discount conver
-                            decimal rate = d / newBackupAmount;
+                            decimal rate = newBackupAmount != 0m ? d / newBackupAmount : 1m / dv.Count;
                             decimal dsc = Common.ConvertToDecimal(discountPriceType, rate * surchargeAmount);
 
                             if (discountDigit != -1)

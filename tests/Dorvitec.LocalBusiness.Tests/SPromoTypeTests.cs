@@ -53,6 +53,9 @@ namespace Dorvitec.LocalBusiness.Tests
             WritePromo(Header("P5B", 5), Props("P5B"), Tiers(5, "ConditionAmount:Decimal,Surcharge:Decimal,Discount:Decimal", new object[] { "P5B", 200m, 0m, 0.9m }),
                 Table("SPromoExGoodsContent", "SPromoID,GroupID:Int32,FieldName,Value", new object[] { "P5B", 1, "Brand", "B" }));
             Assert.Equal(new[] { 150m, 90m }, Amounts(Apply(Detail(Line(1, "G1", 1, 150m), Line(2, "G2", 1, 100m)), "", "P5B")));
+            // content free (discount 0) for a surcharge of 10: the zero total splits it evenly, 5 each
+            Promo("P5", 5, new string[0], Tiers(5, "ConditionAmount:Decimal,Surcharge:Decimal,Discount:Decimal", new object[] { "P5", 200m, 10m, 0m }));
+            Assert.Equal(new[] { 5m, 5m }, Amounts(Apply(Detail(Line(1, "G1", 1, 150m), Line(2, "G2", 1, 100m)), "", "P5")));
         }
 
         [Fact]
