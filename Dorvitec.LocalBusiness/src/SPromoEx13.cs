@@ -139,7 +139,7 @@ namespace Dorvitec.LocalBusiness
                         else
                         {
                             //一级比例分配
-                            decimal percentage = amount / amountTotal;
+                            decimal percentage = amountTotal != 0m ? amount / amountTotal : 1m / dv.Count;
                             decimal jjAmount = Common.ConvertToDecimal(discountPriceType,  percentage * potionSurcharge);
                             if(discountDigit != -1)
                                 jjAmount = Math.Round(jjAmount, discountDigit, MidpointRounding.AwayFromZero);

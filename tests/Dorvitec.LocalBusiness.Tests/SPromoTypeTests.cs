@@ -158,6 +158,9 @@ namespace Dorvitec.LocalBusiness.Tests
             Promo("P13", 13, new string[0], Tiers(13, "ConditionAmount:Decimal,Surcharge:Decimal,Discount:Decimal", new object[] { "P13", 200m, 5m, 0.9m }));
             // 250 >= 200 at 0.9: 135, 90 (225); surcharge 5 by share: 135+3=138, 90+2=92
             Assert.Equal(new[] { 138m, 92m }, Amounts(Apply(Detail(Line(1, "G1", 1, 150m), Line(2, "G2", 1, 100m)), "")));
+            // content free (discount 0) for a surcharge of 10: the zero total splits it evenly, 5 each
+            Promo("P13", 13, new string[0], Tiers(13, "ConditionAmount:Decimal,Surcharge:Decimal,Discount:Decimal", new object[] { "P13", 200m, 10m, 0m }));
+            Assert.Equal(new[] { 5m, 5m }, Amounts(Apply(Detail(Line(1, "G1", 1, 150m), Line(2, "G2", 1, 100m)), "")));
         }
 
         [Fact]
