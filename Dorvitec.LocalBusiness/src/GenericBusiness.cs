@@ -1212,16 +1212,13 @@ namespace Dorvitec.LocalBusiness
                     cmd.ExecuteNonQuery();
 
                     cmd.CommandText = string.Format(@"INSERT INTO [{0}DictGoodsColor](Goods_No,ColorID,Color)
-                                SELECT ?,UPPER(RTRIM(gc.ColorID)),UPPER(RTRIM(CASE WHEN b.Color IS NULL THEN clr.Color ELSE b.Color END)) 
+                                SELECT UPPER(RTRIM(gc.Goods_No)),UPPER(RTRIM(gc.ColorID)),UPPER(RTRIM(CASE WHEN b.Color IS NULL THEN clr.Color ELSE b.Color END)) 
                                 FROM GoodsColor gc
                                 LEFT JOIN DictGoodsColor b ON rtrim(gc.ColorID)=rtrim(b.ColorID) 
                                         AND rtrim(gc.Goods_No)= rtrim(b.Goods_No)
                                 LEFT JOIN DictColor clr ON rtrim(gc.ColorID)=rtrim(clr.ColorID)
                                 WHERE gc.Goods_No LIKE '%'||?||'%'", "tmp_");
                     cmd.Parameters.Clear();
-                    DbParameter parColorGoods = fact.CreateParameter();
-                    parColorGoods.Value = goodsNo;
-                    cmd.Parameters.Add(parColorGoods);
                     DbParameter parColorLike = fact.CreateParameter();
                     parColorLike.Value = goodsNo;
                     cmd.Parameters.Add(parColorLike);

@@ -146,6 +146,8 @@ namespace Dorvitec.LocalBusiness.Tests
             const string cols = "CustomerId|CustomerAbbrev|GoodsId|GoodsName|ColorName|GoodsLong|GoodsSize|Quantity|DpPrice|RetailPrice";
             Assert.Equal("C01|Shop One|G1|Running Shoe|RED|L1|M|3|90|80", Col(bll.GetCustomerStockByBarcode("U1", "c01", "6900001", day), cols));
             Assert.Equal(6, bll.GetCustomerStockByBarcode("U1", "C01", "6900001", day, true).Rows.Count);
+            // a fuzzy search "1" finds G1 with the colour names of G1's own colours
+            Assert.Equal("JET BLACK,RED", Col(bll.GetCustomerStockByFuzzyGoods("u1", "C01", "1", day).DefaultView.ToTable(true, "ColorName"), "ColorName", "ColorName"));
         }
     }
 }
