@@ -1246,9 +1246,6 @@ namespace Dorvitec.LocalBusiness
                             LEFT JOIN Customer ct ON ct.Customer_ID=?
                             LEFT JOIN [{3}DictGoodsColor] gc ON gc.ColorID=a.ColorID AND a.Goods_No=gc.Goods_No
                             GROUP BY ct.Customer_ID,ct.Abbrev,a.Goods_No,a.ColorID,a.[Long],a.[Size],a.[SizeIndex],gc.Color", customerId, customerAbbrev, dpPricefield, "tmp_", customerId);
-
-                        //没有客户定制价格时取零售价
-                        tbPriceOfCustomer = SPromoEx7.GetGoodsRetailPrice(date.Date, customerId, goodsNo, string.Empty);
                     }
 
                     cmd.Parameters.Clear();
@@ -1267,18 +1264,15 @@ namespace Dorvitec.LocalBusiness
                     DataSet ds2 = new DataSet();
                     adp2.Fill(ds2);
 
-                    //指定某个零售价
-                    if (tbPriceOfCustomer != null)
+                    //没有客户定制价格时取每行商品的零售价
+                    if (!ExistRetailPriceTable)
                     {
-                        if (tbPriceOfCustomer.Rows.Count > 0)
+                        if (ds2.Tables.Count > 0)
                         {
-                            if (ds2.Tables.Count > 0)
+                            foreach (DataRow dr3 in ds2.Tables[0].Rows)
                             {
-                                decimal RetailPrice = ConvertService.ConvertToDecimal(tbPriceOfCustomer.Rows[0]["RetailPrice"]);
-                                foreach (DataRow dr3 in ds2.Tables[0].Rows)
-                                {
-                                    dr3["RetailPrice"] = RetailPrice;
-                                }
+                                tbPriceOfCustomer = SPromoEx7.GetGoodsRetailPrice(date.Date, customerId, dr3["GoodsId"].ToString(), string.Empty);
+                                if (tbPriceOfCustomer.Rows.Count > 0) dr3["RetailPrice"] = ConvertService.ConvertToDecimal(tbPriceOfCustomer.Rows[0]["RetailPrice"]);
                             }
                         }
                     }

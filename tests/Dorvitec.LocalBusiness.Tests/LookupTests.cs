@@ -148,6 +148,11 @@ namespace Dorvitec.LocalBusiness.Tests
             Assert.Equal(6, bll.GetCustomerStockByBarcode("U1", "C01", "6900001", day, true).Rows.Count);
             // a fuzzy search "1" finds G1 with the colour names of G1's own colours
             Assert.Equal("JET BLACK,RED", Col(bll.GetCustomerStockByFuzzyGoods("u1", "C01", "1", day).DefaultView.ToTable(true, "ColorName"), "ColorName", "ColorName"));
+            // with no price table each goods gets its own type 7 price, not the one of the search text
+            bll.DropTable("PC01");
+            Scalar(@"INSERT INTO SPromoEx (SPromoID, SPromoTypeID, TakeEffectDate, LapseDate, Posted, Cancel) VALUES ('P7', 7, '2025-12-01 00:00:00', '2026-02-01 00:00:00', 1, 0);
+                INSERT INTO SPromoExProp VALUES ('P7', 'SpDateType', '1'); INSERT INTO SPromoExSpType7 VALUES ('P7', 0, 'G1', 0, 1, 79)");
+            Assert.Equal("79", Col(bll.GetCustomerStockByFuzzyGoods("u1", "C01", "1", day).DefaultView.ToTable(true, "RetailPrice"), "RetailPrice"));
         }
     }
 }
