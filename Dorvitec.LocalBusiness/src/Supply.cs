@@ -111,7 +111,7 @@ Tag,ProcessUser,Payment,Type,RebateCalculateType,Rebate,UpdateTimeStamp,_UpdateT
                     {
                         // Rebates are replaced per supplier, so every rebate row of a downloaded
                         // supplier is dropped, even one missing from the new set.
-                        string sql = string.Format(@"DELETE FROM [SupplyRebate] WHERE EXISTS (SELECT 0 FROM [{0}SupplyRebate] a WHERE [SupplyRebate].Supply_No=a.Supply_No);
+                        string sql = string.Format(@"DELETE FROM [SupplyRebate] WHERE EXISTS (SELECT 0 FROM [{0}Supply] a WHERE [SupplyRebate].Supply_No=a.Supply_No);
                             INSERT INTO [SupplyRebate] (Supply_No,RebateType,Rebate) 
                             SELECT Supply_No,RebateType,Rebate FROM [{0}SupplyRebate];
                             ", Common.PrefixCharacter);

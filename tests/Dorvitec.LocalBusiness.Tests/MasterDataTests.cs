@@ -250,6 +250,9 @@ namespace Dorvitec.LocalBusiness.Tests
             Assert.Equal("New,Other", Scalar("SELECT group_concat(Supply_Na) FROM (SELECT * FROM Supply ORDER BY Supply_No)"));
             Assert.Equal("C", Scalar("SELECT group_concat(RebateType) FROM SupplyRebate"));
             Assert.Equal(42L, Supply.GetMaxSupplyTimestamp());
+            // S1 sent again with all its rebates removed on the server
+            Supply.WriteSupply(Ds(Table("Supply", supply, R("S1", "New", 1, 42.0)), Table("SupplyRebate", rebate)));
+            Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM SupplyRebate"));
         }
 
         [Fact]
