@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using Torvoza.Core;
 
 namespace Dorvitec.LocalBusiness
@@ -157,7 +158,7 @@ namespace Dorvitec.LocalBusiness
                         WHERE Brand='{0}' AND IFNULL(Category,'')='{1}' AND VipGrade='{2}' AND {3} >= a.DiscountDownLimit AND {3} < a.DiscountUpLimit
                             AND a.DiscountDownLimit IS NOT NULL AND a.DiscountDownLimit <> 0
                             AND a.DiscountUpLimit IS NOT NULL AND a.DiscountUpLimit <> 0
-                    ", brand.Replace("'", "''"), category.Replace("'", "''"), vipGrade.Replace("'", "''"), dprDiscount);
+                    ", brand.Replace("'", "''"), category.Replace("'", "''"), vipGrade.Replace("'", "''"), dprDiscount.ToString(CultureInfo.InvariantCulture));
                         command.CommandText = sql;
                         DbDataAdapter adapter = factory.CreateDataAdapter();
                         adapter.SelectCommand = command;
@@ -178,7 +179,7 @@ namespace Dorvitec.LocalBusiness
                         WHERE Brand='{0}' AND IFNULL(Category,'')='{1}' AND VipGrade='{2}' AND {3} >= DiscountDownLimit
                             AND a.DiscountDownLimit IS NOT NULL AND a.DiscountDownLimit <> 0
                             AND (a.DiscountUpLimit IS NULL OR a.DiscountUpLimit=0)
-                    ", brand.Replace("'", "''"), category.Replace("'", "''"), vipGrade.Replace("'", "''"), dprDiscount);
+                    ", brand.Replace("'", "''"), category.Replace("'", "''"), vipGrade.Replace("'", "''"), dprDiscount.ToString(CultureInfo.InvariantCulture));
                         command.CommandText = sql;
                         DbDataAdapter adapter = factory.CreateDataAdapter();
                         adapter.SelectCommand = command;
@@ -199,7 +200,7 @@ namespace Dorvitec.LocalBusiness
                         WHERE Brand='{0}' AND IFNULL(Category,'')='{1}' AND VipGrade='{2}' AND {3} < a.DiscountUpLimit
                             AND a.DiscountUpLimit IS NOT NULL AND a.DiscountUpLimit <> 0
                             AND (a.DiscountDownLimit IS NULL OR a.DiscountDownLimit=0)
-                    ", brand.Replace("'", "''"), category.Replace("'", "''"), vipGrade.Replace("'", "''"), dprDiscount);
+                    ", brand.Replace("'", "''"), category.Replace("'", "''"), vipGrade.Replace("'", "''"), dprDiscount.ToString(CultureInfo.InvariantCulture));
                         command.CommandText = sql;
                         DbDataAdapter adapter = factory.CreateDataAdapter();
                         adapter.SelectCommand = command;

@@ -217,6 +217,14 @@ namespace Dorvitec.LocalBusiness.Tests
             Assert.Equal("0.85/1/1.2", policy("V1", "G4", 0.6m)); // between the ranges: grade fallback
             Assert.Equal("1/1/1", policy("V2", "G1", 1));        // no grade: member discount, 0 read as 1
             Assert.Equal("none", policy("V9", "G1", 1));
+            // a locale with a decimal comma runs the three range queries and finds the same rule
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            try
+            {
+                System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                Assert.Equal("0,4/1/0,5", policy("V1", "G4", 0.3m));
+            }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
         }
 
         [Fact]
