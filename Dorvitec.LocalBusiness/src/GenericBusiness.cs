@@ -5,6 +5,7 @@ using System.Text;
 using System.Linq;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using Torvoza.Common;
 using Torvoza.Core;
 using System.Windows.Forms;
@@ -1008,7 +1009,7 @@ namespace Dorvitec.LocalBusiness
                             LEFT JOIN Customer ct ON ct.Customer_ID='{4}'
                             LEFT JOIN [{5}DictGoodsColor] gc ON gc.ColorID=a.ColorID 
                             GROUP BY ct.Customer_ID,ct.Abbrev,a.Goods_No,a.ColorID,a.[Long],a.[Size],a.[SizeIndex],gc.Color", customerId, customerAbbrev, tbGoods.Rows[0]["Goods_Name"]
-                        , dpPrice, retailPrice, "tmp_", customerId);
+                        , dpPrice.ToString(CultureInfo.InvariantCulture), retailPrice.ToString(CultureInfo.InvariantCulture), "tmp_", customerId);
                     cmd.Parameters.Clear();
                     DbParameter parCustomer = fact.CreateParameter();
                     parCustomer.Value = customerId;

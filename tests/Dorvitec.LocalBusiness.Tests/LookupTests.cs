@@ -146,6 +146,15 @@ namespace Dorvitec.LocalBusiness.Tests
             const string cols = "CustomerId|CustomerAbbrev|GoodsId|GoodsName|ColorName|GoodsLong|GoodsSize|Quantity|DpPrice|RetailPrice";
             Assert.Equal("C01|Shop One|G1|Running Shoe|RED|L1|M|3|90|80", Col(bll.GetCustomerStockByBarcode("U1", "c01", "6900001", day), cols));
             Assert.Equal(6, bll.GetCustomerStockByBarcode("U1", "C01", "6900001", day, true).Rows.Count);
+            // a locale with a decimal comma keeps a fractional price whole
+            Scalar("UPDATE PC01 SET UnitPrice=79.5");
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            try
+            {
+                System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                Assert.Equal("90|79,5", Col(bll.GetCustomerStockByBarcode("U1", "C01", "6900001", day), "DpPrice|RetailPrice"));
+            }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
             // a fuzzy search "1" finds G1 with the colour names of G1's own colours
             Assert.Equal("JET BLACK,RED", Col(bll.GetCustomerStockByFuzzyGoods("u1", "C01", "1", day).DefaultView.ToTable(true, "ColorName"), "ColorName", "ColorName"));
             // with no price table each goods gets its own type 7 price, not the one of the search text
