@@ -5,6 +5,7 @@ using System.Text;
 using System.Linq;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using Torvoza.Common;
 using Torvoza.Core;
 using System.Windows.Forms;
@@ -1008,7 +1009,7 @@ namespace Dorvitec.LocalBusiness
                             LEFT JOIN Customer ct ON ct.Customer_ID='{4}'
                             LEFT JOIN [{5}DictGoodsColor] gc ON gc.ColorID=a.ColorID 
                             GROUP BY ct.Customer_ID,ct.Abbrev,a.Goods_No,a.ColorID,a.[Long],a.[Size],a.[SizeIndex],gc.Color", customerId, customerAbbrev, tbGoods.Rows[0]["Goods_Name"]
-                        , dpPrice, retailPrice, "tmp_", customerId);
+                        , dpPrice.ToString(CultureInfo.InvariantCulture), retailPrice.ToString(CultureInfo.InvariantCulture), "tmp_", customerId);
                     cmd.Parameters.Clear();
                     DbParameter parCustomer = fact.CreateParameter();
                     parCustomer.Value = customerId;
@@ -1212,16 +1213,13 @@ namespace Dorvitec.LocalBusiness
                     cmd.ExecuteNonQuery();
 
                     cmd.CommandText = string.Format(@"INSERT INTO [{0}DictGoodsColor](Goods_No,ColorID,Color)
-                                SELECT ?,UPPER(RTRIM(gc.ColorID)),UPPER(RTRIM(CASE WHEN b.Color IS NULL THEN clr.Color ELSE b.Color END)) 
+                                SELECT UPPER(RTRIM(gc.Goods_No)),UPPER(RTRIM(gc.ColorID)),UPPER(RTRIM(CASE WHEN b.Color IS NULL THEN clr.Color ELSE b.Color END)) 
                                 FROM GoodsColor gc
                                 LEFT JOIN DictGoodsColor b ON rtrim(gc.ColorID)=rtrim(b.ColorID) 
                                         AND rtrim(gc.Goods_No)= rtrim(b.Goods_No)
                                 LEFT JOIN DictColor clr ON rtrim(gc.ColorID)=rtrim(clr.ColorID)
                                 WHERE gc.Goods_No LIKE '%'||?||'%'", "tmp_");
                     cmd.Parameters.Clear();
-                    DbParameter parColorGoods = fact.CreateParameter();
-                    parColorGoods.Value = goodsNo;
-                    cmd.Parameters.Add(parColorGoods);
                     DbParameter parColorLike = fact.CreateParameter();
                     parColorLike.Value = goodsNo;
                     cmd.Parameters.Add(parColorLike);
@@ -1249,9 +1247,6 @@ namespace Dorvitec.LocalBusiness
                             LEFT JOIN Customer ct ON ct.Customer_ID=?
                             LEFT JOIN [{3}DictGoodsColor] gc ON gc.ColorID=a.ColorID AND a.Goods_No=gc.Goods_No
                             GROUP BY ct.Customer_ID,ct.Abbrev,a.Goods_No,a.ColorID,a.[Long],a.[Size],a.[SizeIndex],gc.Color", customerId, customerAbbrev, dpPricefield, "tmp_", customerId);
-
-                        //没有客户定制价格时取零售价
-                        tbPriceOfCustomer = SPromoEx7.GetGoodsRetailPrice(date.Date, customerId, goodsNo, string.Empty);
                     }
 
                     cmd.Parameters.Clear();
@@ -1270,18 +1265,15 @@ namespace Dorvitec.LocalBusiness
                     DataSet ds2 = new DataSet();
                     adp2.Fill(ds2);
 
-                    //指定某个零售价
-                    if (tbPriceOfCustomer != null)
+                    //没有客户定制价格时取每行商品的零售价
+                    if (!ExistRetailPriceTable)
                     {
-                        if (tbPriceOfCustomer.Rows.Count > 0)
+                        if (ds2.Tables.Count > 0)
                         {
-                            if (ds2.Tables.Count > 0)
+                            foreach (DataRow dr3 in ds2.Tables[0].Rows)
                             {
-                                decimal RetailPrice = ConvertService.ConvertToDecimal(tbPriceOfCustomer.Rows[0]["RetailPrice"]);
-                                foreach (DataRow dr3 in ds2.Tables[0].Rows)
-                                {
-                                    dr3["RetailPrice"] = RetailPrice;
-                                }
+                                tbPriceOfCustomer = SPromoEx7.GetGoodsRetailPrice(date.Date, customerId, dr3["GoodsId"].ToString(), string.Empty);
+                                if (tbPriceOfCustomer.Rows.Count > 0) dr3["RetailPrice"] = ConvertService.ConvertToDecimal(tbPriceOfCustomer.Rows[0]["RetailPrice"]);
                             }
                         }
                     }

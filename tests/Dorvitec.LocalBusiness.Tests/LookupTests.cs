@@ -146,6 +146,22 @@ namespace Dorvitec.LocalBusiness.Tests
             const string cols = "CustomerId|CustomerAbbrev|GoodsId|GoodsName|ColorName|GoodsLong|GoodsSize|Quantity|DpPrice|RetailPrice";
             Assert.Equal("C01|Shop One|G1|Running Shoe|RED|L1|M|3|90|80", Col(bll.GetCustomerStockByBarcode("U1", "c01", "6900001", day), cols));
             Assert.Equal(6, bll.GetCustomerStockByBarcode("U1", "C01", "6900001", day, true).Rows.Count);
+            // a locale with a decimal comma keeps a fractional price whole
+            Scalar("UPDATE PC01 SET UnitPrice=79.5");
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            try
+            {
+                System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                Assert.Equal("90|79,5", Col(bll.GetCustomerStockByBarcode("U1", "C01", "6900001", day), "DpPrice|RetailPrice"));
+            }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+            // a fuzzy search "1" finds G1 with the colour names of G1's own colours
+            Assert.Equal("JET BLACK,RED", Col(bll.GetCustomerStockByFuzzyGoods("u1", "C01", "1", day).DefaultView.ToTable(true, "ColorName"), "ColorName", "ColorName"));
+            // with no price table each goods gets its own type 7 price, not the one of the search text
+            bll.DropTable("PC01");
+            Scalar(@"INSERT INTO SPromoEx (SPromoID, SPromoTypeID, TakeEffectDate, LapseDate, Posted, Cancel) VALUES ('P7', 7, '2025-12-01 00:00:00', '2026-02-01 00:00:00', 1, 0);
+                INSERT INTO SPromoExProp VALUES ('P7', 'SpDateType', '1'); INSERT INTO SPromoExSpType7 VALUES ('P7', 0, 'G1', 0, 1, 79)");
+            Assert.Equal("79", Col(bll.GetCustomerStockByFuzzyGoods("u1", "C01", "1", day).DefaultView.ToTable(true, "RetailPrice"), "RetailPrice"));
         }
     }
 }
