@@ -115,7 +115,7 @@ namespace Dorvitec.LocalBusiness
                     }
                 }
                 decimal newBackupAmount = ConvertService.ConvertToDecimal(dt.Compute("SUM(Amount)", "_IsContent=1"));
-                decimal contentAmount = ConvertService.ConvertToDecimal(dt.Compute("SUM(Amount)", "_IsContent=1"));
+                decimal contentAmount = newBackupAmount;
                 // Example: contentAmount 200 with Discount 0.8 gives a cut of 40. contentAmount
                 // counts the content lines, the same lines the cut is shared over below.
                 decimal backupAmount = contentAmount * (1.0M-newOriginalAmount);
